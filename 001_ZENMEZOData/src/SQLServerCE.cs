@@ -1,0 +1,557 @@
+namespace ZENMEZO.Data
+{
+using System;
+using System.Collections;
+using System.Data.SqlServerCe;
+using System.Data;
+using ZENMEZO.Common;
+
+public class SQLServerCE
+{
+	protected SqlCeConnection Connection;
+	protected SqlCeCommand Command;
+	protected SqlCeDataReader QTmp;
+	protected SqlCeDataAdapter Adapter;
+	protected SqlCeTransaction Transaction;
+	protected int RecordsAffected;
+	protected string ConnectionStringFormat = string.Empty;
+
+	public SqlCeDataReader QResultSet;
+    public DataSet DataSet;
+
+    public string SQLExecStatement = string.Empty;
+	public string SQLErrorMsg = string.Empty;
+	public string SQLNow = "GETDATE()";
+
+	public string DataSource = string.Empty;
+	public string UserId = string.Empty;
+	public string Password = string.Empty;
+	public bool Connected;
+	public bool SQLExecError;
+	public string SequenzName = string.Empty;
+
+
+	protected void SetSQLErrorMsg(string Msg)
+	{
+		SQLErrorMsg = Msg;
+		SQLExecError = true;
+	}
+
+	protected bool ExecSQL(ref SqlCeDataReader ResultSet)
+	{
+		if (Connected)
+		{
+			try
+			{
+				Command.CommandText = SQLExecStatement;
+				ResultSet = Command.ExecuteReader();
+				RecordsAffected = ResultSet.RecordsAffected;
+				SQLExecError = false;
+			}
+			catch (Exception E)
+			{
+				SetSQLErrorMsg(E.Message);
+			}
+		}
+		return (Connected && !SQLExecError);
+	}
+
+
+	public SQLServerCE()
+	{
+	Connection = new SqlCeConnection();
+	Command = new SqlCeCommand();
+	Command.Connection = Connection;
+
+	Adapter = new SqlCeDataAdapter();
+	Adapter.SelectCommand = Command;
+
+    DataSet = new System.Data.DataSet();
+
+    DataSource = "";
+	UserId = "";
+	Password = "";
+	ConnectionStringFormat = "data source = {0}; password = {1}; locale identifier=1031";
+	}
+
+  	~SQLServerCE()
+	{
+		if (QResultSet != null)
+		{
+			QResultSet.Close();
+		}
+		if (QTmp != null)
+		{
+			QTmp.Close();
+		}
+		DisConnect();
+	}
+
+	public bool CreateSQLDatabase()
+	{
+		bool Res = false;
+		SqlCeEngine Engine = new SqlCeEngine(String.Format(ConnectionStringFormat,DataSource,Password));
+		try
+		{
+			Engine.CreateDatabase();
+			Res = true;
+		}
+		catch (Exception E)
+		{
+			SetSQLErrorMsg(E.Message);
+		}
+		return Res;
+	}
+
+	public bool CompactSQLCEDatabase(String NewPwd)
+	{
+		SqlCeEngine Engine;
+		bool Res = false;
+		bool Connected;
+
+		Connected = this.Connected;
+		DisConnect();
+
+		Engine = new SqlCeEngine(String.Format(ConnectionStringFormat,DataSource,Password));
+		try
+		{
+			Engine.Compact(String.Format("password = {0};",NewPwd));
+		}
+		catch
+		{
+		}
+		Password = NewPwd;
+		if (Connected)
+		  Res = Connect();
+		else
+			Res = true;
+		Engine.Dispose();
+		return Res;
+	}
+
+
+	public bool Connect()
+	{
+	SQLExecStatement = "";
+	try
+	{
+	Connection.Close();
+	Connected = false;
+	Connection.ConnectionString = String.Format(ConnectionStringFormat,DataSource,Password);
+	Connection.ConnectionString = Connection.ConnectionString + "; persist security info=false";
+	Connection.Open();
+	Connected = true;
+	}
+	catch (Exception E)
+	{
+	SetSQLErrorMsg(E.Message);
+	}
+	return Connected;
+	}
+
+	public bool DisConnect()
+	{
+	try
+	{
+	Connection.Close();
+	SQLExecError = false;
+	Connected = false;
+	}
+	catch (Exception E)
+	{
+	SetSQLErrorMsg(E.Message);
+	}
+	return !Connected;
+	}
+
+	public bool SetDefaultDB(string DBName)
+	{
+	bool Res = false;
+	try
+	{
+	Connection.ChangeDatabase(DBName);
+	Res = true;
+	}
+	catch (Exception E)
+	{
+	SetSQLErrorMsg(E.Message);
+	}
+	return Res;
+	}
+
+	public bool ExecSQLServer(ref SqlCeDataReader ResultSet)
+	{
+		bool Res = ExecSQL(ref ResultSet);
+		return Res;
+	}
+
+	public bool ExecSQLStatement(string Statement)
+	{
+		bool Res = false;
+		SQLExecStatement = Statement;
+		Command.CommandText = Statement;
+		try
+		{
+			RecordsAffected = Command.ExecuteNonQuery();
+			Res = true;
+		}
+		catch (Exception E)
+		{
+			SetSQLErrorMsg(E.Message);
+		}
+		return Res;
+	}
+
+
+	public bool BeginTransaction()
+	{
+		try
+		{
+			Transaction = this.Connection.BeginTransaction();
+			return true;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+
+	public bool CommitTransaction()
+	{
+		try
+		{
+			Transaction.Commit();
+			return true;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+
+	public bool RollbackTransaction()
+	{
+		try
+		{
+			Transaction.Rollback();
+			return true;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+
+	public bool ExecSQLBatch(string BatchStatements,bool WithTransaction)
+	{
+		 bool Res;
+		 int i;
+		 string TmpStr;
+		 ArrayList Strl = new ArrayList();
+
+		TmpStr = "";
+		if (WithTransaction)
+		{
+			Res = BeginTransaction();
+		}
+		else
+		{
+			Res = true;
+		}
+		try
+		{
+			Strl.AddRange(BatchStatements.Split('\n'));
+			i = 0;
+			while (Res && (i < Strl.Count))
+			{
+				if (Strl[i].ToString().Trim() == "go")
+				{
+					Res = ExecSQLStatement(TmpStr.Trim());
+					if (Res)
+					{
+						TmpStr = "";
+					}
+				}
+				else
+				{
+					TmpStr = TmpStr + Strl[i].ToString().Trim() + "\n";
+				}
+				i++;
+			}
+			TmpStr = TmpStr.Trim();
+			if (Res)
+			{
+			    if (TmpStr != "")
+			    {
+			       Res = ExecSQLStatement(TmpStr);
+			    }
+			}
+		}
+		catch
+		{
+			Res = false;
+		}
+		if (Res)
+		{
+			if (WithTransaction)
+			{
+				Res = CommitTransaction();
+			}
+		}
+		if (!Res)
+		{
+			if (WithTransaction)
+			{
+				TmpStr = SQLExecStatement;
+				RollbackTransaction();
+				SQLExecStatement = TmpStr;
+			}
+		}
+		return Res;
+	}
+
+	// Menge von Datensätzen zählen
+	public int SQLSelectCount(string From, string Where)
+	{
+		int Result = -1;
+
+		if (SQLSelect(SQLUtilsCE.SQLAnzahl, From, Where, "", ref QTmp))
+		{
+			if (QTmp.Read())
+			{
+				Result = SQLUtilsCE.GetQueryResultInt(QTmp, 1);
+			}
+		}
+		QTmp.Close();
+		return Result;
+	} // SQLSelectCount
+
+
+	/*! 
+     * Execute Select.
+     * @param What which field
+     * @param From from which table
+     * @param Where where condition
+     * @param Order order by fields
+     * @param ResultSet Result of select statement
+     * @return true if success
+     */
+
+	public bool SQLSelect(string What, string From, string Where, string Order, ref SqlCeDataReader ResultSet)
+	{
+		What = What.Trim();
+		From = From.Trim();
+		Where = Where.Trim();
+		Order = Order.Trim();
+		if (What == "")
+		{
+			SQLExecStatement = String.Format(SQLUtilsCE.SelectFmt,'*');
+		}
+		else
+		{
+			SQLExecStatement = String.Format(SQLUtilsCE.SelectFmt,What);
+		}
+		if (From != "")
+		{
+			SQLExecStatement = SQLExecStatement + " FROM "+From;
+		}
+		if (Where != "")
+		{
+			SQLExecStatement = SQLExecStatement + " WHERE " + Where;
+		}
+		if (Order != "")
+		{
+			SQLExecStatement = SQLExecStatement + " ORDER BY " + Order;
+		}
+        bool Result = ExecSQL(ref ResultSet);
+        return Result;
+	} // SQLSelect
+
+	public bool SQLInsert(string TabName, string Fields, string NewValues)
+	{
+		bool Result;
+
+		if ((TabName != "") && (NewValues != ""))
+		{
+			SQLExecStatement = "INSERT INTO " + TabName;
+			if (Fields != "")
+			{
+				SQLExecStatement = SQLExecStatement + "(" + Fields + ")";
+			}
+			SQLExecStatement = SQLExecStatement +"\nVALUES(" +NewValues + ")";
+		    Result = ExecSQLStatement(SQLExecStatement);
+		}
+		else
+		{
+			Result = false;
+		}
+		return Result;
+	} // SQLInsert
+
+	public bool SQLUpdate(string TabName, string What, string Where)
+	{
+		bool Result;
+
+		if ((TabName != "") && (What != ""))
+		{
+			SQLExecStatement = "UPDATE " + TabName + " SET " + What;
+			if (Where != "")
+			{
+				SQLExecStatement = SQLExecStatement + " WHERE " + Where;
+			}
+			Result = ExecSQLStatement(SQLExecStatement);
+		}
+		else
+		{
+			Result = false;
+		}
+		return Result;
+	} // SQLUpdate
+
+	public bool SQLDelete(string TabName, string Where)
+	{
+		bool Result;
+
+		if (TabName != "")
+		{
+			SQLExecStatement = "DELETE FROM " + TabName;
+			if (Where != "")
+			{
+				SQLExecStatement = SQLExecStatement + " WHERE " + Where;
+			}
+			Result = ExecSQLStatement(SQLExecStatement);
+		}
+		else
+		{
+			Result = false;
+		}
+		return Result;
+	} // SQLDelete
+
+
+	public bool GetSQLTableValueSet(string TableName, string IdField, string IdValue, string ValueField)
+	{
+		bool Result;
+		string WhereStr;
+
+		if (IdField == "?")
+		{
+			WhereStr = "";
+		}
+		else if (IdField == "")
+		{
+			WhereStr = IdField;
+		}
+		else
+		{
+			WhereStr = IdField + "=" + IdValue;
+		}
+		Result = SQLSelect(ValueField, TableName, WhereStr, "", ref QTmp);
+		return Result;
+	}
+
+	public string GetSQLTableStringValue(string TableName, string IdField, string IdValue, string ValueField, ref int Rows)
+	{
+		string Result = "";
+
+		Result = "";
+		if (GetSQLTableValueSet(TableName, IdField, IdValue, ValueField))
+		{
+			Rows = QTmp.RecordsAffected;
+			if (QTmp.Read())
+			{
+				Result = SQLUtilsCE.GetQueryResultString(QTmp, 1);
+			}
+		}
+		else
+		  Rows = -1;
+		QTmp.Close();
+		return Result;
+	} // GetSQLTableStringValue
+
+	public int GetSQLTableIntegerValue(string TableName, string IdField, string IdValue, string ValueField, ref int Rows)
+	{
+		int Result = 0;
+
+		if (GetSQLTableValueSet(TableName, IdField, IdValue, ValueField))
+		{
+			Rows = QTmp.RecordsAffected;
+			if (QTmp.Read())
+			{
+				Result = SQLUtilsCE.GetQueryResultInt(QTmp, 1);
+			}
+		}
+		else
+		  Rows = -1;
+		QTmp.Close();
+		return Result;
+	} // GetSQLTableIntegerValue
+
+	public string GetSQLTableDateTimeValue(string TableName, string IdField, string IdValue, string ValueField, ref int Rows)
+	{
+		string Result;
+
+		Result = GetSQLTableStringValue(TableName, IdField, IdValue, SQLUtilsCE.SQLDateTimeSelectString(ValueField), ref Rows);
+		return Result;
+
+	} // GetSQLTableDateTimeValue
+
+	public string GetIdentityValue()
+	{
+		string Result;
+		SqlCeDataReader QTmp = null;
+
+		Result = "null";
+		string LastIdentifier = GetIdentityBefehl();
+		if (LastIdentifier != "")
+		{
+			if (SQLSelect(LastIdentifier, "", "", "", ref QTmp))
+			{
+				Result = SysUtils.IntToStr(SQLUtilsCE.GetQueryResultInt(QTmp, 1));
+			}
+			QTmp.Close();
+		}
+		return Result;
+	}
+
+	public string GetIdentityBefehl()
+	{
+		string Result;
+
+		if (SequenzName == "")
+		{
+			Result = "@@IDENTITY";
+		}
+		else
+		{
+			Result = "IDENT_CURRENT('" + SequenzName + "')";
+		}
+		return Result;
+	}
+
+	// Die Daten der SQL-Anweisung in eine XML-Datei schreiben
+	public bool WriteXMLData(String SQL, String XMLFileName)
+	{
+		try
+		{
+        	DataSet.Reset();
+		    Command.CommandText = SQL;
+		    Adapter.Fill(DataSet);
+		    DataSet.WriteXml(XMLFileName);
+            return true;
+		}
+		catch
+		{
+		    return false;
+		}  
+	} // WriteXMLData
+
+    public void ShowSQLErrorMsg()
+	{
+	 if (SQLExecError)
+	 {
+	   MessageDlg.ShowErrorMsg(SQLErrorMsg + "\n\nSQL-Befehl:\n" + SQLExecStatement);
+	 }
+	}
+} // SQLServerCE
+}
