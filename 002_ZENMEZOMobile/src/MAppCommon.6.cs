@@ -12,7 +12,6 @@ namespace ZENMEZO.Mobile
     using System.Windows.Forms;
     using ZENMEZO.Common;
     using ZENMEZO.Common.TouchControls;
-    using ZENMEZO.Common.Tools;
     using ZENMEZO.Data;                 // für SQL-DB Zugriff
 
  

@@ -7,7 +7,6 @@ using mirabyte.Mobile.TouchControls2;
 using ZENMEZO.Data;
 using ZENMEZO.Common;
 using ZENMEZO.Common.TouchControls;
-using ZENMEZO.Engine.UTM;
 
 namespace ZENMEZO.Mobile
 {

@@ -8,7 +8,6 @@ using Symbol;
 using Symbol.Barcode;
 using Microsoft.WindowsMobile.Forms;
 using Microsoft.WindowsMobile.PocketOutlook;
-using ZENMEZO.Mobile.MApplication;
 
 namespace ZENMEZO.Mobile.MSMMotorola
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using ZENMEZO.Mobile.MApplication;
 
 namespace ZENMEZO.Mobile.MSMMotorola
 {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using ZENMEZO.Mobile.MApplication;
 using System.Windows.Forms;
 using ZENMEZO.Common;
 using System.Reflection;
