@@ -4,7 +4,7 @@ using System;
 using System.Data.SqlServerCe;
 using System.Data;
 using ZENMEZO.Common;
-public class SQLUtilsCE
+public static class SQLUtilsCE
 {
 	public const string DefaultSQLCEPwd = "<default-db-password>";
 	public const string SQLAnzahl = "COUNT(*)";
@@ -26,7 +26,7 @@ public class SQLUtilsCE
 		return Q.IsDBNull(Spalte-1);
 	}
 
-	public static string GetQueryResultString(SqlCeDataReader Q, int Spalte)
+	public static string GetQueryResultString(this SqlCeDataReader Q, int Spalte)
 	{
 		string Result = "";
 		if (QueryResultIsValid(Q))
@@ -42,7 +42,7 @@ public class SQLUtilsCE
 		return Result;
 	}
 
-	public static int GetQueryResultInt(SqlCeDataReader Q, int Spalte)
+	public static int GetQueryResultInt(this SqlCeDataReader Q, int Spalte)
 	{
 		int Result = 0;
 		if (QueryResultIsValid(Q))
@@ -90,7 +90,7 @@ public class SQLUtilsCE
 		return Result;
 	}
 
-	public static int GetQueryColumns(SqlCeDataReader Q)
+	public static int GetQueryColumns(this SqlCeDataReader Q)
 	{
 		int Result = Q.FieldCount;
 		return Result;
@@ -122,7 +122,7 @@ public class SQLUtilsCE
 		}
 	}
 
-	public static string GetDSResultString(DataSet DS, int Zeile, int Spalte)
+	public static string GetDSResultString(this DataSet DS, int Zeile, int Spalte)
 	{
 		string Result = "";
 	    if (DS != null)
@@ -170,7 +170,7 @@ public class SQLUtilsCE
 		return Ret;
 	} // ReplaceSQLChar
 
-	public static string SQLHKString(string Str)
+	public static string SQLHKString(this string Str)
 	{
 		string Ret;
 

@@ -42,7 +42,7 @@ namespace ZENMEZO.Mobile
 
       do
       { DB1.SQLExecStatement = GetAuftragSelectSQLCmd();
-        if (DB1.ExecSQLServer(out qDyn))
+        if (DB1.ExecSQLServer(ref qDyn))
         { cnt = 0;
           while (qDyn.Read())
           { if (cnt == 0)
@@ -90,7 +90,7 @@ namespace ZENMEZO.Mobile
         }
       }
       while (cnt == 0);     // repeat while, bcaus (MVarParams[16] != null) - at beginning of function
-      DB1.DisposeReader(qDyn);
+      SQLUtilsCE.DisposeReader(qDyn);
 
       if (cnt == 1 && level < 4)
       { (lbAuftrag.Items[lbAuftrag.Items.Count-1] as TouchListClickItem).ClickEnabled = true;
@@ -171,7 +171,7 @@ namespace ZENMEZO.Mobile
         { if (dbPath != actDBPath)
           { DB1.DataSource = dbPath;
             if (DB1.Connect())
-            { if (DB1.SQLSelect(SysDataFields, MDeviceTableName, String.Format(SysDataFmt2, 29), "", out qTEnv) &&
+            { if (DB1.SQLSelect(SysDataFields, MDeviceTableName, String.Format(SysDataFmt2, 29), "", ref qTEnv) &&
                   qTEnv.Read())
               { newItem = new TouchListMultilineItem(lbAuftrag);
                 newItem.Height = Item1.Height;
@@ -191,7 +191,7 @@ namespace ZENMEZO.Mobile
             }
           }
         }
-        DB1.DisposeReader(qTEnv);
+        SQLUtilsCE.DisposeReader(qTEnv);
         lbAuftrag.SelectedIndex = 0;
         DB1.DataSource = actDBPath;
         DB1.Connect();
@@ -203,7 +203,7 @@ namespace ZENMEZO.Mobile
       StepResults.Clear();
 
       QAppForm.Close();
-      if ((qResult = DB1.SQLSelect(MAppFields, MAppTableName, QAppFormWhere, AppOrder, out QAppForm)))
+      if ((qResult = DB1.SQLSelect(MAppFields, MAppTableName, QAppFormWhere, AppOrder, ref QAppForm)))
         QAppForm.Read();
       while (qResult && QAppForm.Read())
       { qResult = ExecControlValue(BtnTyp);
@@ -434,7 +434,7 @@ namespace ZENMEZO.Mobile
             {  hc.SetUserAgent(UserAgt + 'P' + HTTPKonf);
                hc.Post(HTTPURL, fName);
                if (DB1.SQLSelect("Id,AuftragId,FeldId,FeldValue,CONVERT(FLOAT,Created)+2,Creator", EDataTableName,
-                                 String.Format("(FeldId BETWEEN 50 AND 79) AND ((FeldBlob IS NULL) OR (CONVERT(NVARCHAR,FeldBlob) IN({0}))) AND (FeldBlob IS NOT NULL)", "'0','1'"), IdFieldName, out qDyn))
+                                 String.Format("(FeldId BETWEEN 50 AND 79) AND ((FeldBlob IS NULL) OR (CONVERT(NVARCHAR,FeldBlob) IN({0}))) AND (FeldBlob IS NOT NULL)", "'0','1'"), IdFieldName, ref qDyn))
                { j = 0;
                  while (qDyn.Read() && j < 41)
                  { fName = qDyn.GetQueryResultString(4);
@@ -582,7 +582,7 @@ namespace ZENMEZO.Mobile
       { SqlCeDataReader qDyn = null;
         string fName;
         string whereStr = String.Format(AuftragIdFmt, AuftragId);
-        bool retVal = DB1.SQLSelect(MDataFields2, EDataTableName, whereStr + " AND " + String.Format(EDataBlobFmt, SysUtils.HKString("3")), "", out qDyn);
+        bool retVal = DB1.SQLSelect(MDataFields2, EDataTableName, whereStr + " AND " + String.Format(EDataBlobFmt, SysUtils.HKString("3")), "", ref qDyn);
         if (retVal)
         { while (qDyn.Read())
           { fName = qDyn.GetQueryResultString(3);
@@ -590,7 +590,7 @@ namespace ZENMEZO.Mobile
               System.IO.File.Delete(fName);
           }
         }
-        DB1.DisposeReader(qDyn);
+        SQLUtilsCE.DisposeReader(qDyn);
       }
     }
 
@@ -608,10 +608,10 @@ namespace ZENMEZO.Mobile
       }
 
       if (retVal)
-      { if (DB1.SQLSelect(MAuftragFields, MAuftragTableName, String.Format(StatusFmt, SysUtils.HKString("5")), "", out qYear))
+      { if (DB1.SQLSelect(MAuftragFields, MAuftragTableName, String.Format(StatusFmt, SysUtils.HKString("5")), "", ref qYear))
         { while (retVal && qYear.Read())
           { strVal = String.Format(AuftragIdFmt, qYear.GetQueryResultInt(1));
-            if (DB1.SQLSelect("DATEDIFF(dd,MAX(Created),GETDATE())", EDataTableName, strVal, "", out qDyn))
+            if (DB1.SQLSelect("DATEDIFF(dd,MAX(Created),GETDATE())", EDataTableName, strVal, "", ref qDyn))
             { if (qDyn.Read() && qDyn.GetQueryResultInt(1) > 28)
               { DeleteBlobFiles(qYear.GetQueryResultInt(1));
                 if ((retVal = DB1.SQLDelete(EDataTableName, strVal)))
@@ -619,13 +619,13 @@ namespace ZENMEZO.Mobile
                 if (retVal)
                   retVal = DB1.SQLDelete(MAuftragTableName, strVal);
               }
-              DB1.DisposeReader(qDyn);
+              SQLUtilsCE.DisposeReader(qDyn);
             }
             if (!retVal)
               DB1.ShowSQLErrorMsg();
           }
         }
-        DB1.DisposeReader(qYear);
+        SQLUtilsCE.DisposeReader(qYear);
       }
       if (retVal && DeviceTyp == MAppConst.DeviceTyp.PocketPC)
         DB1.CompactSQLCEDatabase(DB1.Password);
