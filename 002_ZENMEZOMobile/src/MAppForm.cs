@@ -389,6 +389,9 @@ namespace ZENMEZO.Mobile
               GetControl(310).Focus();
             }
           }
+          // The focus that comes back to the field when the dialog closes must arrive while
+          // CanCallIForm is still false, or it would open the dialog again.
+          System.Windows.Forms.Application.DoEvents();
         }
         CanCallIForm = true;
       }
