@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+using ZENMEZO.Mobile;
+
+namespace ZENMEZO.Tests
+{
+	// Starts a device program's MainForm as Program.Main and the first activation do, on a fresh data
+	// folder: mobil.ini in the Personal folder (kept and put back afterwards) points DBDataPath there.
+	// The program's message boxes are answered with Answer and their texts kept in Messages.
+	public sealed class ProgramRun : IDisposable
+	{
+		static readonly string Ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "mobil.ini");
+		readonly string SavedIni;
+		readonly Timer Closer = new Timer { Interval = 100 };
+		public readonly string DataPath = Path.Combine(Path.GetTempPath(), "zrun" + Guid.NewGuid().ToString("N")) + "/";
+		public readonly List<string> Messages = new List<string>();
+		public DialogResult Answer = DialogResult.OK;
+		public MAppForm Form;
+		public MAppCommon App { get { return Form.MAppObject; } }
+
+		public ProgramRun(Func<MAppForm> NewMainForm)
+		{
+			Directory.CreateDirectory(DataPath);
+			SavedIni = File.Exists(Ini) ? File.ReadAllText(Ini) : null;
+			Start(NewMainForm);
+		}
+
+		// A second start of a program on the same data folder.
+		public void Start(Func<MAppForm> NewMainForm)
+		{
+			File.WriteAllText(Ini, "DBDataPath=" + DataPath + "\n");
+			Closer.Tick += delegate { AnswerMessageBoxes(); };
+			Closer.Start();
+			Form = NewMainForm();
+			Form.Show();
+			// Under Xvfb there is no window manager that activates the form: raise the activation.
+			typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, new object[] { EventArgs.Empty });
+			Application.DoEvents();
+		}
+
+		void AnswerMessageBoxes()
+		{
+			List<Form> Open = new List<Form>();
+			foreach (Form f in Application.OpenForms)
+				Open.Add(f);
+			foreach (Form f in Open)
+			{
+				FieldInfo text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+				if (text != null && f.Visible)
+				{
+					Messages.Add((string)text.GetValue(f));
+					f.DialogResult = Answer;
+				}
+			}
+		}
+
+		// The text of the control CTyp on the current form, as the step laid it out.
+		public string Text(int CTyp)
+		{
+			return App.CurrentForm.GetControl(CTyp).Text;
+		}
+
+		public void Close()
+		{
+			Closer.Stop();
+			if (Form != null && Form.MAppObject != null && Form.MAppObject.DB1 != null)
+				Form.MAppObject.DB1.DisConnect();
+			if (Form != null)
+				Form.Dispose();
+		}
+
+		public void Dispose()
+		{
+			Close();
+			if (SavedIni == null)
+				File.Delete(Ini);
+			else
+				File.WriteAllText(Ini, SavedIni);
+			try { Directory.Delete(DataPath, true); } catch { }
+		}
+	}
+}
