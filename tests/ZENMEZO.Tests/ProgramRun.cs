@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -21,6 +24,9 @@ namespace ZENMEZO.Tests
 		public DialogResult Answer = DialogResult.OK;
 		public MAppForm Form;
 		public MAppCommon App { get { return Form.MAppObject; } }
+		// The portal stand-in, started by SetUp on a copy of the sample data (PortalData/demo).
+		public string PortalData, PortalURL;
+		Process Portal;
 
 		public ProgramRun(Func<MAppForm> NewMainForm)
 		{
@@ -58,6 +64,34 @@ namespace ZENMEZO.Tests
 			}
 		}
 
+		// Starts the portal stand-in on a free port of 127.0.0.1 with a copy of the sample configuration
+		// (SysData 22 pointed at that port), then runs the setup screen's "Initialisierung..." with its URL.
+		public void SetUp()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int Port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			PortalURL = "http://127.0.0.1:" + Port + "/";
+			PortalData = DataPath + "portal/";
+			string Sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/MSMTransfer/data/demo");
+			Directory.CreateDirectory(PortalData + "demo");
+			foreach (string f in Directory.GetFiles(Sample))
+				File.Copy(f, PortalData + "demo/" + Path.GetFileName(f));
+			File.WriteAllText(PortalData + "demo/SysData.xml", File.ReadAllText(PortalData + "demo/SysData.xml").Replace("http://127.0.0.1:8088/", PortalURL));
+			Portal = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MSMTransfer.exe") + " " + Port + " " + PortalData) { UseShellExecute = false, RedirectStandardOutput = true });
+			Portal.StandardOutput.ReadLine();
+			App.CurrentForm.GetControl(201).Text = PortalURL;
+			App.CurrentForm.GetControl(202).Text = "demo";
+			Click(398);
+		}
+
+		public void Click(int CTyp)
+		{
+			Form.MAppButton_Click(App.CurrentForm.GetControl(CTyp), EventArgs.Empty);
+			Application.DoEvents();
+		}
+
 		// The text of the control CTyp on the current form, as the step laid it out.
 		public string Text(int CTyp)
 		{
@@ -76,6 +110,8 @@ namespace ZENMEZO.Tests
 		public void Dispose()
 		{
 			Close();
+			if (Portal != null)
+				Portal.Kill();
 			if (SavedIni == null)
 				File.Delete(Ini);
 			else
