@@ -4,7 +4,6 @@ using ZENMEZO.Mobile;
 namespace ZENMEZO.Tests
 {
 	// Job 2: setup against the portal stand-in downloads and imports the tables and shows the order list.
-	[Collection("Program")]
 	public class ExchangeTests
 	{
 		[Fact]

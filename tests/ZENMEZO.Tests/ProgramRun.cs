@@ -9,6 +9,9 @@ using System.Windows.Forms;
 using Xunit;
 using ZENMEZO.Mobile;
 
+// Windows Forms and the shared mobil.ini: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZENMEZO.Tests
 {
 	// Starts a device program's MainForm as Program.Main and the first activation do, on a fresh data

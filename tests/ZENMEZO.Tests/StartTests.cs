@@ -7,7 +7,6 @@ using ZENMEZO.Mobile;
 namespace ZENMEZO.Tests
 {
 	// Job 1: the first activation of MainForm runs MAppRun; a new device gets mobil.sdf and the setup screen.
-	[Collection("Program")]
 	public class StartTests
 	{
 		[Fact]
