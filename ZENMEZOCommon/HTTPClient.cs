@@ -81,13 +81,14 @@ public class HTTPClient
 		return result;
 	}
 
-	// Opens the download of URL into ResponseStream; close it with CloseWebResponse.
+	// Opens the download of URL into ResponseStream; close it with CloseWebResponse. False for an
+	// answer other than OK; an error answer (e.g. 404, an unknown configuration) throws, so the
+	// caller's error message is shown.
 	public bool GetResponseStream(string URL)
 	{
-		if (!GetAnswer(CreateRequest(URL, "GET")))
-			return false;
+		WebResponse = (HttpWebResponse)CreateRequest(URL, "GET").GetResponse();
 		ResponseStream = WebResponse.GetResponseStream();
-		return true;
+		return WebResponse.StatusCode == HttpStatusCode.OK;
 	}
 
 	public void CloseWebResponse()

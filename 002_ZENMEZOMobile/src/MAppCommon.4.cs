@@ -808,6 +808,7 @@ namespace ZENMEZO.Mobile
                                 {
                                     MessageDlg.ShowErrorMsg(string.Format("Die Importdaten sind für das Gerät {0} und nicht für dieses Gerät bestimmt!", DS.GetDSResultString(i, 2)));
                                 }
+                                break;
                         }
                         // Builds the insert value list as the Id, a comma, then the already
                         // converted value, e.g. "21," followed by the quoted value. Its order must

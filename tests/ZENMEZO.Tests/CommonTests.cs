@@ -69,7 +69,7 @@ public class CommonTests
 			Assert.True(hc.GetResponseStream(url + "?K1&200"));
 			Assert.Equal("_WebTransferPK1|/t/?K1&200", new StreamReader(hc.ResponseStream).ReadToEnd());
 			hc.CloseWebResponse();
-			Assert.False(hc.GetResponseStream(url + "?missing"));
+			Assert.Throws<WebException>(() => hc.GetResponseStream(url + "?missing"));
 
 			// Through a proxy (a socket here) the request line carries the whole address.
 			tl.Start();

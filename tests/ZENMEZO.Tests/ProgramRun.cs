@@ -71,6 +71,21 @@ namespace ZENMEZO.Tests
 		// (SysData 22 pointed at that port), then runs the setup screen's "Initialisierung..." with its URL.
 		public void SetUp()
 		{
+			SetUp("demo", null);
+		}
+
+		// The setup screen with the parameter Konf and the URL (null: the portal stand-in's).
+		public void SetUp(string Konf, string URL)
+		{
+			if (Portal == null)
+				StartPortal();
+			App.CurrentForm.GetControl(201).Text = URL ?? PortalURL;
+			App.CurrentForm.GetControl(202).Text = Konf;
+			Click(398);
+		}
+
+		void StartPortal()
+		{
 			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
 			int Port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -84,15 +99,27 @@ namespace ZENMEZO.Tests
 			File.WriteAllText(PortalData + "demo/SysData.xml", File.ReadAllText(PortalData + "demo/SysData.xml").Replace("http://127.0.0.1:8088/", PortalURL));
 			Portal = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MSMTransfer.exe") + " " + Port + " " + PortalData) { UseShellExecute = false, RedirectStandardOutput = true });
 			Portal.StandardOutput.ReadLine();
-			App.CurrentForm.GetControl(201).Text = PortalURL;
-			App.CurrentForm.GetControl(202).Text = "demo";
-			Click(398);
+			Portal.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
 		}
 
 		public void Click(int CTyp)
 		{
 			Form.MAppButton_Click(App.CurrentForm.GetControl(CTyp), EventArgs.Empty);
 			Application.DoEvents();
+		}
+
+		// A file of the portal's sample configuration, to read or change between exchanges.
+		public string PortalFile(string Name)
+		{
+			return PortalData + "demo/" + Name;
+		}
+
+		// The export files the portal received, oldest first.
+		public string[] Inbox()
+		{
+			string[] Files = Directory.Exists(PortalFile("inbox")) ? Directory.GetFiles(PortalFile("inbox"), "ExportData_*.xml") : new string[0];
+			Array.Sort(Files);
+			return Files;
 		}
 
 		// The text of the control CTyp on the current form, as the step laid it out.
