@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.IO;
 
 // Prepares a photo for storing: scales it down to MaxSize and stamps its date onto it.
 public class FotoConverter
@@ -16,8 +17,9 @@ public class FotoConverter
 
 	public FotoConverter(string FileName)
 	{
-		// Copied into memory, so the file is not kept open.
-		using (Image img = Image.FromFile(FileName))
+		// Copied into memory, so the file is not kept open. GDI+ under Mono does not map the
+		// program's backslash paths (MONO_IOMAP only covers System.IO): they are turned round here.
+		using (Image img = Image.FromFile(FileName.Replace('\\', Path.DirectorySeparatorChar)))
 			Foto = new Bitmap(img);
 	}
 
@@ -52,7 +54,7 @@ public class FotoConverter
 
 	public void Save(string FileName)
 	{
-		Foto.Save(FileName, ImageFormat.Jpeg);
+		Foto.Save(FileName.Replace('\\', Path.DirectorySeparatorChar), ImageFormat.Jpeg);
 	}
 }
 }
