@@ -430,12 +430,12 @@ namespace ZENMEZO.Mobile
 						}
 						// FixSteps go back to the defaults before the choice is applied, so radio
 						// 801 means default steps. Device setting 17 stores the chosen index, or
-						// the focus flag on WinMobile.
+						// the focus flag on the desktop (as ReadSysData reads it).
 						FixSteps[0] = 0;
 						FixSteps[1] = 10;
 						FixSteps[2] = 100;
 						s = "0";
-						if (DeviceTyp == MAppConst.DeviceTyp.WinMobile)
+						if (DeviceTyp == MAppConst.DeviceTyp.Desktop)
 						{
 							if (CurrentForm.GetControl(901).Visible && (CurrentForm.GetControl(901) as CheckBox).Checked) {s = "1";}
 							BtnFocus = s == "1";

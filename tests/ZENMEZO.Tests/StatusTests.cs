@@ -1,0 +1,162 @@
+using System.Collections.Generic;
+using System.Data.SqlServerCe;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Xunit;
+using ZENMEZO.Common.TouchControls;
+using ZENMEZO.Data;
+
+namespace ZENMEZO.Tests
+{
+	// Jobs 7, 8, 9, 11 and 18: billing, order status, technician and settings, maintenance and
+	// database change, exit. Each job runs through MainForm on the sample configuration.
+	public class StatusTests
+	{
+		static ProgramRun NewRun()
+		{
+			ProgramRun Run = new ProgramRun(() => new ZENMEZO.Mobile.MSMWM6.MainForm());
+			Run.SetUp();
+			return Run;
+		}
+
+		// The rows of a select, columns joined by ',', rows by ';'.
+		static string Rows(ProgramRun Run, string Fields, string Table, string Where)
+		{
+			SqlCeDataReader q = null;
+			List<string> l = new List<string>();
+			if (Run.App.DB1.SQLSelect(Fields, Table, Where, "", ref q))
+				while (q.Read())
+				{
+					string[] c = new string[SQLUtilsCE.GetQueryColumns(q)];
+					for (int i = 0; i < c.Length; i++)
+						c[i] = SQLUtilsCE.GetQueryResultString(q, i + 1);
+					l.Add(string.Join(",", c));
+				}
+			SQLUtilsCE.DisposeReader(q);
+			return string.Join(";", l);
+		}
+
+		static T Get<T>(ProgramRun Run, int CTyp) where T : Control
+		{
+			return (T)Run.App.CurrentForm.GetControl(CTyp);
+		}
+
+		// Order list -> open (the first order, 1003) -> order menu (step 30) -> button.
+		static void OrderMenu(ProgramRun Run, int Button)
+		{
+			Run.Click(305);
+			Run.Click(321);
+			Run.Click(Button);
+		}
+
+		static string Export(ProgramRun Run, string FeldIds)
+		{
+			return Rows(Run, "FeldId,FeldValue", "ExportData", "AuftragId=1003 AND FeldId IN (" + FeldIds + ") ORDER BY Id");
+		}
+
+		// Job 7: list view (59), touch list (60), checked items (58) and several positions (67).
+		[Fact]
+		public void BillingPositionsGoToExportDataAndMData()
+		{
+			using (ProgramRun Run = NewRun())
+			{
+				OrderMenu(Run, 336);
+				Get<ListView>(Run, 601).Items[1].Selected = true;
+				Run.App.CurrentForm.GetControl(201).Text = "2";
+				Run.Click(305);
+				Assert.Equal(20, Run.App.CurrentStep);
+				Assert.StartsWith("Abrechnung: Arbeitszeit (2,00 ME, ", Run.App.StepResults[0].ToString());
+				Get<ListView>(Run, 601).Items[0].Selected = true;
+				Get<CheckBox>(Run, 901).Checked = true;
+				Run.Click(305);
+				Assert.Equal(26, Run.App.CurrentStep);
+				Assert.StartsWith("Abrechnung: Anfahrtspauschale (1 ME", Run.Text(101));
+
+				Run.Click(311);
+				OrderMenu(Run, 337);
+				TouchListDefaultBox TL = Get<TouchListDefaultBox>(Run, 651);
+				TL.SelectedIndex = 2;
+				Run.Click(305);
+				Assert.Equal(21, Run.App.CurrentStep);
+
+				Run.Click(304);
+				Run.Click(338);
+				TL = Get<TouchListDefaultBox>(Run, 651);
+				((TouchListDefaultCheckItem)TL.Items[0]).Checked = true;
+				((TouchListDefaultCheckItem)TL.Items[2]).Checked = true;
+				Get<TouchTextBoxDefault>(Run, 251).TextBoxText = "3";
+				Run.Click(305);
+				Assert.Equal(27, Run.App.CurrentStep);
+				Assert.Equal("Anzahl der Abrechnungspositionen: 2", Run.Text(101));
+
+				Run.Click(311);
+				OrderMenu(Run, 339);
+				Run.App.CurrentForm.GetControl(202).Text = "4";
+				Run.Click(305);
+				Assert.Equal(28, Run.App.CurrentStep);
+				Assert.Equal("2 Abrechnungspositionen vermerkt", Run.Text(101));
+
+				Assert.Equal("9,01.002;8,2,00;9,01.001;8,1;9,02.001;8,1;9,01.001;8,3,00;9,02.001;8,3,00;9,01.001;8,1;9,01.002;8,4,00",
+					Export(Run, "8,9"));
+				string[] m = Rows(Run, "FeldId,FeldValue", "MData", "AuftragId=1003 AND FeldId>=33000000 ORDER BY FeldId").Split(';');
+				Assert.Equal(7, m.Length);
+				Assert.StartsWith("33000000,Arbeitszeit (2,00 ME, ", m[0]);
+				Assert.StartsWith("33000006,Arbeitszeit (4,00 ME, ", m[6]);
+			}
+		}
+
+		// Job 8: new appointment (62), done with the route rule (66), reset (63), on the way (61):
+		// status and export rows, the SD folder backup and the send-only transfer; the status run
+		// of the next start removes the reset order, the next exchange the finished one.
+		[Fact]
+		public void StatusMessagesWriteStatusSaveAndSend()
+		{
+			using (ProgramRun Run = NewRun())
+			{
+				string Sd = Run.DataPath + "MSMSave/1_demo/", Inbox = Run.PortalData + "demo/inbox";
+				Run.Click(305);
+				Run.Click(321);
+				Run.App.CurrentForm.GetControl(201).Text = "20.06.2027 09:15";
+				Run.Click(333);
+				Assert.Matches("^4,.*20.*2027 09:15", Rows(Run, "Status,Termin", "MAuftrag", "AuftragId=1003"));
+				Assert.Equal("1,3;1,4;6,20.06.2027 09:15", Export(Run, "1,6"));
+				Assert.True(File.Exists(Sd + "mobil.sdf"));
+				Assert.Equal(2, Directory.GetFiles(Sd, "*mobil.sdf").Length);
+				Assert.Single(Directory.GetFiles(Inbox, "ExportData_*"));
+				Assert.True(Run.App.DB1.Connected);
+
+				Run.Click(311);
+				Run.Click(305);
+				Run.Click(321);
+				Get<CheckBox>(Run, 901).Checked = true;
+				Run.Click(335);
+				Assert.Equal("4", Rows(Run, "Status", "MAuftrag", "AuftragId=1003"));
+				Assert.Matches("^6,20.06.2027 09:15;6,[0-9.]+ [0-9:]+;32,J$", Export(Run, "6,32"));
+
+				Run.Click(311);
+				OrderMenu(Run, 334);
+				Assert.Equal("8", Rows(Run, "Status", "MAuftrag", "AuftragId=1003"));
+				Assert.Equal("5,(durch Gerät)", Export(Run, "5"));
+				Run.Close();
+				Run.Start(() => new ZENMEZO.Mobile.MSMWM6.MainForm());
+				Assert.Equal(0, Run.App.DB1.SQLSelectCount("MAuftrag", "AuftragId=1003"));
+				Assert.Equal("5,(durch Gerät);5,", Export(Run, "5"));
+
+				Run.Click(305);
+				string A = "AuftragId=" + Run.App.Auftrag;
+				Run.Click(321);
+				Run.Click(331);
+				Assert.Equal("5", Rows(Run, "Status", "MAuftrag", A));
+				// The portal acknowledges the finished order with status 5 in its next MAuftrag.
+				string F = Run.PortalData + "demo/MAuftrag.xml";
+				File.WriteAllText(F, Regex.Replace(File.ReadAllText(F), "(<AuftragId>" + Run.App.Auftrag + "</AuftragId>.*?<Status>)2", "${1}5"));
+				Run.Click(311);
+				Run.Click(320);
+				Assert.Equal(0, Run.App.DB1.SQLSelectCount("MAuftrag", A));
+				Assert.Equal(2, Run.App.DB1.SQLSelectCount("MAuftrag", "Status='3'"));
+				Assert.Equal(5, Directory.GetFiles(Inbox, "ExportData_*").Length);
+			}
+		}
+	}
+}
