@@ -158,5 +158,116 @@ namespace ZENMEZO.Tests
 				Assert.Equal(5, Directory.GetFiles(Inbox, "ExportData_*").Length);
 			}
 		}
+
+		static string Sys(ProgramRun Run, string Ids)
+		{
+			return Rows(Run, "SysValue", "SysData", "Id IN (" + Ids + ") ORDER BY Id");
+		}
+
+		// Job 9: technician (69), system values with step variant and Outlook branch (70 -> 9 -> 75),
+		// photo settings (71), automatic exchange (73); the values come back at the next start.
+		[Fact]
+		public void TechnicianAndSettingsAreStoredAndReadBack()
+		{
+			using (ProgramRun Run = NewRun())
+			{
+				Run.Click(321);
+				Run.Click(331);
+				Get<ListView>(Run, 601).Items[1].Selected = true;
+				Run.Click(305);
+				Assert.Equal("2;Erika Monteurin", Sys(Run, "2,7"));
+
+				Run.Click(321);
+				Run.Click(332);
+				Run.App.CurrentForm.GetControl(201).Text = Run.DataPath + "sd/";
+				Run.App.CurrentForm.GetControl(202).Text = "web.apn";
+				Run.App.CurrentForm.GetControl(203).Text = "1234";
+				Get<RadioButton>(Run, 802).Checked = true;
+				Get<CheckBox>(Run, 901).Checked = true;
+				Run.Click(321);
+				Assert.Equal(9, Run.App.CurrentStep);
+				Assert.True(Get<RadioButton>(Run, 801).Checked);
+				Get<RadioButton>(Run, 803).Checked = true;
+				Run.App.CurrentForm.GetControl(201).Text = "30";
+				Run.Click(321);
+				Assert.Equal("1;" + Run.DataPath + "sd/;web.apn;1234;2;30", Sys(Run, "17,23,31,32,34,35"));
+				Assert.Equal(17, Run.App.FixSteps[1]);
+
+				Run.Click(321);
+				Run.Click(333);
+				Run.App.CurrentForm.GetControl(201).Text = "/fotos/";
+				Run.App.CurrentForm.GetControl(202).Text = "X";
+				Get<CheckBox>(Run, 901).Checked = true;
+				Get<CheckBox>(Run, 902).Checked = true;
+				Run.Click(321);
+				Assert.Equal("/fotos/;X;2;1", Sys(Run, "8,9,10,19"));
+
+				Run.Click(321);
+				Run.Click(334);
+				Assert.True(Run.App.ATimer.Enabled);
+				Assert.Equal(5001, Run.App.ATimer.Interval);
+
+				Run.Close();
+				Run.Start(() => new ZENMEZO.Mobile.MSMWM6.MainForm());
+				Assert.Equal(new[] { 0, 17, 100 }, Run.App.FixSteps);
+				Assert.Equal(2, Run.App.OutlookSync);
+				Run.Click(321);
+				Run.Click(332);
+				Assert.True(Get<RadioButton>(Run, 802).Checked);
+				Assert.Equal("web.apn", Run.Text(202));
+			}
+		}
+
+		// Job 11: maintenance (97) removes the finished order older than 28 days with its photo;
+		// database change (31 -> 94) swaps in the other database and asks for a restart.
+		[Fact]
+		public void MaintenanceAndDatabaseChange()
+		{
+			using (ProgramRun Run = NewRun())
+			{
+				Run.Click(321);
+				Run.Click(333);
+				Get<CheckBox>(Run, 902).Checked = true;
+				Run.Click(321);
+				OrderMenu(Run, 332);
+				string Foto = Run.DataPath + "IMG_1.jpg";
+				File.WriteAllText(Foto, "x");
+				Run.App.DB1.ExecSQLStatement("INSERT INTO ExportData (AuftragId,FeldId,FeldValue,FeldBlob,Created,Creator) VALUES (1003,50,'" + Foto + "','3',GETDATE(),1)");
+				Run.App.DB1.ExecSQLStatement("UPDATE ExportData SET Created=" + SQLUtilsCE.SQLHKDate(System.DateTime.Now.AddDays(-30).ToString("dd.MM.yyyy HH:mm")) + " WHERE AuftragId=1003");
+				Run.Click(311);
+				Run.Click(321);
+				Run.Click(336);
+				Assert.Equal(0, Run.App.DB1.SQLSelectCount("MAuftrag", "AuftragId=1003") + Run.App.DB1.SQLSelectCount("MData", "AuftragId=1003") + Run.App.DB1.SQLSelectCount("ExportData", "AuftragId=1003"));
+				Assert.False(File.Exists(Foto));
+				Assert.Equal(2, Run.App.DB1.SQLSelectCount("MAuftrag", "1=1"));
+				Assert.Equal("0;0", Sys(Run, "13,14"));
+
+				File.Copy(Run.DataPath + "mobil.sdf", Run.DataPath + "other.sdf");
+				Run.Click(321);
+				Run.Click(337);
+				TouchListDefaultBox TL = Get<TouchListDefaultBox>(Run, 651);
+				Assert.Equal("MSM Demo", ((TouchListMultilineItem)TL.Items[0]).Text);
+				Assert.Equal("Neues Portal", ((TouchListMultilineItem)TL.Items[1]).Text);
+				Run.Click(321);
+				Assert.Equal("Das Programm wird beendet. Bitte starten Sie es neu!", Run.Messages[0]);
+				Assert.True(File.Exists(Run.DataPath + "demo.sdf"));
+				Assert.False(File.Exists(Run.DataPath + "other.sdf"));
+			}
+		}
+
+		// Job 18: exit (308) writes the export file, closes the database, backs up to the SD folder
+		// and closes the program.
+		[Fact]
+		public void ExitWritesExportClosesAndBacksUp()
+		{
+			using (ProgramRun Run = NewRun())
+			{
+				Run.Click(308);
+				Assert.True(File.Exists(Run.DataPath + "ExportData.xm_"));
+				Assert.False(Run.App.DB1.Connected);
+				Assert.Equal(2, Directory.GetFiles(Run.DataPath + "MSMSave/1_demo/", "*mobil.sdf").Length);
+				Assert.False(Run.Form.Visible);
+			}
+		}
 	}
 }
