@@ -300,6 +300,8 @@ namespace ZENMEZO.Mobile.MSMMotorola
             this.Name = "MainForm";
             this.Text = "MSMWM6";
             this.Activated += new System.EventHandler(this.MainForm_Activated);
+            // The control box closes through MAppExit(true); after 308 the database is already closed.
+            this.Closing += delegate { if (MAppObject != null && MAppObject.DB1.Connected) MAppObject.MAppExit(true); };
             this.ResumeLayout(false);
 
         }

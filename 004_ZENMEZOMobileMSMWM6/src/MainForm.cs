@@ -215,6 +215,8 @@ namespace ZENMEZO.Mobile.MSMWM6
             this.ClientSize = new System.Drawing.Size(240, 320);
             this.Name = "MainForm";
             this.Activated += new System.EventHandler(this.MainForm_Activated);
+            // The control box closes through MAppExit(true); after 308 the database is already closed.
+            this.Closing += delegate { if (MAppObject != null && MAppObject.DB1.Connected) MAppObject.MAppExit(true); };
 
             this.ResumeLayout(false);
 

@@ -255,7 +255,7 @@ namespace ZENMEZO.Tests
 			}
 		}
 
-		// Job 18: exit (308) writes the export file, closes the database, backs up to the SD folder
+		// Job 18: exit (308, and the control box) writes the export file, closes the database, backs up to the SD folder
 		// and closes the program.
 		[Fact]
 		public void ExitWritesExportClosesAndBacksUp()
@@ -267,6 +267,13 @@ namespace ZENMEZO.Tests
 				Assert.False(Run.App.DB1.Connected);
 				Assert.Equal(2, Directory.GetFiles(Run.DataPath + "MSMSave/1_demo/", "*mobil.sdf").Length);
 				Assert.False(Run.Form.Visible);
+			}
+			using (ProgramRun Run = NewRun())
+			{
+				Run.Form.Close();
+				Assert.True(File.Exists(Run.DataPath + "ExportData.xm_"));
+				Assert.False(Run.App.DB1.Connected);
+				Assert.Equal(2, Directory.GetFiles(Run.DataPath + "MSMSave/1_demo/", "*mobil.sdf").Length);
 			}
 		}
 	}
