@@ -63,7 +63,7 @@ namespace ZENMEZO.Tests
 			}
 		}
 
-		// Job 10: the full exchange (98) sends the device's rows and fetches new orders; 96 fetches the handbook.
+		// Job 10: the full exchange (98) sends the device's rows and fetches new orders; 96 (from the menu) fetches the handbook.
 		[Fact]
 		public void FullExchangeSendsExportAndFetchesNewOrdersAndHandbook()
 		{
@@ -76,6 +76,7 @@ namespace ZENMEZO.Tests
 				string Sent = File.ReadAllText(Run.Inbox()[0]);
 				Assert.Contains("<AuftragId>1001</AuftragId>\n    <FeldId>1</FeldId>\n    <FeldValue>3</FeldValue>", Sent.Replace("\r", ""));
 				Run.Click(321);
+				Run.Click(338);
 				Assert.True(File.Exists(Run.DataPath + "AGGHB.sdf"));
 				Assert.Empty(Run.Messages);
 			}
