@@ -76,5 +76,81 @@ namespace ZENMEZO.Tests
 				Assert.Empty(Run.Messages);
 			}
 		}
+			static int Items(ProgramRun Run)
+		{
+			return ((ListView)Run.App.CurrentForm.GetControl(601)).Items.Count;
+		}
+
+		[Fact]
+		public void FilterRestrictsTheListByTextDatesAndStatusAndIsKeptOnRequest()
+		{
+			// The device runs with German dates (DateTime.Parse of step 52).
+			var Culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			using (ProgramRun Run = Start())
+			try
+			{
+				Run.Click(312);
+				Assert.Equal(3, Items(Run));
+				Assert.True(((RadioButton)Run.App.CurrentForm.GetControl(801)).Checked);
+				Run.App.CurrentForm.GetControl(201).Text = "Lüftung";
+				Run.Click(305);
+				Assert.Equal(11, Run.App.CurrentStep);
+				Assert.Equal("Störung Lüftung Schmidt", ((ListView)Run.App.CurrentForm.GetControl(601)).Items[0].Text);
+				Assert.Equal(1, Items(Run));
+				Run.App.CurrentForm.GetControl(202).Text = "01.06.2027";
+				Run.App.CurrentForm.GetControl(203).Text = "16.06.2027";
+				Run.Click(305);
+				Assert.Equal(2, Items(Run));
+				((RadioButton)Run.App.CurrentForm.GetControl(803)).Checked = true;
+				((CheckBox)Run.App.CurrentForm.GetControl(901)).Checked = true;
+				Run.Click(305);
+				Assert.Equal(0, Items(Run));
+				Run.Click(311);
+				Run.Click(312);
+				Assert.Equal(0, Items(Run));
+				Run.Click(311);
+				Run.Click(312);
+				Assert.Equal(3, Items(Run));
+				((ListView)Run.App.CurrentForm.GetControl(601)).Items[2].Selected = true;
+				Run.Click(305);
+				Assert.Equal(new[] { 100, 1003 }, new[] { Run.App.CurrentStep, Run.App.Auftrag });
+			}
+			finally { System.Threading.Thread.CurrentThread.CurrentCulture = Culture; }
+		}
+
+		[Fact]
+		public void NewOrderNeedsADescriptionAndFollowUpOrderCopiesTheOrder()
+		{
+			using (ProgramRun Run = Start())
+			{
+				Run.Click(313);
+				Assert.Equal(DateTime.Today.ToString("dd.MM.yyyy") + " 08:00", Run.Text(202));
+				Run.Click(305);
+				Assert.Equal(new[] { "Bitte geben Sie eine Auftragsbezeichnung ein!" }, Run.Messages);
+				Assert.Equal(26, Run.App.CurrentStep);
+				Run.App.CurrentForm.GetControl(201).Text = "Neuer Auftrag";
+				Run.Click(305);
+				Assert.Equal(10, Run.App.CurrentStep);
+				var DB = Run.App.DB1;
+				Assert.Equal(1, DB.SQLSelectCount("MAuftrag", "AuftragBez='Neuer Auftrag' AND Status='3' AND MobilApp=100 AND Project=1 AND AuftragId<0"));
+				Assert.Equal(5, DB.SQLSelectCount("ExportData", "AuftragId<0 AND FeldId IN (1,6,7,10,11)"));
+
+				Run.Click(311);
+				TreeView Tree = (TreeView)Run.App.CurrentForm.GetControl(1321);
+				ClickNode(Tree.Nodes[1]);
+				ClickNode(Tree.Nodes[1].Nodes[1]);
+				ClickNode(Tree.Nodes[1].Nodes[1].Nodes[1]);
+				ClickNode(Tree.Nodes[1].Nodes[1].Nodes[1].Nodes[0]);
+				Run.Click(305);
+				Run.Click(305);
+				Run.Click(312);
+				Assert.Equal(40, Run.App.CurrentStep);
+				Assert.Equal(1, DB.SQLSelectCount("MAuftrag", "AuftragBez='Störung Lüftung Schmidt (2)' AND Status='3'"));
+				Assert.Equal(1, DB.SQLSelectCount("ExportData", "FeldId=15 AND FeldValue='1002' AND AuftragId<0"));
+				// Field 20 was stored at step 100 (Status 1): only fields never edited are copied.
+				Assert.Equal(4, DB.SQLSelectCount("MData", "AuftragId<0 AND FeldId IN (1,2)"));
+			}
+		}
 	}
 }
