@@ -8,8 +8,21 @@ using ZENMEZO.Mobile;
 namespace ZENMEZO.Tests
 {
 	// Jobs 3-6 and 16: order list and choice, filter, new and follow-up orders, step forms, keyboard.
-	public class OrderTests
+	public class OrderTests : IDisposable
 	{
+		// The device runs with German numbers and dates (DateTime.Parse of step 52, Convert.ToDouble of "Typ:N").
+		readonly System.Globalization.CultureInfo Culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+
+		public OrderTests()
+		{
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		}
+
+		public void Dispose()
+		{
+			System.Threading.Thread.CurrentThread.CurrentCulture = Culture;
+		}
+
 		static ProgramRun Start()
 		{
 			ProgramRun Run = new ProgramRun(() => new ZENMEZO.Mobile.MSMWM6.MainForm());
@@ -84,11 +97,7 @@ namespace ZENMEZO.Tests
 		[Fact]
 		public void FilterRestrictsTheListByTextDatesAndStatusAndIsKeptOnRequest()
 		{
-			// The device runs with German dates (DateTime.Parse of step 52).
-			var Culture = System.Threading.Thread.CurrentThread.CurrentCulture;
-			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
 			using (ProgramRun Run = Start())
-			try
 			{
 				Run.Click(312);
 				Assert.Equal(3, Items(Run));
@@ -116,7 +125,6 @@ namespace ZENMEZO.Tests
 				Run.Click(305);
 				Assert.Equal(new[] { 100, 1003 }, new[] { Run.App.CurrentStep, Run.App.Auftrag });
 			}
-			finally { System.Threading.Thread.CurrentThread.CurrentCulture = Culture; }
 		}
 
 		[Fact]
@@ -150,6 +158,73 @@ namespace ZENMEZO.Tests
 				Assert.Equal(1, DB.SQLSelectCount("ExportData", "FeldId=15 AND FeldValue='1002' AND AuftragId<0"));
 				// Field 20 was stored at step 100 (Status 1): only fields never edited are copied.
 				Assert.Equal(4, DB.SQLSelectCount("MData", "AuftragId<0 AND FeldId IN (1,2)"));
+			}
+		}
+			static void Key(ProgramRun Run, int CTyp, Keys K)
+		{
+			Raise(Run.App.CurrentForm.GetControl(CTyp), "OnKeyPress", new KeyPressEventArgs((char)K));
+		}
+
+		[Fact]
+		public void StepFormsShowTheirRowsAndStoreTheValuesOnNext()
+		{
+			using (ProgramRun Run = Start())
+			{
+				var DB = Run.App.DB1;
+				var F = Run.App.CurrentForm;
+				Run.Click(314);
+				F.GetControl(201).Text = "1002";
+				Key(Run, 201, Keys.Enter);
+				F.GetControl(201).Text = "";
+				Run.Click(305);
+				Assert.Equal(new[] { "Bitte eine Bemerkung eingeben!" }, Run.Messages);
+				Assert.Equal(100, Run.App.CurrentStep);
+				F.GetControl(201).Text = "Heizung ok";
+				Key(Run, 201, Keys.Enter);
+				Assert.Equal(110, Run.App.CurrentStep);
+				Assert.Equal(1, DB.SQLSelectCount("MData", "AuftragId=1002 AND FeldId=20 AND FeldValue='Heizung ok' AND Status='1'"));
+				Assert.Equal(1, DB.SQLSelectCount("ExportData", "AuftragId=1002 AND FeldId=20 AND FeldValue='Heizung ok'"));
+				Key(Run, 305, Keys.Escape);
+				Assert.Equal(100, Run.App.CurrentStep);
+				Assert.Equal("Heizung ok", Run.Text(201));
+				Run.Click(305);
+				Run.Click(313);
+
+				Assert.Equal(120, Run.App.CurrentStep);
+				Assert.Equal("Max Monteur", ((ComboBox)F.GetControl(501)).Items[0]);
+				Assert.Equal(3, ((ComboBox)F.GetControl(551)).Items.Count);
+				Assert.Equal(3, ((ListView)F.GetControl(601)).Items.Count);
+				Assert.Equal("Öl", Run.Text(802));
+				Func<int, int> U = v => Convert.ToInt32(v * F.ScreenFaktor);
+				Assert.Equal(new System.Drawing.Rectangle(U(62), U(146), U(55), U(20)), F.GetControl(802).Bounds);
+				foreach (int CTyp in new[] { 202, 251, 701, 902, 1311, 1099, 304 })
+					Assert.True(F.GetControl(CTyp).Visible, CTyp.ToString());
+				F.GetControl(202).Text = "12.5";
+				((TouchTextBoxDefault)F.GetControl(251)).TextBoxText = "abc";
+				((ComboBox)F.GetControl(501)).SelectedIndex = 0;
+				((ComboBox)F.GetControl(551)).SelectedIndex = 1;
+				((ListView)F.GetControl(601)).Items[2].Selected = true;
+				F.GetControl(701).Text = "Zeile";
+				((RadioButton)F.GetControl(802)).Checked = true;
+				((CheckBox)F.GetControl(902)).Checked = true;
+				((DateTimePicker)F.GetControl(1311)).Value = new DateTime(2027, 6, 15, 10, 30, 0);
+				Control Sign = F.GetControl(1099);
+				Raise(Sign, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+				Raise(Sign, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0));
+				Raise(Sign, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 40, 30, 0));
+				Run.Click(305);
+				Assert.Equal(110, Run.App.CurrentStep);
+				string[] Stored = { "22=12,50", "23=abc", "24=Max Monteur", "25=Störung Lüftung Schmidt", "26=1003", "27=Zeile", "28=O", "29=J", "34=15.06.2027 10:30", "80=Unterschrift" };
+				foreach (string S in Stored)
+					Assert.Equal(1, DB.SQLSelectCount("MData", "AuftragId=1002 AND FeldId=" + S.Split('=')[0] + " AND FeldValue='" + S.Split('=')[1] + "'"));
+				Assert.Equal(1, DB.SQLSelectCount("ExportData", "AuftragId=1002 AND FeldId=80 AND FeldBlob LIKE 'FE%FF____%'"));
+
+				Run.Click(313);
+				Assert.Equal("12,50", Run.Text(202));
+				Assert.Equal(0, ((ComboBox)F.GetControl(501)).SelectedIndex);
+				Assert.Equal(2, ((ListView)F.GetControl(601)).SelectedIndices[0]);
+				Assert.True(((RadioButton)F.GetControl(802)).Checked && ((CheckBox)F.GetControl(902)).Checked);
+				Assert.Single(Run.Messages);
 			}
 		}
 	}
