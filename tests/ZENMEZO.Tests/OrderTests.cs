@@ -227,5 +227,62 @@ namespace ZENMEZO.Tests
 				Assert.Single(Run.Messages);
 			}
 		}
+			// The on-screen keyboard opens on a text field's focus; the answer is typed into its input box.
+		static void Keyboard(ProgramRun Run, string Typed, DialogResult Answer)
+		{
+			Timer T = new Timer { Interval = 50 };
+			T.Tick += delegate
+			{
+				if (!Run.App.IForm.Visible) return;
+				T.Stop();
+				Run.App.IForm.InputBox.Text = Typed;
+				Run.App.IForm.DialogResult = Answer;
+			};
+			T.Start();
+			Raise(Run.App.CurrentForm.GetControl(201), "OnGotFocus", EventArgs.Empty);
+			T.Dispose();
+		}
+
+		[Fact]
+		public void KeyboardPutsItsTextIntoTheFieldOnOkOnlyAndOtherDevicesUseTheInputPanel()
+		{
+			using (ProgramRun Run = Start())
+			{
+				Run.Click(314);
+				Keyboard(Run, "1003", DialogResult.OK);
+				Assert.Equal("1003", Run.Text(201));
+				Keyboard(Run, "1001", DialogResult.Cancel);
+				Assert.Equal("1003", Run.Text(201));
+				Run.Click(305);
+				Assert.Equal(1003, Run.App.Auftrag);
+
+				Run.App.DeviceTyp = MAppConst.DeviceTyp.WinCE;
+				Raise(Run.App.CurrentForm.GetControl(201), "OnGotFocus", EventArgs.Empty);
+				Assert.True(Run.App.SIP.Enabled);
+				Raise(Run.App.CurrentForm.GetControl(201), "OnLostFocus", EventArgs.Empty);
+				Assert.False(Run.App.SIP.Enabled);
+			}
+		}
+			// Rules: step 51 without a chosen node takes the first order by name; a required number left empty
+		// keeps step 21; an app without its own rows falls back to the layout of its hundred (150 -> 101).
+		[Fact]
+		public void OpeningRulesFirstOrderRequiredNumberAndLayoutFallback()
+		{
+			using (ProgramRun Run = Start())
+			{
+				Run.Click(305);
+				Assert.Equal(new[] { 100, 1003 }, new[] { Run.App.CurrentStep, Run.App.Auftrag });
+				Run.Click(311);
+				Run.Click(314);
+				Run.Click(305);
+				Assert.Equal(new[] { "Bitte eine Auftragsnummer eingeben!" }, Run.Messages);
+				Assert.Equal(21, Run.App.CurrentStep);
+				Run.App.DB1.ExecSQLStatement("UPDATE MAuftrag SET MobilApp=150 WHERE AuftragId=1001");
+				Run.App.CurrentForm.GetControl(201).Text = "1001";
+				Run.Click(305);
+				Assert.Equal(new[] { 100, 150, 1001 }, new[] { Run.App.CurrentStep, Run.App.CurrentApp, Run.App.Auftrag });
+				Assert.Equal("Wartung Heizung Müller", Run.Text(101));
+			}
+		}
 	}
 }
