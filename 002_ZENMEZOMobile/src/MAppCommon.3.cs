@@ -168,7 +168,8 @@ namespace ZENMEZO.Mobile
         DB1.DisConnect();
         string[] dbFiles = System.IO.Directory.GetFileSystemEntries(DBDataPath, "*.sdf");
         foreach (string dbPath in dbFiles)
-        { if (dbPath != actDBPath)
+        { // Mono lists "folder\/name" where DataSource is "folder\name": compare the names in the one folder.
+          if (System.IO.Path.GetFileName(dbPath) != System.IO.Path.GetFileName(actDBPath))
           { DB1.DataSource = dbPath;
             if (DB1.Connect())
             { if (DB1.SQLSelect(SysDataFields, MDeviceTableName, String.Format(SysDataFmt2, 29), "", ref qTEnv) &&
