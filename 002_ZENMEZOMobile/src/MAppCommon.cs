@@ -726,7 +726,8 @@ namespace ZENMEZO.Mobile
 				{
 					try
 					{
-						Bitmap ABitmap = new Bitmap(MainForm.FotoResult.FotoFile);
+						// Mono: GDI+ does not map the backslashes of an assigned photo's path (MONO_IOMAP covers System.IO only).
+						Bitmap ABitmap = new Bitmap(MainForm.FotoResult.FotoFile.Replace('\\', Path.DirectorySeparatorChar));
 						(CurrentForm.GetControl(1201) as PictureBox).Image = ABitmap;
 						(CurrentForm.GetControl(1201) as PictureBox).Visible = true;
 						(CurrentForm.GetControl(104) as Label).Text = String.Format("{0} ({1}x{2})", MainForm.FotoResult.FotoFile, ABitmap.Width, ABitmap.Height);
