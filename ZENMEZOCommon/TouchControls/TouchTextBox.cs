@@ -17,6 +17,8 @@ public class TouchTextBox : Control
 		SetStyle(ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
 		Box.KeyPress += delegate(object sender, KeyPressEventArgs e) { OnKeyPress(e); };
 		Controls.Add(Box);
+		// A text box's height with the frame: a list item's box (ItemControlPosition 1) keeps it.
+		Height = Box.PreferredHeight + 4;
 	}
 
 	public TextBox TextBox

@@ -86,6 +86,10 @@ namespace ZENMEZO.Tests
 					Assert.Equal(1, Run.App.DB1.SQLSelectCount("ExportData", "FeldBlob='0' AND FeldValue='" + Assigned.Replace("/MSMFotos/", "\\MSMFotos\\") + "'"));
 					using (System.Drawing.Image i = System.Drawing.Image.FromFile(Assigned))
 						Assert.Equal(640, i.Width);
+					// Shown again in 91 from its stored (backslash) path.
+					Run.Click(304);
+					Run.Click(322);
+					Assert.Contains("(640x480)", Run.Text(104));
 
 					// Sent with the exchange and marked sent.
 					Run.Click(304);
@@ -149,6 +153,7 @@ namespace ZENMEZO.Tests
 				Run.Click(329);
 				Assert.Equal(46, Run.App.CurrentStep);
 				Assert.True(Wait(() => Run.Form.BarcodeTextBox.Text == "1234567890", 3));
+				Assert.True(Run.Form.BarcodeTextBox.Parent.Height > Run.Form.BarcodeTextBox.Height);
 				Run.Click(329);
 				Assert.True(Wait(() => Run.Form.BarcodeTextBox.Text == "Fehler: 00000002", 3));
 				Environment.SetEnvironmentVariable("MSM_BARCODE_FILE", null);
