@@ -377,21 +377,30 @@ namespace ZENMEZO.Mobile
             BarcodeTextBox = SaveBarcodeTextBox;
           }
           MAppObject.IForm.Hide();
-          // Focus then goes to 305, else 310; this is the reverse of the order used by Enter.
-          if (sender is System.Windows.Forms.TextBox)
-          {
-            if (GetControl(305).Visible)
-            {
-              GetControl(305).Focus();
-            }
-            else if (GetControl(310).Visible)
-            {
-              GetControl(310).Focus();
-            }
-          }
           // The focus that comes back to the field when the dialog closes must arrive while
           // CanCallIForm is still false, or it would open the dialog again.
           System.Windows.Forms.Application.DoEvents();
+          // Mono: a mouse-down on the field is still being handled; once this returns it selects the field
+          // again and captures the mouse, whose release the dialog took (a native edit control does neither).
+          // So the focus move and the flag's reset wait until it is done, and the capture is let go.
+          BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
+          {
+            // Focus then goes to 305, else 310; this is the reverse of the order used by Enter.
+            if (sender is System.Windows.Forms.TextBox)
+            {
+              (sender as System.Windows.Forms.Control).Capture = false;
+              if (GetControl(305).Visible)
+              {
+                GetControl(305).Focus();
+              }
+              else if (GetControl(310).Visible)
+              {
+                GetControl(310).Focus();
+              }
+            }
+            CanCallIForm = true;
+          });
+          return;
         }
         CanCallIForm = true;
       }

@@ -85,6 +85,14 @@ public class TouchTextBoxDefault : TouchTextBox
 		PerformLayout();
 	}
 
+	// The core's HideAllControls hides each control's children too; the button shows again with the box.
+	protected override void OnVisibleChanged(EventArgs e)
+	{
+		base.OnVisibleChanged(e);
+		if (Visible && ButtonWidth > 0)
+			ExtraButton.Visible = true;
+	}
+
 	protected override void OnLayout(LayoutEventArgs e)
 	{
 		base.OnLayout(e);

@@ -220,6 +220,7 @@ namespace ZENMEZO.Tests
 				Assert.Equal(1, DB.SQLSelectCount("ExportData", "AuftragId=1002 AND FeldId=80 AND FeldBlob LIKE 'FE%FF____%'"));
 
 				Run.Click(313);
+				Assert.True(F.GetControl(251).Controls[1].Visible);
 				Assert.Equal("12,50", Run.Text(202));
 				Assert.Equal(0, ((ComboBox)F.GetControl(501)).SelectedIndex);
 				Assert.Equal(2, ((ListView)F.GetControl(601)).SelectedIndices[0]);
@@ -227,20 +228,28 @@ namespace ZENMEZO.Tests
 				Assert.Single(Run.Messages);
 			}
 		}
-			// The on-screen keyboard opens on a text field's focus; the answer is typed into its input box.
-		static void Keyboard(ProgramRun Run, string Typed, DialogResult Answer)
+			// The on-screen keyboard opens when the user taps a text field (mouse-down, which focuses it); the
+		// answer is typed into its input box. Returns how often the dialog opened.
+		static int Keyboard(ProgramRun Run, string Typed, DialogResult Answer)
 		{
+			int Opened = 0;
+			EventHandler Count = delegate { if (Run.App.IForm.Visible) Opened++; };
+			Run.App.IForm.VisibleChanged += Count;
 			Timer T = new Timer { Interval = 50 };
 			T.Tick += delegate
 			{
 				if (!Run.App.IForm.Visible) return;
-				T.Stop();
 				Run.App.IForm.InputBox.Text = Typed;
 				Run.App.IForm.DialogResult = Answer;
 			};
 			T.Start();
-			Raise(Run.App.CurrentForm.GetControl(201), "OnGotFocus", EventArgs.Empty);
+			Control Field = Run.App.CurrentForm.GetControl(201);
+			object[] Down = { Message.Create(Field.Handle, 0x201, (IntPtr)1, (IntPtr)0x50005) };
+			Field.GetType().GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Field, Down);
+			Application.DoEvents();
 			T.Dispose();
+			Run.App.IForm.VisibleChanged -= Count;
+			return Opened;
 		}
 
 		[Fact]
@@ -249,9 +258,10 @@ namespace ZENMEZO.Tests
 			using (ProgramRun Run = Start())
 			{
 				Run.Click(314);
-				Keyboard(Run, "1003", DialogResult.OK);
+				Assert.Equal(1, Keyboard(Run, "1003", DialogResult.OK));
 				Assert.Equal("1003", Run.Text(201));
-				Keyboard(Run, "1001", DialogResult.Cancel);
+				Assert.False(Run.App.CurrentForm.GetControl(201).Capture);
+				Assert.Equal(1, Keyboard(Run, "1001", DialogResult.Cancel));
 				Assert.Equal("1003", Run.Text(201));
 				Run.Click(305);
 				Assert.Equal(1003, Run.App.Auftrag);
