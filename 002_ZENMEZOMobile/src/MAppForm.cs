@@ -320,13 +320,6 @@ namespace ZENMEZO.Mobile
       // dialog is open.
       if (CanCallIForm && (sender as System.Windows.Forms.Control).Visible && ((sender as System.Windows.Forms.Control).Height > 0) && ((sender as System.Windows.Forms.Control).Width > 0))
       {
-        // Mono: a click focuses the field inside its mouse-down handling, which after the dialog would focus
-        // the field again and keep the mouse captured (the dialog took the mouse-up): open once the click is done.
-        if (System.Windows.Forms.Control.MouseButtons != System.Windows.Forms.MouseButtons.None)
-        {
-          BeginInvoke(new System.EventHandler(MAppCommon_KeyboardDlg), sender, e);
-          return;
-        }
         CanCallIForm = false;
         // Devices other than WinMobile use the soft input panel and return here without the
         // dialog.
