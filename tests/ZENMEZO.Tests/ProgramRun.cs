@@ -35,6 +35,7 @@ namespace ZENMEZO.Tests
 		{
 			Directory.CreateDirectory(DataPath);
 			SavedIni = File.Exists(Ini) ? File.ReadAllText(Ini) : null;
+			Closer.Tick += delegate { AnswerMessageBoxes(); };
 			Start(NewMainForm);
 		}
 
@@ -42,7 +43,6 @@ namespace ZENMEZO.Tests
 		public void Start(Func<MAppForm> NewMainForm)
 		{
 			File.WriteAllText(Ini, "DBDataPath=" + DataPath + "\n");
-			Closer.Tick += delegate { AnswerMessageBoxes(); };
 			Closer.Start();
 			Form = NewMainForm();
 			Form.Show();
