@@ -611,6 +611,7 @@ namespace ZENMEZO.Mobile
 						{
 							ZENMEZO.Common.MessageDlg.ShowMessage("Das Programm wird beendet. Bitte starten Sie es neu!");
 							MAppExit();
+							return true;
 						}
 					}
 					else if (CurrentStep == 95) //DBReorg

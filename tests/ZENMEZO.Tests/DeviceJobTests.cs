@@ -128,11 +128,16 @@ namespace ZENMEZO.Tests
 				Assert.True(Wait(() => Run.Text(106) == "Keine GPS-Position empfangen", 15));
 				Assert.False(Run.App.CurrentForm.GetControl(305).Visible);
 
-				// With SysData 27 set, step 73 reports positions to the portal (timer 5001).
+				// With SysData 27 set, step 73 (list menu "Autom. Austausch") reports positions to the portal (timer 5001).
 				DeviceFile(Run, "MSM_GPS_FILE", ";48.2;11.6;9;5;1\n");
 				SetSysData(Run, 27, "30");
 				Run.Click(304);
-				Run.Click(324);
+				Run.Click(304);
+				Run.Click(311);
+				Run.Click(321);
+				Run.Click(334);
+				Run.Click(314);
+				Assert.Equal("Auftragsnummer:", Run.Text(101));
 				Assert.True(Wait(() => File.Exists(Run.PortalData + "demo/gps.log"), 15));
 				Assert.Contains("1,1,", File.ReadAllText(Run.PortalData + "demo/gps.log"));
 				Assert.Contains("#5#48.2,11.6".Replace("#", ","), File.ReadAllText(Run.PortalData + "demo/gps.log"));

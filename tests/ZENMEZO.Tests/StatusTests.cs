@@ -249,7 +249,10 @@ namespace ZENMEZO.Tests
 				Assert.Equal("MSM Demo", ((TouchListMultilineItem)TL.Items[0]).Text);
 				Assert.Equal("Neues Portal", ((TouchListMultilineItem)TL.Items[1]).Text);
 				Run.Click(321);
-				Assert.Equal("Das Programm wird beendet. Bitte starten Sie es neu!", Run.Messages[0]);
+				// The program ends there: no further step is laid out on the closed form, the database stays closed.
+				Assert.Equal(new[] { "Das Programm wird beendet. Bitte starten Sie es neu!" }, Run.Messages);
+				Assert.False(Run.App.DB1.Connected);
+				Assert.False(Run.Form.Visible);
 				Assert.True(File.Exists(Run.DataPath + "demo.sdf"));
 				Assert.False(File.Exists(Run.DataPath + "other.sdf"));
 			}
