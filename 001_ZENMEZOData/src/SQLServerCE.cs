@@ -100,6 +100,7 @@ public class SQLServerCE
 		{
 			SetSQLErrorMsg(E.Message);
 		}
+		Engine.Dispose();
 		return Res;
 	}
 
@@ -116,15 +117,15 @@ public class SQLServerCE
 		try
 		{
 			Engine.Compact(String.Format("password = {0};",NewPwd));
-		}
-		catch
-		{
-		}
-		Password = NewPwd;
-		if (Connected)
-		  Res = Connect();
-		else
+			Password = NewPwd;
 			Res = true;
+		}
+		catch (Exception E)
+		{
+			SetSQLErrorMsg(E.Message);
+		}
+		if (Connected)
+		  Res = Connect() && Res;
 		Engine.Dispose();
 		return Res;
 	}
@@ -208,6 +209,7 @@ public class SQLServerCE
 		try
 		{
 			Transaction = this.Connection.BeginTransaction();
+			Command.Transaction = Transaction;
 			return true;
 		}
 		catch
@@ -220,6 +222,7 @@ public class SQLServerCE
 	{
 		try
 		{
+			Command.Transaction = null;
 			Transaction.Commit();
 			return true;
 		}
@@ -233,6 +236,7 @@ public class SQLServerCE
 	{
 		try
 		{
+			Command.Transaction = null;
 			Transaction.Rollback();
 			return true;
 		}
@@ -264,7 +268,7 @@ public class SQLServerCE
 			i = 0;
 			while (Res && (i < Strl.Count))
 			{
-				if (Strl[i].ToString().Trim() == "go")
+				if (Strl[i].ToString().Trim().ToLower() == "go")
 				{
 					Res = ExecSQLStatement(TmpStr.Trim());
 					if (Res)
@@ -322,7 +326,8 @@ public class SQLServerCE
 				Result = SQLUtilsCE.GetQueryResultInt(QTmp, 1);
 			}
 		}
-		QTmp.Close();
+		if (QTmp != null)
+			QTmp.Close();
 		return Result;
 	} // SQLSelectCount
 
@@ -457,15 +462,17 @@ public class SQLServerCE
 		Result = "";
 		if (GetSQLTableValueSet(TableName, IdField, IdValue, ValueField))
 		{
-			Rows = QTmp.RecordsAffected;
+			Rows = 0;
 			if (QTmp.Read())
 			{
+				Rows = 1;
 				Result = SQLUtilsCE.GetQueryResultString(QTmp, 1);
 			}
 		}
 		else
 		  Rows = -1;
-		QTmp.Close();
+		if (QTmp != null)
+			QTmp.Close();
 		return Result;
 	} // GetSQLTableStringValue
 
@@ -475,15 +482,17 @@ public class SQLServerCE
 
 		if (GetSQLTableValueSet(TableName, IdField, IdValue, ValueField))
 		{
-			Rows = QTmp.RecordsAffected;
+			Rows = 0;
 			if (QTmp.Read())
 			{
+				Rows = 1;
 				Result = SQLUtilsCE.GetQueryResultInt(QTmp, 1);
 			}
 		}
 		else
 		  Rows = -1;
-		QTmp.Close();
+		if (QTmp != null)
+			QTmp.Close();
 		return Result;
 	} // GetSQLTableIntegerValue
 
@@ -505,11 +514,12 @@ public class SQLServerCE
 		string LastIdentifier = GetIdentityBefehl();
 		if (LastIdentifier != "")
 		{
-			if (SQLSelect(LastIdentifier, "", "", "", ref QTmp))
+			if (SQLSelect(LastIdentifier, "", "", "", ref QTmp) && QTmp.Read())
 			{
 				Result = SysUtils.IntToStr(SQLUtilsCE.GetQueryResultInt(QTmp, 1));
 			}
-			QTmp.Close();
+			if (QTmp != null)
+				QTmp.Close();
 		}
 		return Result;
 	}

@@ -588,6 +588,8 @@ namespace ZENMEZO.Mobile
 							MainForm.CreateFoto(FotoResolution);
 							MainForm.FotoResult.FeldId = 50;
 							if (StepResults.Count > 0){MainForm.FotoResult.FeldId = ZENMEZO.Common.SysUtils.StrToIntDef(StepResults[0].ToString(), 50);}
+							if ((CurrentForm.GetControl(1201) as PictureBox).Image != null)
+								(CurrentForm.GetControl(1201) as PictureBox).Image.Dispose();
 							(CurrentForm.GetControl(1201) as PictureBox).Image = null;
 							if (!MainForm.FotoResult.Valid) {ZENMEZO.Common.MessageDlg.ShowErrorMsg("Kein Foto erstellt!");}
 						}

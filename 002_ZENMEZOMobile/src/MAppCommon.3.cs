@@ -41,7 +41,8 @@ namespace ZENMEZO.Mobile
       }
 
       do
-      { DB1.SQLExecStatement = GetAuftragSelectSQLCmd();
+      { SQLUtilsCE.DisposeReader(qDyn);
+        DB1.SQLExecStatement = GetAuftragSelectSQLCmd();
         if (DB1.ExecSQLServer(ref qDyn))
         { cnt = 0;
           while (qDyn.Read())
@@ -88,6 +89,8 @@ namespace ZENMEZO.Mobile
             }
           }
         }
+        else
+          break;            // a failed query ends the loop
       }
       while (cnt == 0);     // repeat while, bcaus (MVarParams[16] != null) - at beginning of function
       SQLUtilsCE.DisposeReader(qDyn);
@@ -504,6 +507,7 @@ namespace ZENMEZO.Mobile
           }
         }
       }
+      SQLUtilsCE.DisposeReader(qDyn);
       MainForm.DisconnectRAS();
       return qResult;
     }

@@ -110,7 +110,8 @@ namespace ZENMEZO.Mobile
 								if (chkMValue < SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -2))
 								{
 									chkMValue = SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -1);
-									if (!DB1.SQLDelete(TableName, string.Format(MAppFilterFmt2, chkMValue)))
+									Result = DB1.SQLDelete(TableName, string.Format(MAppFilterFmt2, chkMValue));
+									if (!Result)
 										break;
 								}
 								break;
@@ -247,7 +248,7 @@ namespace ZENMEZO.Mobile
 										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 								n++;
 							}
-							if (tFields != "" && chkStr != "")
+							if (Result && tFields != "" && chkStr != "")
 								Result = DB1.SQLInsert(TableName, tFields, chkStr);
 						};
 					};
@@ -347,7 +348,7 @@ namespace ZENMEZO.Mobile
 							string Betreff = string.Empty;
 							string Titel = string.Empty;
 							string Zeitfenster = "07:30-20:00";
-							string Reminder = "20";
+							string Reminder = "1200";
 							if (DB1.SQLSelect(MDataFields2, MDataTableName, string.Format("(AuftragId={0}) and (FeldId BETWEEN 30 AND 40)", AuftragId), "", ref DR2))
 							{
 								while (DR2.Read())
@@ -432,7 +433,7 @@ namespace ZENMEZO.Mobile
 				const string StepResultPattern = "StepResult{0}";
 				for (int I = 1; I <= StepResults.Count; I++)
 					Result = ReplaceParams(Result, string.Format(StepResultPattern, I), StepResults[I - 1].ToString());
-				Result = ReplaceParams(Result, string.Format(StepResultPattern, 1), "");		// next StepResult set
+				Result = ReplaceParams(Result, string.Format(StepResultPattern, StepResults.Count + 1), "");		// next StepResult set
 				Result = ReplaceParams(Result, "Auftrag", SysUtils.IntToStr(Auftrag));
 				Result = ReplaceParams(Result, ProjectFieldName, SysUtils.IntToStr(Project));
 				Result = ReplaceParams(Result, "FieldIdOffset", SysUtils.IntToStr(FieldIdOffset));

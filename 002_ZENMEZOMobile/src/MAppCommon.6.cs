@@ -301,7 +301,7 @@ namespace ZENMEZO.Mobile
                         UpdateDeviceData(14, "0", false);   // Schwelle deaktivieren, ist wohl nicht mehr nötig
                     }
 
-                    Boolean ReduceOk = false;
+                    Boolean ReduceOk = true;
 
                     while (MaxEDataFileSize > 0 && MaxEDataFileSize < EDataFileSize && ReduceOk != false)
                     {
@@ -387,7 +387,7 @@ namespace ZENMEZO.Mobile
                 // Termin.
                 NewAuftragBez = AuftragBez + " (2)";
                 if (NewAuftragBez.Length > 255)
-                    NewAuftragBez = NewAuftragBez.Substring(1, 255);
+                    NewAuftragBez = NewAuftragBez.Substring(0, 255);
                 NewAuftragBez = SQLUtilsCE.SQLHKString(NewAuftragBez);
                 NewProject = Project.ToString();
                 NewMobilApp = CurrentApp.ToString();
@@ -511,7 +511,7 @@ namespace ZENMEZO.Mobile
                             case 2: RNode = ATreeNode.Parent.Parent;break;
                             default: RNode = ATreeNode; break;
                         }
-                        arg += " and " + "Data" + (i + 1) + "=" + SysUtils.HKString(RNode.Tag.ToString());
+                        arg += " and " + "Data" + (i + 1) + "=" + SysUtils.HKString(RNode.Tag.ToString().Replace("'", "''"));
                     }
                 }
             }
@@ -521,7 +521,7 @@ namespace ZENMEZO.Mobile
                     for (int p = 16; p < 19; p++)
                         if (MVarParams[p] != null)
                         {
-                            arg += " and " + "Data" + (p - 15) + "=" + SysUtils.HKString(MVarParams[p]);
+                            arg += " and " + "Data" + (p - 15) + "=" + SysUtils.HKString(MVarParams[p].Replace("'", "''"));
                             // TLevel starts at -1 here, so it ends as the number of parameters
                             // found minus one, as if a node of that depth were selected.
                             TLevel++;    // wichtig, damin in die richtige AND-Ebene einsetzen kann

@@ -483,6 +483,7 @@ namespace ZENMEZO.Mobile
 					FI = new FileInfo( this.MainForm.FotoResult.FotoFile );
 					this.MainForm.FotoResult.DateStr = SysUtils.DateTimeToStr(FI.LastWriteTime);
 					GetNextPhoto += FI.Name;
+					bool FotoSaved = false;
 					try
 					{
 						FI.CopyTo( GetNextPhoto, true );
@@ -494,11 +495,14 @@ namespace ZENMEZO.Mobile
 						C.Convert();
 						this.MainForm.FotoResult.FotoFile = GetNextPhoto.Replace( FI.Extension, "_C" + FI.Extension);
 						C.Save( this.MainForm.FotoResult.FotoFile );
+						FotoSaved = true;
 					}
 					catch
 					{
+						MessageDlg.ShowErrorMsg( "Beim Speichern des Fotos ist ein Fehler aufgetreten!" );
+						CompOp = "=";
 					}
-					if( !this.DB1.SQLUpdate( EDataTableName, string.Format(UpdFmt, SQLUtils.SQLHKString(this.MainForm.FotoResult.FotoFile), SysUtils.HKString("0")), string.Format(SysDataFmt2, this.MainForm.FotoResult.CExportId)) )
+					if( FotoSaved && !this.DB1.SQLUpdate( EDataTableName, string.Format(UpdFmt, SQLUtils.SQLHKString(this.MainForm.FotoResult.FotoFile), SysUtils.HKString("0")), string.Format(SysDataFmt2, this.MainForm.FotoResult.CExportId)) )
 					{
 						this.DB1.ShowSQLErrorMsg();
 					}
@@ -654,6 +658,10 @@ namespace ZENMEZO.Mobile
 			if( this.MainForm.FotoResult.Valid && File.Exists( this.MainForm.FotoResult.FotoFile) )
 			{
 				BMP = new System.Drawing.Bitmap( this.MainForm.FotoResult.FotoFile);
+				if( ( this.CurrentForm.GetControl(1201) as PictureBox).Image != null )
+				{
+					( this.CurrentForm.GetControl(1201) as PictureBox).Image.Dispose();
+				}
 				( this.CurrentForm.GetControl(1201) as PictureBox).Image = BMP;
 				(this.CurrentForm.GetControl(104) as Label).Text = string.Format("{0} ({1}x{2})", this.MainForm.FotoResult.FotoFile, BMP.Width, BMP.Height);
 				if( this.MainForm.FotoResult.Status == "" )
@@ -1928,9 +1936,10 @@ namespace ZENMEZO.Mobile
 								if( HC.GetResponseStream( this.HTTPURL + "?" + this.HTTPKonf + "&" + 
 									SysUtils.IntToStr(i + k - 1) + ZipFilename ) )
 								{
-									FS = new FileStream( UploadDataPath, FileMode.Create, FileAccess.Write );
-									SysUtils.StreamCopy( FS, HC.ResponseStream );
-									FS.Close();
+									using( FS = new FileStream( UploadDataPath, FileMode.Create, FileAccess.Write ) )
+									{
+										SysUtils.StreamCopy( FS, HC.ResponseStream );
+									}
 									HC.CloseWebResponse();
 									if( !Compression.DecompressFile( UploadDataPath, Filename ) )
 									{
@@ -1973,6 +1982,7 @@ namespace ZENMEZO.Mobile
 					}
 				}
 			}
+			SQLUtils.DisposeReader(R);
 			this.MainForm.DisconnectRAS();
 			return Success;
 		}
@@ -4494,7 +4504,7 @@ namespace ZENMEZO.Mobile
 						this.MaxEDataFileSize = 0;
 						this.UpdateDeviceData( 14, "0", false);
 					}
-					CanReduce = false;	
+					CanReduce = true;	
 					while( this.MaxEDataFileSize > 0 && MaxEDataFileSize < FileSize && CanReduce != false ) // Einschiebeexport statt Ganzexport
 					{
 						SQLWhere2 = string.Format(SQLWhere + " and (Id<{0})", GetMaxMDataId(ref CanReduce, FileSize, SQLWhere2));
@@ -4566,7 +4576,7 @@ namespace ZENMEZO.Mobile
 				AuftBez = this.AuftragBez + " (2)";
 				if( AuftBez.Length > 255 )
 				{
-					AuftBez = AuftBez.Substring(1,255);
+					AuftBez = AuftBez.Substring(0,255);
 				}
 				AuftBez = SQLUtils.SQLHKString(AuftBez);
 				gKL = this.Project.ToString();

@@ -238,7 +238,8 @@ namespace ZENMEZO.Mobile
 
 		public void MAppExit(bool ControlBoxClose)
 		{
-			// Any exception silently skips all remaining shutdown steps.
+			// An exception skips the remaining shutdown steps, except that a failed export still
+			// lets the database be saved and the program is closed in any case.
 			try
 			{
 				// The timer and receiver are shut down here only when a GPS interval is
@@ -255,10 +256,15 @@ namespace ZENMEZO.Mobile
 				}
 				// Export data is written while the connection is still open; the SD card save runs
 				// only after disconnecting.
-				CreateXMLExportData();
+				try { CreateXMLExportData(); } catch { }
 				DB1.DisConnect();
 				DataSaveSDCard(false);
 				CurrentForm.MAppControls.ClearAll();
+			} 
+			catch 
+			{ }
+			try
+			{
 				// When the form is already closing through its control box, it is not closed
 				// again.
 				if (!ControlBoxClose)
@@ -266,8 +272,8 @@ namespace ZENMEZO.Mobile
 					MainForm.Close();
 					Application.Exit();
 				}
-			} 
-			catch 
+			}
+			catch
 			{ }
 		}
 		
@@ -520,8 +526,9 @@ namespace ZENMEZO.Mobile
 					fi = new FileInfo(MainForm.FotoResult.FotoFile);
 					MainForm.FotoResult.DateStr = SysUtils.DateTimeToStr(fi.LastWriteTime);
 					NSKat += fi.Name;
-					// If copying throws, FotoFile keeps its old value; if only Save throws, it
-					// already holds the _C name. Either way the row is still updated below.
+					// The row is updated only when the converted photo was written; otherwise the
+					// error is shown and the view stays on this photo.
+					bool FotoSaved = false;
 					try
 					{
 						fi.CopyTo(NSKat, true);
@@ -534,10 +541,14 @@ namespace ZENMEZO.Mobile
 						fc.Convert();
 						MainForm.FotoResult.FotoFile = NSKat.Replace(fi.Extension,"_C" + fi.Extension);
 						fc.Save(MainForm.FotoResult.FotoFile);
+						FotoSaved = true;
 					}
 					catch
-					{}
-					if (!DB1.SQLUpdate(MAppCommon.EDataTableName, 
+					{
+						MessageDlg.ShowErrorMsg("Beim Speichern des Fotos ist ein Fehler aufgetreten!");
+						o = "=";
+					}
+					if (FotoSaved && !DB1.SQLUpdate(MAppCommon.EDataTableName, 
 					   String.Format(NSFmt, SQLUtilsCE.SQLHKString(MainForm.FotoResult.FotoFile),SysUtils.HKString("0")), 
 						String.Format(SysDataFmt2, MainForm.FotoResult.CExportId)))
 								DB1.ShowSQLErrorMsg();
@@ -728,6 +739,8 @@ namespace ZENMEZO.Mobile
 					{
 						// Mono: GDI+ does not map the backslashes of an assigned photo's path (MONO_IOMAP covers System.IO only).
 						Bitmap ABitmap = new Bitmap(MainForm.FotoResult.FotoFile.Replace('\\', Path.DirectorySeparatorChar));
+						if ((CurrentForm.GetControl(1201) as PictureBox).Image != null)
+							(CurrentForm.GetControl(1201) as PictureBox).Image.Dispose();
 						(CurrentForm.GetControl(1201) as PictureBox).Image = ABitmap;
 						(CurrentForm.GetControl(1201) as PictureBox).Visible = true;
 						(CurrentForm.GetControl(104) as Label).Text = String.Format("{0} ({1}x{2})", MainForm.FotoResult.FotoFile, ABitmap.Width, ABitmap.Height);

@@ -67,8 +67,11 @@ namespace ZENMEZO.Mobile
                             if (Strings != null)                            // Liste holen.
                             {
                                 if (Strings is ArrayList)                       // Liste Array holen
-                                    (Strings as ArrayList).Add
-                                        (SQLUtilsCE.GetQueryResultString(Q, 1));
+                                {
+                                    if (!MultiField || Strings != ValueList)    // ValueList takes column 2 below
+                                        (Strings as ArrayList).Add
+                                            (SQLUtilsCE.GetQueryResultString(Q, 1));
+                                }
                                 else if (Strings is ComboBox.ObjectCollection)  // Liste für ComboBox
                                     (Strings as ComboBox.ObjectCollection).Add
                                         (SQLUtilsCE.GetQueryResultString(Q, 1));
@@ -245,11 +248,14 @@ namespace ZENMEZO.Mobile
                     }
                     if (NoExec)
                         AppTableValue = "k.A.";                                 // Fehlerabfall
+                    if (!DoExec && DB2.Connected)
+                        DB2.DisConnect();
                 }
             }
             catch
             {
-
+                if (Z == 0)                                                 // no row read: not the statement text
+                    AppTableValue = "k.A.";
             }
 
             return AppTableValue;
@@ -419,6 +425,7 @@ namespace ZENMEZO.Mobile
                                     (TLItem.Tag as ArrayList).Count > 1 &&
                                     (TLItem.Tag as ArrayList)[1].ToString() == SysUtils.IntToStr(IntValue))
                                     break;
+                                TLItem = null;
                             }
                         }
                         //----------------------------------
@@ -456,7 +463,7 @@ namespace ZENMEZO.Mobile
                             {
                                 if (TextControl != null)
                                 {
-                                    if (IntValue > 649)
+                                    if (IntValue > 650)
                                         Valid = (TextControl as TouchListDefaultBox).SelectedIndex2 >= 0;
                                     else
                                         Valid = (TextControl as ListView).SelectedIndices.Count > 0;
@@ -527,7 +534,7 @@ namespace ZENMEZO.Mobile
                         }
                         else if (TextControl != null && nValue == 6)   // Listview
                         {
-                            if (IntValue > 649)
+                            if (IntValue > 650)
                             {
                                 nRet = (TextControl as TouchListDefaultBox).SelectedIndex2;
                                 CValue0 = (TextControl as TouchListDefaultBox).GetSelectedText();

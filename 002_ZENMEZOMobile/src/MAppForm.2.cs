@@ -225,6 +225,7 @@ namespace ZENMEZO.Mobile
                 if (MAppObject.SIPMode)
                 {
                     MAppObject.SIP.Enabled = true;
+                    CanCallIForm = true;
                     return;
                 }
 
@@ -1125,11 +1126,9 @@ namespace ZENMEZO.Mobile
                                     AnzLinesList[2] = AnzLinesList[2] + "48";
                                 (TLItem as TouchListDefaultItem).LeftIcon = AlphaImage.FromByteArray(Resources.ResourceManager.GetObject(AnzLinesList[2].ToString()) as byte[]);
                                 // A negative Left with an icon places the text just after the
-                                // icon, expressed in design units. The divisor is the factor
-                                // truncated to an integer, so a factor below 1 would divide by
-                                // zero and abort the row.
+                                // icon, expressed in design units (divided by the factor).
                                 if ((Left < 0))
-                                    Left = ((TLItem as TouchListDefaultItem).LeftIconPosition.LeftSpace + (TLItem as TouchListDefaultItem).LeftIcon.Width + 2) / (int)ScreenFaktor;
+                                    Left = Convert.ToInt32(((TLItem as TouchListDefaultItem).LeftIconPosition.LeftSpace + (TLItem as TouchListDefaultItem).LeftIcon.Width + 2) / ScreenFaktor);
                             }
                             else
                                 (TLItem as TouchListDefaultItem).LeftIcon = null;
@@ -1312,7 +1311,7 @@ namespace ZENMEZO.Mobile
                         MAppObject.MAppExit();
                     }
                     //Start von Prozessen
-                    else if ((CTyp > 310) && (CTyp < 399))
+                    else if ((CTyp == 306) || (CTyp == 307) || (CTyp == 309) || ((CTyp > 310) && (CTyp < 399)))
                     {
                         MAppObject.UpdateData(CTyp);
                         MAppObject.SetNextStep();

@@ -322,11 +322,12 @@ namespace ZENMEZO.Mobile
       {
         CanCallIForm = false;
         // Devices other than WinMobile use the soft input panel and return here without the
-        // dialog.
+        // dialog, ready for the next field.
         MAppObject.SIPMode = MAppObject.DeviceTyp != MAppConst.DeviceTyp.WinMobile;
         if (MAppObject.SIPMode) 
         {
           MAppObject.SIP.Enabled = true;
+          CanCallIForm = true;
           return;
         }
         else
@@ -778,7 +779,7 @@ namespace ZENMEZO.Mobile
           (C as System.Windows.Forms.ComboBox).SelectedIndexChanged += new System.EventHandler(MAppList_SelectedIndexChanged);
           (C as System.Windows.Forms.ComboBox).KeyPress += new System.Windows.Forms.KeyPressEventHandler(MAppForm_KeyPress);
         }
-        else if ((CTyp >= 600) && (CTyp < 650))// ListView
+        else if ((CTyp >= 600) && (CTyp <= 650))// ListView
         {
           C = new System.Windows.Forms.ListView();
           (C as System.Windows.Forms.ListView).SelectedIndexChanged += new System.EventHandler(MAppList_SelectedIndexChanged);
@@ -789,7 +790,7 @@ namespace ZENMEZO.Mobile
           (C as System.Windows.Forms.ListView).FullRowSelect = true;
           (C as System.Windows.Forms.ListView).Columns.Add("", -1, System.Windows.Forms.HorizontalAlignment.Left);
         }
-        else if ((CTyp > 649) && (CTyp < 700))// TouchListBox
+        else if ((CTyp > 650) && (CTyp < 700))// TouchListBox
         {
           C = new ZENMEZO.Common.TouchControls.TouchListDefaultBox();
           (C as TouchListDefaultBox).OnSelectedIndexChanged += new mirabyte.Mobile.TouchControls2.TouchListBox.SelectedIndexChanged(MAppTouchList_SelectedIndexChanged);
@@ -1549,10 +1550,9 @@ namespace ZENMEZO.Mobile
                 (TLItem as TouchListDefaultItem).LeftIcon = AlphaImage.FromByteArray(Properties.Resources.ResourceManager.GetObject(ControlValues[2].ToString()) as byte[]); 
                 if (L < 0)
                 {
-                  // The value is divided by the integer factor because SetTLItemTextPosition
-                  // multiplies it back. Left space 4, icon 48 and factor 2 give 27, then 54
-                  // pixels; factor 1.5 divides by 1.
-                  L = ((TLItem as TouchListDefaultItem).LeftIconPosition.LeftSpace + (TLItem as TouchListDefaultItem).LeftIcon.Width + 2) / (int)ScreenFaktor;
+                  // The value is divided by the factor because SetTLItemTextPosition multiplies it
+                  // back. Left space 4, icon 48 and factor 2 give 27, then 54 pixels.
+                  L = Convert.ToInt32(((TLItem as TouchListDefaultItem).LeftIconPosition.LeftSpace + (TLItem as TouchListDefaultItem).LeftIcon.Width + 2) / ScreenFaktor);
                 }
               }
               else
@@ -1826,7 +1826,7 @@ namespace ZENMEZO.Mobile
             TL.Visible = false;
             MAppObject.MAppExit();
           }
-          else if ((CTyp > 310) && (CTyp < 399))
+          else if ((CTyp == 306) || (CTyp == 307) || (CTyp == 309) || ((CTyp > 310) && (CTyp < 399)))
           {
             MAppObject.UpdateData(CTyp);
             MAppObject.SetNextStep();

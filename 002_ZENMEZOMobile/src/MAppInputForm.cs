@@ -419,13 +419,13 @@ namespace ZENMEZO.Mobile
                                     }
                                 }
                             }
-                            // With a restriction active, symbol keys are disabled. Code 42 stays
-                            // enabled only for N. Codes 43, 44 and the space bar at 53 stay
-                            // enabled only for D.
+                            // With a restriction active, symbol keys and the layout key at 64
+                            // are disabled. Code 42 stays enabled only for N. Codes 43, 44 and
+                            // the space bar at 53 stay enabled only for D.
                             if (Res > 0)
                             {
                                 I = Row * 10 + Column;
-                                if (I == 14 | I == 15 | I == 16 | I == 24 | I == 25 | I == 26 | I == 34 | I == 35 | I == 45 | I == 46 | I == 51 | I == 52)
+                                if (I == 14 | I == 15 | I == 16 | I == 24 | I == 25 | I == 26 | I == 34 | I == 35 | I == 45 | I == 46 | I == 51 | I == 52 | I == 64)
                                 {
                                     Btn.Enabled = false;
                                 }

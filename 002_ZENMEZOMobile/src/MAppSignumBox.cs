@@ -77,7 +77,8 @@ namespace ZENMEZO.Mobile
         /// <summary>
         /// Appends one point as four hex digits, X then Y. A point whose scaled X or Y falls
         /// outside 0..255 is dropped entirely, so a drag beyond the panel edge leaves a gap in the
-        /// stroke instead of clamping.
+        /// stroke instead of clamping. An X of 254 or 255 is written as 253, since FE and FF in
+        /// X's place would read as markers.
         /// </summary>
         private void SetSignumData(int X, int Y)
         {
@@ -92,6 +93,8 @@ namespace ZENMEZO.Mobile
                 int resn = Convert.ToInt32(X * StretchFaktor);
                 if (resn >= 0 & resn < 256)
                 {
+                    if (resn > 253)
+                        resn = 253;
                     int res = Convert.ToInt32(Y * StretchFaktor);
                     if (res >= 0 & res < 256)
                     {
@@ -136,7 +139,7 @@ namespace ZENMEZO.Mobile
         /// <summary>
         /// Stores a text block as FE, X, Y, one byte per character, then 00. X and Y are raw byte
         /// coordinates that are decoded through the stretch factor like stroke points. Values below
-        /// 2 fall back to 2.
+        /// 2 fall back to 2. A character beyond one byte is stored as '?'.
         /// </summary>
         public void SetText(byte X, byte Y, string AText)
         {
@@ -156,8 +159,7 @@ namespace ZENMEZO.Mobile
                 byte Res;
                 for (int I = 1; I <= AText.Length; I++)
                 {
-                    // Each character must fit in one byte, or Convert.ToByte throws.
-                    Res = Convert.ToByte(AText[I - 1]);
+                    Res = AText[I - 1] > 255 ? (byte)'?' : Convert.ToByte(AText[I - 1]);
                     SignumData.Append(SysUtils.ByteToHexStr(Res));
                 }
                 SignumData.Append(EndTextTrenner);

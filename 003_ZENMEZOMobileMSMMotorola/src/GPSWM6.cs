@@ -108,11 +108,11 @@ namespace ZENMEZO.Mobile.MSMMotorola
 
                     if (Valid)
                     {
-                        // Commas become dots, then the "-" separator becomes a comma. For example,
-                        // latitude 48,1 and longitude 11,5 end as "...#5#48.1,11.5".
-                        this.Text = Time.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + "#" + SatelliteCount.ToString() + "#" + Latitude.ToString() + "-" + Longitude.ToString();
+                        // Commas become dots, then the ";" separator becomes a comma. For example,
+                        // latitude 48,1 and longitude -11,5 end as "...#5#48.1,-11.5".
+                        this.Text = Time.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + "#" + SatelliteCount.ToString() + "#" + Latitude.ToString() + ";" + Longitude.ToString();
                         this.Text = this.Text.Replace(",", ".");
-                        this.Text = this.Text.Replace("-", ",");
+                        this.Text = this.Text.Replace(";", ",");
                     }
                 }
             }

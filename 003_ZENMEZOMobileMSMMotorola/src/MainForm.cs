@@ -136,6 +136,8 @@ namespace ZENMEZO.Mobile.MSMMotorola
                 if (FotoResult == null)
                     FotoResult = new FotoData();
 
+                if (Camera != null)
+                    Camera.Dispose();
                 Camera = new CameraCaptureDialog();
 
                 Camera.Mode = CameraCaptureMode.Still;

@@ -94,12 +94,12 @@ namespace ZENMEZO.Mobile.MSMWM6
                     // Text changes only on a valid fix, so it keeps the last good position.
                     if (Valid)
                     {
-                        Text = Time.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + "#" + SatelliteCount + "#" + Latitude + "-" + Longitude;
+                        Text = Time.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") + "#" + SatelliteCount + "#" + Latitude + ";" + Longitude;
                         // Decimal commas become dots first, and then the separator becomes a
-                        // comma. For example "48,1-11,5" becomes "48.1,11.5". Doing it in the
+                        // comma. For example "48,1;-11,5" becomes "48.1,-11.5". Doing it in the
                         // other order would turn the separator into a dot.
                         Text = Text.Replace(",", ".");
-                        Text = Text.Replace("-", ",");
+                        Text = Text.Replace(";", ",");
                     }
                 }
             }

@@ -123,6 +123,8 @@ namespace ZENMEZO.Mobile.MSMWM6
                 if (FotoResult == null)
                     FotoResult = new MAppForm.FotoData();
 
+                if (Camera != null)
+                    Camera.Dispose();
                 Camera = new CameraCaptureDialog();
 
                 Camera.Mode = CameraCaptureMode.Still;

@@ -15,7 +15,7 @@ namespace Microsoft.WindowsMobile.Forms
 
     public enum CameraCaptureStillQuality { Normal, High }
 
-    public class CameraCaptureDialog
+    public class CameraCaptureDialog : System.ComponentModel.Component
     {
         public CameraCaptureMode Mode { get; set; }
         public CameraCaptureStillQuality StillQuality { get; set; }

@@ -1,6 +1,8 @@
 // Stand-in for System.Data.SqlServerCe (SQL Server Compact): SqlCeCommand, SqlCeDataReader and
 // SqlCeDataAdapter run the program's SQL CE statements, translated by SqlCeDialect, on SQLite
-// through Mono.Data.Sqlite.
+// through Mono.Data.Sqlite. As in SQL Server Compact, a command whose Transaction is not the connection's
+// open transaction runs in autocommit mode (here on a connection of its own), and a reader has no row
+// before Read.
 namespace System.Data.SqlServerCe
 {
 using System.Collections.Generic;
@@ -10,12 +12,23 @@ public class SqlCeCommand
 {
 	public SqlCeConnection Connection { get; set; }
 	public string CommandText { get; set; }
+	public SqlCeTransaction Transaction { get; set; }
 
 	string Table;
 
 	internal SqliteCommand Translated()
 	{
-		return new SqliteCommand(SqlCeDialect.Translate(CommandText, TextColumns, out Table), Connection.Db);
+		SqliteConnection db = Connection.Db;
+		if (Connection.Active != null && Transaction != Connection.Active)
+			db = SqlCeConnection.OpenFile(Connection.File);
+		return new SqliteCommand(SqlCeDialect.Translate(CommandText, TextColumns, out Table), db);
+	}
+
+	// Closes the autocommit connection of a command outside the open transaction.
+	internal void Release(SqliteCommand c)
+	{
+		if (c.Connection != Connection.Db)
+			c.Connection.Close();
 	}
 
 	// After CREATE/ALTER TABLE the table's DATETIME columns get their triggers.
@@ -40,7 +53,8 @@ public class SqlCeCommand
 	{
 		using (SqliteCommand c = Translated())
 		{
-			int n = c.ExecuteNonQuery();
+			int n;
+			try { n = c.ExecuteNonQuery(); } finally { Release(c); }
 			Done();
 			return n;
 		}
@@ -48,7 +62,8 @@ public class SqlCeCommand
 
 	public SqlCeDataReader ExecuteReader()
 	{
-		SqlCeDataReader r = new SqlCeDataReader(Translated().ExecuteReader());
+		SqliteCommand c = Translated();
+		SqlCeDataReader r = new SqlCeDataReader(c.ExecuteReader(c.Connection != Connection.Db ? CommandBehavior.CloseConnection : CommandBehavior.Default));
 		Done();
 		return r;
 	}
@@ -57,6 +72,7 @@ public class SqlCeCommand
 public class SqlCeDataReader : IDisposable
 {
 	readonly SqliteDataReader R;
+	bool OnRow;
 
 	internal SqlCeDataReader(SqliteDataReader r)
 	{
@@ -65,11 +81,18 @@ public class SqlCeDataReader : IDisposable
 
 	public int FieldCount { get { return R.FieldCount; } }
 	public bool IsClosed { get { return R.IsClosed; } }
-	public int RecordsAffected { get { return R.RecordsAffected; } }
+	// -1 for a SELECT, as SQL Server Compact answers.
+	public int RecordsAffected { get { return R.FieldCount > 0 ? -1 : R.RecordsAffected; } }
 
 	public bool Read()
 	{
-		return R.Read();
+		return OnRow = R.Read();
+	}
+
+	void CheckRow()
+	{
+		if (!OnRow)
+			throw new InvalidOperationException("No data exists for the row/column.");
 	}
 
 	public string GetName(int i)
@@ -79,11 +102,13 @@ public class SqlCeDataReader : IDisposable
 
 	public object GetValue(int i)
 	{
+		CheckRow();
 		return R.GetValue(i);
 	}
 
 	public bool IsDBNull(int i)
 	{
+		CheckRow();
 		return R.IsDBNull(i);
 	}
 
@@ -104,8 +129,9 @@ public class SqlCeDataAdapter
 
 	public int Fill(DataSet dataSet)
 	{
-		using (SqliteDataAdapter a = new SqliteDataAdapter(SelectCommand.Translated()))
-			return a.Fill(dataSet);
+		SqliteCommand c = SelectCommand.Translated();
+		using (SqliteDataAdapter a = new SqliteDataAdapter(c))
+			try { return a.Fill(dataSet); } finally { SelectCommand.Release(c); }
 	}
 }
 }

@@ -9,6 +9,9 @@ using Mono.Data.Sqlite;
 public class SqlCeConnection
 {
 	internal SqliteConnection Db;
+	internal string File;
+	// The transaction that BeginTransaction opened and that is not yet committed or rolled back.
+	internal SqlCeTransaction Active;
 
 	public string ConnectionString { get; set; }
 
@@ -36,7 +39,8 @@ public class SqlCeConnection
 
 	public void Open()
 	{
-		Db = OpenFile(FileOf(ConnectionString));
+		File = FileOf(ConnectionString);
+		Db = OpenFile(File);
 	}
 
 	public void Close()
@@ -46,9 +50,10 @@ public class SqlCeConnection
 		Db = null;
 	}
 
+	// Deferred, so that a command outside the transaction can still write until the transaction does.
 	public SqlCeTransaction BeginTransaction()
 	{
-		return new SqlCeTransaction(Db.BeginTransaction());
+		return Active = new SqlCeTransaction(this, Db.BeginTransaction(IsolationLevel.ReadCommitted));
 	}
 
 	public void ChangeDatabase(string databaseName)
@@ -59,20 +64,24 @@ public class SqlCeConnection
 
 public class SqlCeTransaction
 {
+	readonly SqlCeConnection Connection;
 	readonly SqliteTransaction Tx;
 
-	internal SqlCeTransaction(SqliteTransaction tx)
+	internal SqlCeTransaction(SqlCeConnection connection, SqliteTransaction tx)
 	{
+		Connection = connection;
 		Tx = tx;
 	}
 
 	public void Commit()
 	{
+		Connection.Active = null;
 		Tx.Commit();
 	}
 
 	public void Rollback()
 	{
+		Connection.Active = null;
 		Tx.Rollback();
 	}
 }

@@ -49,6 +49,10 @@ namespace ZENMEZO.Tests
 			SQLServerCE other = new SQLServerCE { DataSource = Path.Combine(Dir, "none.sdf") };
 			Assert.False(other.Connect());
 			Assert.False(File.Exists(other.DataSource));
+			// Not connected: the lookups fail without throwing.
+			Assert.Equal(-1, other.SQLSelectCount("ExportData", ""));
+			Assert.Equal("", other.GetSQLTableStringValue("ExportData", "Id", "1", "FeldValue", ref Rows));
+			Assert.Equal(-1, Rows);
 			Assert.False(DB.CreateSQLDatabase());
 
 			Assert.True(DB.SQLInsert("ExportData", EDataFields, "5,6,'a',GETDATE(),1"));
@@ -63,6 +67,9 @@ namespace ZENMEZO.Tests
 
 			Assert.True(DB.SQLUpdate("ExportData", "FeldValue='e'", "(AuftragId=5) and (FeldId=7)"));
 			Assert.Equal("e", DB.GetSQLTableStringValue("ExportData", "Id", "2", "FeldValue", ref Rows));
+			Assert.Equal(1, Rows);
+			Assert.Equal("", DB.GetSQLTableStringValue("ExportData", "Id", "99", "FeldValue", ref Rows));
+			Assert.Equal(0, Rows);
 			Assert.Equal(6, DB.GetSQLTableIntegerValue("ExportData", "Id", "10", "AuftragId", ref Rows));
 			Assert.True(DB.SQLDelete("ExportData", "AuftragId=5"));
 			Assert.Equal(2, DB.SQLSelectCount("ExportData", ""));
@@ -78,7 +85,7 @@ namespace ZENMEZO.Tests
 			Assert.False(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\ngo\nINSERT INTO Nix VALUES(1)\ngo\n", true));
 			Assert.Contains("Nix", DB.SQLExecStatement);
 			Assert.Equal(0, DB.SQLSelectCount("MData", ""));
-			Assert.True(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\n go \nINSERT INTO MData(AuftragId,FeldId)\nVALUES(1,2)", true));
+			Assert.True(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\n GO \nINSERT INTO MData(AuftragId,FeldId)\nVALUES(1,2)", true));
 			Assert.Equal(2, DB.SQLSelectCount("MData", "AuftragId=1"));
 		}
 
@@ -149,6 +156,11 @@ namespace ZENMEZO.Tests
 			Assert.True(DB.CompactSQLCEDatabase(DB.Password));
 			Assert.True(DB.Connected);
 			Assert.Equal(2, DB.SQLSelectCount("ExportData", ""));
+
+			// A failed compaction reports false and keeps the password.
+			SQLServerCE missing = new SQLServerCE { DataSource = Path.Combine(Dir, "none.sdf"), Password = "pw" };
+			Assert.False(missing.CompactSQLCEDatabase("neu"));
+			Assert.Equal("pw", missing.Password);
 		}
 
 		[Fact]

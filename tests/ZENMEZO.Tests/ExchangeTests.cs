@@ -123,6 +123,15 @@ namespace ZENMEZO.Tests
 				Assert.DoesNotContain("<Id>2</Id>", Sent);
 				Assert.DoesNotContain("<Id>3</Id>", Sent);
 				Assert.Contains("<Id>4</Id>", Sent);
+
+				// Above the size limit (SysData 14) the export is cut before the rows of a later order.
+				Run.App.DB1.SQLUpdate("SysData", "SysValue='0'", "Id=13");
+				Run.App.DB1.SQLUpdate("SysData", "SysValue='" + (Sent.Length / 2) + "'", "Id=14");
+				Run.App.ReadSysData();
+				Run.Click(320);
+				string Reduced = File.ReadAllText(Run.Inbox()[Run.Inbox().Length - 1]);
+				Assert.Contains("<Id>1</Id>", Reduced);
+				Assert.DoesNotContain("<AuftragId>1003</AuftragId>", Reduced);
 			}
 		}
 

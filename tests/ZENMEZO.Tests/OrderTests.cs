@@ -80,6 +80,15 @@ namespace ZENMEZO.Tests
 				ClickItem(List, "Wartung Heizung");
 				Assert.Equal(new[] { 100, 1001 }, new[] { Run.App.CurrentStep, Run.App.Auftrag });
 
+				// A street with an apostrophe: its only order is listed.
+				Run.App.DB1.ExecSQLStatement("UPDATE MAuftrag SET Data2='Rue d''Alsace' WHERE AuftragId=1003");
+				Run.Click(311);
+				Run.Click(315);
+				List = (TouchListDefaultBox)Run.App.CurrentForm.GetControl(651);
+				ClickItem(List, "Rue d'Alsace");
+				ClickItem(List, "Abgasmessung Bäcker");
+				Assert.Equal(new[] { 100, 1003 }, new[] { Run.App.CurrentStep, Run.App.Auftrag });
+
 				Run.Click(311);
 				Run.Click(314);
 				Run.App.CurrentForm.GetControl(201).Text = "1003";
@@ -188,6 +197,9 @@ namespace ZENMEZO.Tests
 				Assert.Equal(100, Run.App.CurrentStep);
 				Assert.Equal("Heizung ok", Run.Text(201));
 				Run.Click(305);
+				// The combo box's stored value is the query's second column; the signature's text has a sign beyond one byte.
+				DB.SQLUpdate("MApplication", "ControlValue='ESQL:mobil:SELECT AuftragBez,AuftragId FROM MAuftrag ORDER BY AuftragId'", "Id=157");
+				DB.SQLUpdate("MApplication", "ControlLabel='Unterschrift €'", "Id=164");
 				Run.Click(313);
 
 				Assert.Equal(120, Run.App.CurrentStep);
@@ -212,9 +224,16 @@ namespace ZENMEZO.Tests
 				Raise(Sign, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
 				Raise(Sign, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0));
 				Raise(Sign, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 40, 30, 0));
+				// A tap at the right edge: its X (scaled 255) must not read as a marker.
+				int Edge = Math.Max(Sign.Width, 255);
+				Raise(Sign, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, Edge, 20, 0));
+				Raise(Sign, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, Edge, 20, 0));
+				string Signum = ((MAppSignumBox)Sign).SignumData.ToString();
+				Assert.StartsWith("FE0202" + string.Concat(System.Linq.Enumerable.Select("Unterschrift ?", c => ((int)c).ToString("X2"))) + "00FF", Signum);
+				Assert.Matches("FF(FD[0-9A-F]{2}){2}$", Signum);
 				Run.Click(305);
 				Assert.Equal(110, Run.App.CurrentStep);
-				string[] Stored = { "22=12,50", "23=abc", "24=Max Monteur", "25=Störung Lüftung Schmidt", "26=1003", "27=Zeile", "28=O", "29=J", "34=15.06.2027 10:30", "80=Unterschrift" };
+				string[] Stored = { "22=12,50", "23=abc", "24=Max Monteur", "25=1002", "26=1003", "27=Zeile", "28=O", "29=J", "34=15.06.2027 10:30", "80=Unterschrift" };
 				foreach (string S in Stored)
 					Assert.Equal(1, DB.SQLSelectCount("MData", "AuftragId=1002 AND FeldId=" + S.Split('=')[0] + " AND FeldValue='" + S.Split('=')[1] + "'"));
 				Assert.Equal(1, DB.SQLSelectCount("ExportData", "AuftragId=1002 AND FeldId=80 AND FeldBlob LIKE 'FE%FF____%'"));
@@ -223,9 +242,21 @@ namespace ZENMEZO.Tests
 				Assert.True(F.GetControl(251).Controls[1].Visible);
 				Assert.Equal("12,50", Run.Text(202));
 				Assert.Equal(0, ((ComboBox)F.GetControl(501)).SelectedIndex);
+				Assert.Equal(1, ((ComboBox)F.GetControl(551)).SelectedIndex);
 				Assert.Equal(2, ((ListView)F.GetControl(601)).SelectedIndices[0]);
 				Assert.True(((RadioButton)F.GetControl(802)).Checked && ((CheckBox)F.GetControl(902)).Checked);
 				Assert.Single(Run.Messages);
+
+				// A list view row may use the group's last number, 650.
+				DB.SQLUpdate("MApplication", "ControlTyp=650", "Id=158");
+				Run.Click(304);
+				Run.Click(313);
+				Assert.Equal(2, ((ListView)F.GetControl(650)).SelectedIndices[0]);
+
+				// A template's next step result placeholder is emptied.
+				Run.App.StepResults.Clear();
+				Run.App.StepResults.Add("a");
+				Assert.Equal("a|", Run.App.GetAppTableValue("%StepResult1%|%StepResult2%", null));
 			}
 		}
 			// The on-screen keyboard opens when the user taps a text field (mouse-down, which focuses it); the
@@ -260,6 +291,8 @@ namespace ZENMEZO.Tests
 				Run.Click(314);
 				Assert.Equal(1, Keyboard(Run, "1003", DialogResult.OK));
 				Assert.Equal("1003", Run.Text(201));
+				// The field takes numbers only (Typ:I): the key to the letters stays off.
+				Assert.False(((Button[,])typeof(MAppInputForm).GetField("BtnArray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Run.App.IForm))[5, 3].Enabled);
 				Assert.False(Run.App.CurrentForm.GetControl(201).Capture);
 				Assert.Equal(1, Keyboard(Run, "1001", DialogResult.Cancel));
 				Assert.Equal("1003", Run.Text(201));
@@ -271,6 +304,8 @@ namespace ZENMEZO.Tests
 				Assert.True(Run.App.SIP.Enabled);
 				Raise(Run.App.CurrentForm.GetControl(201), "OnLostFocus", EventArgs.Empty);
 				Assert.False(Run.App.SIP.Enabled);
+				Raise(Run.App.CurrentForm.GetControl(201), "OnGotFocus", EventArgs.Empty);
+				Assert.True(Run.App.SIP.Enabled);
 			}
 		}
 			// Rules: step 51 without a chosen node takes the first order by name; a required number left empty
