@@ -85,7 +85,7 @@ namespace ZENMEZO.Tests
 			Assert.False(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\ngo\nINSERT INTO Nix VALUES(1)\ngo\n", true));
 			Assert.Contains("Nix", DB.SQLExecStatement);
 			Assert.Equal(0, DB.SQLSelectCount("MData", ""));
-			Assert.True(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\n GO \nINSERT INTO MData(AuftragId,FeldId)\nVALUES(1,2)", true));
+			Assert.True(DB.ExecSQLBatch("INSERT INTO MData(AuftragId,FeldId) VALUES(1,1)\n go \nINSERT INTO MData(AuftragId,FeldId)\nVALUES(1,2)", true));
 			Assert.Equal(2, DB.SQLSelectCount("MData", "AuftragId=1"));
 		}
 

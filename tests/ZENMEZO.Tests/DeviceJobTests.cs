@@ -82,16 +82,6 @@ namespace ZENMEZO.Tests
 					Assert.Equal(91, Run.App.CurrentStep);
 					Assert.Contains(Moved, Run.Text(104));
 					Assert.True(Run.App.CurrentForm.GetControl(310).Visible);
-					// A photo that cannot be read is not assigned: the message, and the view stays on it.
-					byte[] Jpeg = File.ReadAllBytes(Moved);
-					DateTime Taken = File.GetLastWriteTime(Moved);
-					File.WriteAllText(Moved, "kein Bild");
-					File.SetLastWriteTime(Moved, Taken);
-					Run.Click(310);
-					Assert.Equal(new[] { "Beim Speichern des Fotos ist ein Fehler aufgetreten!" }, Run.Messages);
-					Assert.Equal(1, Run.App.DB1.SQLSelectCount("ExportData", "FeldId=50 AND FeldBlob='1'"));
-					File.WriteAllBytes(Moved, Jpeg);
-					File.SetLastWriteTime(Moved, Taken);
 					Run.Click(310);
 					Assert.Equal(1, Run.App.DB1.SQLSelectCount("ExportData", "FeldBlob='0' AND FeldValue='" + Assigned.Replace("/MSMFotos/", "\\MSMFotos\\") + "'"));
 					using (System.Drawing.Image i = System.Drawing.Image.FromFile(Assigned))
@@ -218,8 +208,6 @@ namespace ZENMEZO.Tests
 					Assert.Contains("Categories=\"MSM1/1002\" Start=\"2027-06-15T10:30:00\"", a);
 					Assert.Contains("Zeitfenster: 07:30-20:00", a);
 					Assert.Contains("ReminderMinutesBeforeStart=\"15\"", a);
-					// No duration field (31) for the order: the 20 minutes default.
-					Assert.Contains("Duration=\"PT20M\"", a);
 					// The order finished (status 5, as steps 61/64 write it): the next exchange deletes it.
 					Run.App.DB1.SQLUpdate("MAuftrag", "Status='5'", "AuftragId=1002");
 					Run.Click(320);

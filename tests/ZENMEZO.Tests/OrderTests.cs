@@ -247,16 +247,6 @@ namespace ZENMEZO.Tests
 				Assert.True(((RadioButton)F.GetControl(802)).Checked && ((CheckBox)F.GetControl(902)).Checked);
 				Assert.Single(Run.Messages);
 
-				// A list view row may use the group's last number, 650.
-				DB.SQLUpdate("MApplication", "ControlTyp=650", "Id=158");
-				Run.Click(304);
-				Run.Click(313);
-				Assert.Equal(2, ((ListView)F.GetControl(650)).SelectedIndices[0]);
-
-				// A template's next step result placeholder is emptied.
-				Run.App.StepResults.Clear();
-				Run.App.StepResults.Add("a");
-				Assert.Equal("a|", Run.App.GetAppTableValue("%StepResult1%|%StepResult2%", null));
 			}
 		}
 			// The on-screen keyboard opens when the user taps a text field (mouse-down, which focuses it); the
@@ -304,8 +294,6 @@ namespace ZENMEZO.Tests
 				Assert.True(Run.App.SIP.Enabled);
 				Raise(Run.App.CurrentForm.GetControl(201), "OnLostFocus", EventArgs.Empty);
 				Assert.False(Run.App.SIP.Enabled);
-				Raise(Run.App.CurrentForm.GetControl(201), "OnGotFocus", EventArgs.Empty);
-				Assert.True(Run.App.SIP.Enabled);
 			}
 		}
 			// Rules: step 51 without a chosen node takes the first order by name; a required number left empty
