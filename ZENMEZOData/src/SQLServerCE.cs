@@ -108,9 +108,9 @@ public class SQLServerCE
 	{
 		SqlCeEngine Engine;
 		bool Res = false;
-		bool Connected;
+		bool WasConnected;
 
-		Connected = this.Connected;
+		WasConnected = Connected;
 		DisConnect();
 
 		Engine = new SqlCeEngine(String.Format(ConnectionStringFormat,DataSource,Password));
@@ -124,7 +124,7 @@ public class SQLServerCE
 		{
 			SetSQLErrorMsg(E.Message);
 		}
-		if (Connected)
+		if (WasConnected)
 		  Res = Connect() && Res;
 		Engine.Dispose();
 		return Res;
@@ -182,8 +182,7 @@ public class SQLServerCE
 
 	public bool ExecSQLServer(ref SqlCeDataReader ResultSet)
 	{
-		bool Res = ExecSQL(ref ResultSet);
-		return Res;
+		return ExecSQL(ref ResultSet);
 	}
 
 	public bool ExecSQLStatement(string Statement)
@@ -250,10 +249,10 @@ public class SQLServerCE
 	{
 		 bool Res;
 		 int i;
-		 string TmpStr;
-		 ArrayList Strl = new ArrayList();
+		 string Statement;
+		 ArrayList Lines = new ArrayList();
 
-		TmpStr = "";
+		Statement = "";
 		if (WithTransaction)
 		{
 			Res = BeginTransaction();
@@ -264,30 +263,30 @@ public class SQLServerCE
 		}
 		try
 		{
-			Strl.AddRange(BatchStatements.Split('\n'));
+			Lines.AddRange(BatchStatements.Split('\n'));
 			i = 0;
-			while (Res && (i < Strl.Count))
+			while (Res && (i < Lines.Count))
 			{
-				if (Strl[i].ToString().Trim().ToLower() == "go")
+				if (Lines[i].ToString().Trim().ToLower() == "go")
 				{
-					Res = ExecSQLStatement(TmpStr.Trim());
+					Res = ExecSQLStatement(Statement.Trim());
 					if (Res)
 					{
-						TmpStr = "";
+						Statement = "";
 					}
 				}
 				else
 				{
-					TmpStr = TmpStr + Strl[i].ToString().Trim() + "\n";
+					Statement = Statement + Lines[i].ToString().Trim() + "\n";
 				}
 				i++;
 			}
-			TmpStr = TmpStr.Trim();
+			Statement = Statement.Trim();
 			if (Res)
 			{
-			    if (TmpStr != "")
+			    if (Statement != "")
 			    {
-			       Res = ExecSQLStatement(TmpStr);
+			       Res = ExecSQLStatement(Statement);
 			    }
 			}
 		}
@@ -306,9 +305,9 @@ public class SQLServerCE
 		{
 			if (WithTransaction)
 			{
-				TmpStr = SQLExecStatement;
+				Statement = SQLExecStatement;
 				RollbackTransaction();
-				SQLExecStatement = TmpStr;
+				SQLExecStatement = Statement;
 			}
 		}
 		return Res;
@@ -368,8 +367,7 @@ public class SQLServerCE
 		{
 			SQLExecStatement = SQLExecStatement + " ORDER BY " + Order;
 		}
-        bool Result = ExecSQL(ref ResultSet);
-        return Result;
+        return ExecSQL(ref ResultSet);
 	} // SQLSelect
 
 	public bool SQLInsert(string TabName, string Fields, string NewValues)
@@ -459,7 +457,6 @@ public class SQLServerCE
 	{
 		string Result = "";
 
-		Result = "";
 		if (GetSQLTableValueSet(TableName, IdField, IdValue, ValueField))
 		{
 			Rows = 0;
@@ -498,28 +495,25 @@ public class SQLServerCE
 
 	public string GetSQLTableDateTimeValue(string TableName, string IdField, string IdValue, string ValueField, ref int Rows)
 	{
-		string Result;
-
-		Result = GetSQLTableStringValue(TableName, IdField, IdValue, SQLUtilsCE.SQLDateTimeSelectString(ValueField), ref Rows);
-		return Result;
+		return GetSQLTableStringValue(TableName, IdField, IdValue, SQLUtilsCE.SQLDateTimeSelectString(ValueField), ref Rows);
 
 	} // GetSQLTableDateTimeValue
 
 	public string GetIdentityValue()
 	{
 		string Result;
-		SqlCeDataReader QTmp = null;
+		SqlCeDataReader QIdentity = null;
 
 		Result = "null";
 		string LastIdentifier = GetIdentityBefehl();
 		if (LastIdentifier != "")
 		{
-			if (SQLSelect(LastIdentifier, "", "", "", ref QTmp) && QTmp.Read())
+			if (SQLSelect(LastIdentifier, "", "", "", ref QIdentity) && QIdentity.Read())
 			{
-				Result = SysUtils.IntToStr(SQLUtilsCE.GetQueryResultInt(QTmp, 1));
+				Result = SysUtils.IntToStr(SQLUtilsCE.GetQueryResultInt(QIdentity, 1));
 			}
-			if (QTmp != null)
-				QTmp.Close();
+			if (QIdentity != null)
+				QIdentity.Close();
 		}
 		return Result;
 	}

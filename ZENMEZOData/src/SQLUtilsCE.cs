@@ -92,8 +92,7 @@ public static class SQLUtilsCE
 
 	public static int GetQueryColumns(this SqlCeDataReader Q)
 	{
-		int Result = Q.FieldCount;
-		return Result;
+		return Q.FieldCount;
 	}
 
 	public static string GetQueryResultColName(SqlCeDataReader Q, int Spalte)
@@ -143,31 +142,22 @@ public static class SQLUtilsCE
 
 	public static string SQLDateSelectString(string FieldName)
 	{
-		string Result = "CONVERT(nchar(10)," + FieldName + ",104)";
-		return Result;
+		return "CONVERT(nchar(10)," + FieldName + ",104)";
 	}
 
 	public static string SQLTimeSelectString(string FieldName)
 	{
-		string Result = "CONVERT(nchar(5)," + FieldName + ",108)";
-		return Result;
+		return "CONVERT(nchar(5)," + FieldName + ",108)";
 	}
 
 	public static string SQLDateTimeSelectString(string FieldName)
 	{
-		string Result = "";
-		Result = "CONVERT(nchar(10)," + FieldName + ",104)+' '+CONVERT(nchar(5)," + FieldName + ",108)";
-		return Result;
+		return "CONVERT(nchar(10)," + FieldName + ",104)+' '+CONVERT(nchar(5)," + FieldName + ",108)";
 	}
 
 	public static string ReplaceSQLChar(string AscNr)
 	{
-		string Ret;
-		string S;
-
-		S = "+NCHAR(" + AscNr + ")+";
-		Ret = SysUtils.HKString(S);
-		return Ret;
+		return SysUtils.HKString("+NCHAR(" + AscNr + ")+");
 	} // ReplaceSQLChar
 
 	public static string SQLHKString(this string Str)
