@@ -1,4 +1,4 @@
-// Replaces the transfer portal the programs exchange their data with over HTTP (MAppCommon.3.cs:
+// Replaces the transfer portal the programs exchange their data with over HTTP (MAppCommon.DataExchange.cs:
 // DataExchangeHTTP, AutoTransferHTTP, GPSTransferHTTP). Call: MSMTransfer PORT DATAFOLDER
 // It serves the files of DATAFOLDER/<parameter>/, compressed as the program expects them, and keeps
 // what the devices send in DATAFOLDER/<parameter>/inbox/ and gps.log. Ends with the process (Ctrl+C).
