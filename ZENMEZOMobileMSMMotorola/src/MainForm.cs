@@ -127,7 +127,7 @@ namespace ZENMEZO.Mobile.MSMMotorola
 
         public override void CreateFoto(int Mode)
         {
-            Visible = ((MAppObject.DeviceProperties & 32) != 0);
+            Visible = ((MAppObject.DeviceProperties & MAppConst.DeviceProperties.MultiThread) != 0);
             
             Cursor.Current = Cursors.Default;
             Cursor.Hide();

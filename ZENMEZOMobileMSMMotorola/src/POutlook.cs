@@ -9,12 +9,9 @@ namespace ZENMEZO.Mobile.MSMMotorola
 
         public AppointmentCollection GetAppointments(String key, String value)
         {
-            AppointmentCollection XAppointments;
-
             // The filter has the form [key] = "value", e.g. [Categories] = "MSM7/42"; the
             // collection holds only matching calendar items.
-            XAppointments = AOutlookSession.Appointments.Items.Restrict(String.Format("[{0}] = \"{1}\"", key, value));
-            return XAppointments;
+            return AOutlookSession.Appointments.Items.Restrict(String.Format("[{0}] = \"{1}\"", key, value));
         }
 
         public Appointment GetAppointment(String Categorie)
@@ -37,16 +34,16 @@ namespace ZENMEZO.Mobile.MSMMotorola
         /// </summary>
         public Appointment CreateAppointment(String Categorie)
         {
-            Microsoft.WindowsMobile.PocketOutlook.Appointment XAppointment;
+            Appointment XAppointment;
 
-            XAppointment = (Microsoft.WindowsMobile.PocketOutlook.Appointment)AOutlookSession.Appointments.Items.AddNew();
+            XAppointment = AOutlookSession.Appointments.Items.AddNew();
             XAppointment.Categories = Categorie;
             return XAppointment;
         }
 
         public Appointment CreateAppointment(String Subject, String Categorie)
         {
-            Microsoft.WindowsMobile.PocketOutlook.Appointment XAppointment = CreateAppointment(Categorie);
+            Appointment XAppointment = CreateAppointment(Categorie);
 
             XAppointment.Subject = Subject;
             XAppointment.Update();
@@ -58,12 +55,12 @@ namespace ZENMEZO.Mobile.MSMMotorola
         /// </summary>
         public void ChangeAppointment(Appointment AAppointment, String Subject, String Body, String Location, DateTime Beginn, int Dauer)
         {
-            (AAppointment as Appointment).Subject = Subject;
-            (AAppointment as Appointment).Body = Body;
-            (AAppointment as Appointment).Location = Location;
-            (AAppointment as Appointment).Start = Beginn;
-            (AAppointment as Appointment).Duration = new TimeSpan(0, Dauer, 0);
-            (AAppointment as Appointment).Update();
+            AAppointment.Subject = Subject;
+            AAppointment.Body = Body;
+            AAppointment.Location = Location;
+            AAppointment.Start = Beginn;
+            AAppointment.Duration = new TimeSpan(0, Dauer, 0);
+            AAppointment.Update();
         }
 
         public void DeleteAppointment(Appointment AAppointment)
