@@ -60,20 +60,20 @@ namespace ZENMEZO.Mobile.MSMMotorola
                 MAppObject.DBDataPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\";
                 if (File.Exists(MAppObject.DBDataPath + StartFile))
                 {
-                    String Tag = "DBDataPath=";
-                    StreamReader MainObj = new StreamReader(MAppObject.DBDataPath + StartFile);
+                    String Key = "DBDataPath=";
+                    StreamReader INIFile = new StreamReader(MAppObject.DBDataPath + StartFile);
                     String Zeile;
 
                     // Every line starting with DBDataPath= overrides the folder, so the last one
                     // wins. The rest of the line is taken verbatim.
-                    while ((Zeile = MainObj.ReadLine()) != null)
+                    while ((Zeile = INIFile.ReadLine()) != null)
                     {
-                        if (Zeile.IndexOf(Tag) == 0)
+                        if (Zeile.IndexOf(Key) == 0)
                         {
-                            MAppObject.DBDataPath = Zeile.Substring(Tag.Length);
+                            MAppObject.DBDataPath = Zeile.Substring(Key.Length);
                         }
                     }
-                    MainObj.Close();
+                    INIFile.Close();
                 }
 
                 // Created before MAppRun so the core finds a photo result object from the start.
