@@ -51,16 +51,16 @@ namespace ZENMEZO.Mobile.MSMWM6
                 MAppObject.DBDataPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\";
                 if ( File.Exists ( MAppObject.DBDataPath + INIFileName ) )
                 {
-                    string path = "DBDataPath=";
+                    string Key = "DBDataPath=";
                     StreamReader INIFile = new StreamReader(MAppObject.DBDataPath + INIFileName);
                     String Zeile;
                     while ((Zeile = INIFile.ReadLine()) != null)
                     {
                         // Only lines that begin exactly with "DBDataPath=" count, and the last one
                         // wins. The value is used as is, so it must end with its own backslash.
-                        if (Zeile.IndexOf(path) == 0)
+                        if (Zeile.IndexOf(Key) == 0)
                         {
-                            MAppObject.DBDataPath = Zeile.Substring(path.Length);
+                            MAppObject.DBDataPath = Zeile.Substring(Key.Length);
                         }
                     }
                     INIFile.Close();
