@@ -250,9 +250,7 @@ namespace ZENMEZO.Mobile
             }
             else
             {
-                // Start+1-1 is just Start, so the text from the caret onward is kept and AChar is
-                // inserted at the caret.
-                InputBox.Text = InputBox.Text.Substring(0, Start) + AChar + InputBox.Text.Substring(Start + 1 - 1, InputBox.Text.Length - Start);
+                InputBox.Text = InputBox.Text.Substring(0, Start) + AChar + InputBox.Text.Substring(Start, InputBox.Text.Length - Start);
                 InputBox.Select(Start + 1, 0);
             } // if (AChar == "")
         }
