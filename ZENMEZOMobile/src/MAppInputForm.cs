@@ -258,7 +258,7 @@ namespace ZENMEZO.Mobile
         public void SetControlText()
         {
             int I;
-            int Res = 0;
+            int Restriction = 0;
             // The headline is shown only when maximised. Otherwise its height is removed from
             // every vertical position.
             HeadlinePanel.Visible = WindowState == FormWindowState.Maximized;
@@ -276,29 +276,29 @@ namespace ZENMEZO.Mobile
                 string TypStr = SysUtils.Copy(ValidationStr, 5, 1);
                 if (TypStr == "D") //Datumswert
                 {
-                    Res = 1;
+                    Restriction = 1;
                 }
                 else if (TypStr == "N") //NumerischeOperation
                 {
-                    Res = 2;
+                    Restriction = 2;
                 }
                 else if (TypStr == "I")
                 {
-                    Res = 3;
+                    Restriction = 3;
                 }
                 else if (TypStr == "C" && Modus > 2) //Character
                 {
                     Modus = 1;
                 }
             }
-            if (Res > 0 || SysUtils.Copy(ValidationStr, 1, 5) == "Typ:Z")
+            if (Restriction > 0 || SysUtils.Copy(ValidationStr, 1, 5) == "Typ:Z")
             {
                 Modus = 3;
             }
             try
             {
                 // The key at code 64 toggles between the letter and number layouts. It is disabled
-                // whenever Res is above 0, so restricted fields cannot leave the number layout.
+                // whenever Restriction is above 0, so restricted fields cannot leave the number layout.
                 Btn = BtnArray[5, 3];
                 Btn.Enabled = true;
                 if (Modus == 1 || Modus == 2) // Buchstaben
@@ -309,7 +309,7 @@ namespace ZENMEZO.Mobile
                 {
                     Btn.Text = BuchstabenLabel;
                 }
-                Btn.Enabled = Res == 0;
+                Btn.Enabled = Restriction == 0;
                 for (int Row = 1; Row <= 6; Row++)
                 {
                     for (int Column = 1; Column <= 6; Column++)
@@ -420,7 +420,7 @@ namespace ZENMEZO.Mobile
                             // With a restriction active, symbol keys and the layout key at 64
                             // are disabled. Code 42 stays enabled only for N. Codes 43, 44 and
                             // the space bar at 53 stay enabled only for D.
-                            if (Res > 0)
+                            if (Restriction > 0)
                             {
                                 I = Row * 10 + Column;
                                 if (I == 14 | I == 15 | I == 16 | I == 24 | I == 25 | I == 26 | I == 34 | I == 35 | I == 45 | I == 46 | I == 51 | I == 52 | I == 64)
@@ -429,11 +429,11 @@ namespace ZENMEZO.Mobile
                                 }
                                 else if (I == 42)
                                 {
-                                    Btn.Enabled = Res == 2;
+                                    Btn.Enabled = Restriction == 2;
                                 }
                                 else if (I == 43 | I == 44 | I == 53)
                                 {
-                                    Btn.Enabled = Res == 1;
+                                    Btn.Enabled = Restriction == 1;
                                 }
                                 else
                                 {
