@@ -90,16 +90,16 @@ namespace ZENMEZO.Mobile
             {
                 // With a factor of 0.5, X = 300 becomes 150, which is written as "96".
                 // Convert.ToInt32 rounds half to even.
-                int resn = Convert.ToInt32(X * StretchFaktor);
-                if (resn >= 0 & resn < 256)
+                int scaledX = Convert.ToInt32(X * StretchFaktor);
+                if (scaledX >= 0 & scaledX < 256)
                 {
-                    if (resn > 253)
-                        resn = 253;
-                    int res = Convert.ToInt32(Y * StretchFaktor);
-                    if (res >= 0 & res < 256)
+                    if (scaledX > 253)
+                        scaledX = 253;
+                    int scaledY = Convert.ToInt32(Y * StretchFaktor);
+                    if (scaledY >= 0 & scaledY < 256)
                     {
-                        SignumData.Append(SysUtils.ByteToHexStr(Convert.ToByte(resn)));
-                        SignumData.Append(SysUtils.ByteToHexStr(Convert.ToByte(res)));
+                        SignumData.Append(SysUtils.ByteToHexStr(Convert.ToByte(scaledX)));
+                        SignumData.Append(SysUtils.ByteToHexStr(Convert.ToByte(scaledY)));
                     }
                 }
             }
@@ -156,11 +156,11 @@ namespace ZENMEZO.Mobile
                 SignumData.Append(NewTextTrenner);
                 SignumData.Append(SysUtils.ByteToHexStr(X));
                 SignumData.Append(SysUtils.ByteToHexStr(Y));
-                byte Res;
+                byte CharByte;
                 for (int I = 1; I <= AText.Length; I++)
                 {
-                    Res = AText[I - 1] > 255 ? (byte)'?' : Convert.ToByte(AText[I - 1]);
-                    SignumData.Append(SysUtils.ByteToHexStr(Res));
+                    CharByte = AText[I - 1] > 255 ? (byte)'?' : Convert.ToByte(AText[I - 1]);
+                    SignumData.Append(SysUtils.ByteToHexStr(CharByte));
                 }
                 SignumData.Append(EndTextTrenner);
                 // Only a full repaint replays text blocks, so a full redraw is forced here.
@@ -280,7 +280,7 @@ namespace ZENMEZO.Mobile
         {
             int I = 0;
             int Len = SignumData.Length;
-            string noStr = "";
+            string text = "";
             try
             {
                 if (RefreshAll)
@@ -295,12 +295,12 @@ namespace ZENMEZO.Mobile
                     while (I < Len - 2)
                     {
                         int mode;
-                        string typeStr = SignumData.ToString(I, 2);
-                        if (typeStr == NewLineTrenner)
+                        string token = SignumData.ToString(I, 2);
+                        if (token == NewLineTrenner)
                         {
                             mode = 1;
                         }
-                        else if (typeStr == NewTextTrenner)
+                        else if (token == NewTextTrenner)
                         {
                             mode = 2;
                         }
@@ -328,13 +328,13 @@ namespace ZENMEZO.Mobile
                         else if (mode == 2)
                         {
                             SetPoint(ref I);
-                            noStr = "";
-                            typeStr = "";
+                            text = "";
+                            token = "";
                             while (I < Len - 2)
                             {
-                                typeStr = SignumData.ToString(I, 2);
+                                token = SignumData.ToString(I, 2);
                                 I = I + 2;
-                                if (typeStr == EndTextTrenner)
+                                if (token == EndTextTrenner)
                                 {
                                     break;
                                 }
@@ -342,12 +342,12 @@ namespace ZENMEZO.Mobile
                                 {
                                     // Each text token is one byte turned back into one character,
                                     // mirroring SetText.
-                                    noStr = noStr + Convert.ToString(Convert.ToChar(SysUtils.HexStrToInt(typeStr)));
+                                    text = text + Convert.ToString(Convert.ToChar(SysUtils.HexStrToInt(token)));
                                 }
                             }
                             // AFont has to be assigned by the owner before any text block is
                             // drawn.
-                            e.Graphics.DrawString(noStr, AFont, ABrush, Point2.X, Point2.Y);
+                            e.Graphics.DrawString(text, AFont, ABrush, Point2.X, Point2.Y);
                         }
                     } // while
                 }
