@@ -329,7 +329,6 @@ namespace ZENMEZO.Mobile
                         {
                             SetPoint(ref I);
                             text = "";
-                            token = "";
                             while (I < Len - 2)
                             {
                                 token = SignumData.ToString(I, 2);
