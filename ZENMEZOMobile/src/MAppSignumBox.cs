@@ -359,5 +359,5 @@ namespace ZENMEZO.Mobile
             {
             }
         }
-    } // class public class MAppSignumBox : Panel
+    } // class MAppSignumBox : Panel
 } // namespace
