@@ -923,7 +923,7 @@ namespace ZENMEZO.Mobile
       string TextStr = string.Empty;
       int L,T,W,H,FSize;
       int CTyp = 0;
-      int AControl, FColor, Align, Style;
+      int CTypGroup, FColor, Align, ParentCTyp;
       System.Windows.Forms.Control C;
       MAppButton Btn = null;
       System.Windows.Forms.PictureBox Img = null;
@@ -936,14 +936,14 @@ namespace ZENMEZO.Mobile
         CTyp = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 5);
         if (CTyp > 0)
         {
-          // AControl is the CTyp group: 305 gives 3 (button) and 1321 gives 13.
-          AControl  = CTyp / 100;
+          // The CTyp group: 305 gives 3 (button) and 1321 gives 13.
+          CTypGroup  = CTyp / 100;
         }
         else
         {
-          AControl  = -1;
+          CTypGroup  = -1;
         }
-        Style = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 6);
+        ParentCTyp = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 6);
         Sql = SQLUtilsCE.GetQueryResultString(MAppObject.QAppForm, 7);
         L = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 9);
         T = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 10);
@@ -957,7 +957,7 @@ namespace ZENMEZO.Mobile
         ControlValues = new ArrayList();
         // Groups 5, 6 and 11 skip text parsing. Combo boxes and lists read column 8 as their item
         // source further down, and group 11 rows are actions.
-        if ((AControl != 5)  && (AControl != 6) && (AControl != 11))
+        if ((CTypGroup != 5)  && (CTypGroup != 6) && (CTypGroup != 11))
         {    
           TextStr = MAppObject.GetAppTableValue(TextStr, null);
           if (TextStr.IndexOf("|") >= 0)
@@ -1016,14 +1016,14 @@ namespace ZENMEZO.Mobile
         } 
         // Groups 0 to 19 except 11 are built. Group 14 adds a touch list item rather than a
         // control.
-        if ((AControl >= 0) && (AControl <= 19) && (AControl != 11))
+        if ((CTypGroup >= 0) && (CTypGroup <= 19) && (CTypGroup != 11))
         {
-          if (AControl != 14)
+          if (CTypGroup != 14)
           {
             C = GetControl(CTyp, true);
             C.Enabled = true;
             TagValues = (C.Tag as ArrayList);
-            if (AControl == 0) //Formulare
+            if (CTypGroup == 0) //Formulare
             {
               if (CTyp == 1) //Hauptform
               {
@@ -1051,10 +1051,10 @@ namespace ZENMEZO.Mobile
                   WindowState = System.Windows.Forms.FormWindowState.Normal;
               }
             }
-            // A Style of 400 to 499 or 1000 to 1098 names the panel that hosts the control.
-            if (((Style >= 400) && (Style < 500)) || ((Style >= 1000) && (Style < 1099)))
+            // A ParentCTyp of 400 to 499 or 1000 to 1098 names the panel that hosts the control.
+            if (((ParentCTyp >= 400) && (ParentCTyp < 500)) || ((ParentCTyp >= 1000) && (ParentCTyp < 1099)))
             {
-              C.Parent = GetControl(Style);
+              C.Parent = GetControl(ParentCTyp);
               C.Parent.Visible = true;
             }
             else if (CTyp > 1)
@@ -1140,7 +1140,7 @@ namespace ZENMEZO.Mobile
               }
             }
             // The given form size is the client area, excluding the border.
-            if ((AControl == 0) && (W >= 0) && (H >= 0)) //Formulare Anpassung der Größe
+            if ((CTypGroup == 0) && (W >= 0) && (H >= 0)) //Formulare Anpassung der Größe
             {
               C.ClientSize = new System.Drawing.Size(C.Width, C.Height);
             }
@@ -1274,7 +1274,7 @@ namespace ZENMEZO.Mobile
               {
                 (C as MAppSignumBox).AFont = GetFont(this, FSize);
               }
-              else if (AControl != 4)
+              else if (CTypGroup != 4)
               {
                 try
                 {
@@ -1289,7 +1289,7 @@ namespace ZENMEZO.Mobile
             {
               // The colour is the background for forms, panels, group 6 lists and group 10 panels,
               // except list view 601 and the signum box. Other controls get it as text colour.
-              if ((CTyp != 601) && (CTyp != 1099) && ((AControl == 0) || (AControl == 4) || (AControl == 6) || (AControl == 10)))
+              if ((CTyp != 601) && (CTyp != 1099) && ((CTypGroup == 0) || (CTypGroup == 4) || (CTypGroup == 6) || (CTypGroup == 10)))
               {
                 C.BackColor = GetColor(FColor);
               }
@@ -1302,7 +1302,7 @@ namespace ZENMEZO.Mobile
                 C.ForeColor = GetColor(FColor);
               }
             }
-            if (AControl == 1) // Label
+            if (CTypGroup == 1) // Label
             {
               // The line height is FSize * 2 * ScreenFaktor, so 9 and 2 give 36.
               if (C is TouchTextReader)
@@ -1333,7 +1333,7 @@ namespace ZENMEZO.Mobile
                 C.ForeColor = GetColor(ZENMEZO.Common.SysUtils.StrToIntDef(ControlValues[1].ToString(), 0));
               }
             }
-            else if ((AControl == 2) || (AControl == 7)) // TextBox
+            else if ((CTypGroup == 2) || (CTypGroup == 7)) // TextBox
             {
               System.Windows.Forms.TextBox TxtBox = null;
               if (C is System.Windows.Forms.TextBox)
@@ -1347,7 +1347,7 @@ namespace ZENMEZO.Mobile
               if (TxtBox != null)
               {
                 // Group 2 is single-line and group 7 multiline.
-                TxtBox.Multiline = (AControl == 7);
+                TxtBox.Multiline = (CTypGroup == 7);
                 switch (Align)
                 {
                     case 1:
@@ -1360,7 +1360,7 @@ namespace ZENMEZO.Mobile
                         TxtBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
                         break;
                 }
-                if (AControl == 2)
+                if (CTypGroup == 2)
                 {
                     TxtBox.ScrollBars = System.Windows.Forms.ScrollBars.None;
                 }
@@ -1371,7 +1371,7 @@ namespace ZENMEZO.Mobile
                 TxtBox.MaxLength = MAppObject.GetMaxTextBoxLength(Qry);
               }
             }
-            else if (AControl == 3) // Button
+            else if (CTypGroup == 3) // Button
             {
               if (CTyp == 304)
               {
@@ -1383,14 +1383,14 @@ namespace ZENMEZO.Mobile
                 C.ForeColor = GetColor(ZENMEZO.Common.SysUtils.StrToIntDef(ControlValues[1].ToString(), 0));
               }
             }
-            else if (AControl == 5) // ComboBox
+            else if (CTypGroup == 5) // ComboBox
             {
               (C as System.Windows.Forms.ComboBox).Items.Clear();
               (C as System.Windows.Forms.ComboBox).Text = "";
               // TextStr is replaced by the query result, which later lands in tag position 2.
               TextStr = MAppObject.GetAppTableValue(SQLUtilsCE.GetQueryResultString(MAppObject.QAppForm, 8), (C as System.Windows.Forms.ComboBox).Items);
             }
-            else if (AControl == 6) // List
+            else if (CTypGroup == 6) // List
             {
               if (CTyp > 650)
               {
@@ -1437,7 +1437,7 @@ namespace ZENMEZO.Mobile
                 (C as System.Windows.Forms.ListView).Columns[0].Width = -1;
               }
             }
-            else if ((AControl == 13) && (CTyp >= 1320) && (CTyp < 1330)) // Treeview
+            else if ((CTypGroup == 13) && (CTyp >= 1320) && (CTyp < 1330)) // Treeview
             {
               // Only tree 1321 is built here.
               int N = CTyp - 1320;
@@ -1471,11 +1471,11 @@ namespace ZENMEZO.Mobile
           }
 
           // For group 14 rows, column 20 holds the item CTyp, whose hundreds select the item kind.
-          // Style is the CTyp of the touch list, and "H" rows are skipped.
-          if ((AControl == 14) && (ControlValues[0].ToString() != "H")) // TouchListItem
+          // ParentCTyp is the CTyp of the touch list, and "H" rows are skipped.
+          if ((CTypGroup == 14) && (ControlValues[0].ToString() != "H")) // TouchListItem
           {
             CTyp = SQLUtilsCE.GetQueryResultInt(MAppObject.QAppForm, 20);
-            TL = GetControl(Style) as ZENMEZO.Common.TouchControls.TouchListDefaultBox;
+            TL = GetControl(ParentCTyp) as ZENMEZO.Common.TouchControls.TouchListDefaultBox;
             TouchListItem TLItem = null;
             switch (CTyp / 100)
             {
