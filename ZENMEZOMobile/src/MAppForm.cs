@@ -95,7 +95,7 @@ namespace ZENMEZO.Mobile
     private void MAppForm_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
     {
       TouchListDefaultBox TL = null;
-      System.EventArgs E = new EventArgs();
+      System.EventArgs Args = new EventArgs();
       int CTyp;
       // Touch list 651 is consulted only while visible.
       if ((GetControl(651).Visible) && (GetControl(651) is TouchListDefaultBox))
@@ -108,15 +108,15 @@ namespace ZENMEZO.Mobile
       {
         if (sender is MAppButton)
         {
-          MAppButton_Click(sender, E);
+          MAppButton_Click(sender, Args);
         }
         else if (GetControl(310).Visible)
         {
-          MAppButton_Click(GetControl(310) as MAppButton, E);
+          MAppButton_Click(GetControl(310) as MAppButton, Args);
         }
         else if (GetControl(305).Visible)
         {
-          MAppButton_Click(GetControl(305) as MAppButton, E);
+          MAppButton_Click(GetControl(305) as MAppButton, Args);
         }
         else if (TL != null)
         {
@@ -139,11 +139,11 @@ namespace ZENMEZO.Mobile
       {
         if (GetControl(311).Visible)
         {
-          MAppButton_Click(GetControl(311) as MAppButton, E);
+          MAppButton_Click(GetControl(311) as MAppButton, Args);
         }
         else if (GetControl(304).Visible)
         {
-          MAppButton_Click(GetControl(304) as MAppButton, E);
+          MAppButton_Click(GetControl(304) as MAppButton, Args);
         }
         else if (TL != null)
         {
