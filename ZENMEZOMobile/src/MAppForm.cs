@@ -1307,7 +1307,7 @@ namespace ZENMEZO.Mobile
               // The line height is FSize * 2 * ScreenFaktor, so 9 and 2 give 36.
               if (C is TouchTextReader)
               {
-                (C as TouchTextReader).BackColor = ((TouchTextReader)C).Parent.BackColor;
+                (C as TouchTextReader).BackColor = C.Parent.BackColor;
                 (C as TouchTextReader).LineHeight = Convert.ToInt32(FSize * 2 * ScreenFaktor);
               }
               else
@@ -1970,8 +1970,8 @@ namespace ZENMEZO.Mobile
       // it.
       System.Windows.Forms.Label LabelControl = GetControl(101) as System.Windows.Forms.Label;
       LabelControl.Left = 15;
-      LabelControl.Width = (int)(Width - 30);
-      LabelControl.Top = (int)(Height / 4);
+      LabelControl.Width = Width - 30;
+      LabelControl.Top = Height / 4;
       LabelControl.Height = (int)(50 * ScreenFaktor); 
       LabelControl.TextAlign = System.Drawing.ContentAlignment.TopCenter;
       LabelControl.Font = GetFont(LabelControl, 9, (byte) 0);
