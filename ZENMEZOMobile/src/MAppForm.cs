@@ -1439,9 +1439,7 @@ namespace ZENMEZO.Mobile
             }
             else if ((CTypGroup == 13) && (CTyp >= 1320) && (CTyp < 1330)) // Treeview
             {
-              // Only tree 1321 is built here.
-              int N = CTyp - 1320;
-              if (N == 1)
+              if (CTyp == 1321)
               {
                 (C as System.Windows.Forms.TreeView).Nodes.Clear();
                 (C as System.Windows.Forms.TreeView).SelectedNode = null;
