@@ -1132,7 +1132,7 @@ namespace ZENMEZO.Mobile
                             }
                             else
                                 (TLItem as TouchListDefaultItem).LeftIcon = null;
-                            (TLItem as TouchListDefaultItem).ShowLeftIcon = !((TLItem as TouchListDefaultItem).LeftIcon == null);
+                            (TLItem as TouchListDefaultItem).ShowLeftIcon = (TLItem as TouchListDefaultItem).LeftIcon != null;
                             if (ColorValue > -1)
                             {
                                 System.Drawing.Color BGColor = GetColor(ColorValue);

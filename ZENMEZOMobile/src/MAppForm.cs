@@ -1557,7 +1557,7 @@ namespace ZENMEZO.Mobile
               {
                 (TLItem as TouchListDefaultItem).LeftIcon = null;
               }
-              (TLItem as TouchListDefaultItem).ShowLeftIcon = !((TLItem as TouchListDefaultItem).LeftIcon == null);      
+              (TLItem as TouchListDefaultItem).ShowLeftIcon = (TLItem as TouchListDefaultItem).LeftIcon != null;      
               if (FColor > -1)
               {
                 // One colour for all four backgrounds, so selection keeps the background.
