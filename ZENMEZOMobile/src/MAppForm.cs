@@ -1794,7 +1794,7 @@ namespace ZENMEZO.Mobile
                 TL.AnimationModus = 30; // Animationstil zurück
                 break;
               case 309 : 
-                TL.AnimationModus = 00; // Animationstyp zur Mitte, langsam
+                TL.AnimationModus = 0; // Animationstyp zur Mitte, langsam
                 break;
               case 311: 
                 TL.AnimationModus = 10; // Animationstyp zurück
