@@ -403,7 +403,6 @@ namespace ZENMEZO.Mobile
           });
           return;
         }
-        CanCallIForm = true;
       }
     }
 
