@@ -666,11 +666,11 @@ namespace ZENMEZO.Mobile
     {
       MAppForm AMAppForm;
       AMAppForm = this;
-      for (System.Windows.Forms.Control Parent = C.Parent; Parent != null; Parent = Parent.Parent) 
+      for (System.Windows.Forms.Control AParent = C.Parent; AParent != null; AParent = AParent.Parent) 
       {
-        if (Parent is MAppForm)
+        if (AParent is MAppForm)
         {
-          AMAppForm = Parent as MAppForm;
+          AMAppForm = AParent as MAppForm;
           break;
         }      
       }
