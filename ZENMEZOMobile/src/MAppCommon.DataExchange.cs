@@ -223,21 +223,21 @@ namespace ZENMEZO.Mobile
 
     public bool ExecControlValue(int BtnTyp)
     { bool qResult = true;
-      bool isconst = true;
+      bool valid = true;
       bool ValDefined = true;
-      bool execsql;
+      bool useOffset;
       int Feldid;
       int Steptyp = QAppForm.GetQueryResultInt(5)/100;
 
       if (Steptyp == 14)
         Steptyp = QAppForm.GetQueryResultInt(20)/100;
-      string s = GetControlValue(BtnTyp, ref isconst);
+      string s = GetControlValue(BtnTyp, ref valid);
       string condstr;
       string HK = SysUtils.HKString("1");
       Feldid = QAppForm.GetQueryResultInt(15);
 
       if (Feldid == 14)
-      { if (isconst)
+      { if (valid)
           FieldIdOffset = SysUtils.StrToIntDef(s, 0);
         if (FieldIdOffset > 99)
           FieldIdOffset = 99;
@@ -246,21 +246,21 @@ namespace ZENMEZO.Mobile
       { if ((Feldid >= 2600 && Feldid <= 2999) || (Feldid >= 6100 && Feldid <= 6899) ||
             (Feldid >= 7100 && Feldid <= 7999) || (Feldid >= 8200 && Feldid <= 8899) ||
             (Feldid >= 10000 && Feldid <= 10999))
-          execsql = true;
+          useOffset = true;
         else
-          execsql = false;
+          useOffset = false;
 
-        if (execsql && FieldIdOffset > 0)
+        if (useOffset && FieldIdOffset > 0)
           Feldid = SysUtils.StrToIntDef(SysUtils.IntToStr(Feldid) + SysUtils.IntToStr(FieldIdOffset), Feldid);
       }
 
-      if (!isconst && Feldid > 0 && BtnTyp == 0)
+      if (!valid && Feldid > 0 && BtnTyp == 0)
       { if (Steptyp == 2 || (Steptyp > 3 && Steptyp < 8))
           qResult = false;
       }
 
       if (qResult)
-      { if (isconst)
+      { if (valid)
         { // Textstring in SQL-Syntax umwandeln. ACHTUNG: Espezialfall '-Zeichen: Beim Import von Sage Daten kommt es
           // ansonsten aufgrund einer fehlerhaften Kodierung des '-Zeichens zu Fehlfunktionen!
           s = SQLUtilsCE.SQLHKString(s);
@@ -601,7 +601,7 @@ namespace ZENMEZO.Mobile
 
     public bool SystemMaintenance()
     { bool retVal;
-      SqlCeDataReader qYear = null, qDyn = null;
+      SqlCeDataReader qAuftrag = null, qDyn = null;
       string strVal = "0";
 
       retVal = UpdateDeviceData(13, strVal, false);
@@ -613,12 +613,12 @@ namespace ZENMEZO.Mobile
       }
 
       if (retVal)
-      { if (DB1.SQLSelect(MAuftragFields, MAuftragTableName, String.Format(StatusFmt, SysUtils.HKString("5")), "", ref qYear))
-        { while (retVal && qYear.Read())
-          { strVal = String.Format(AuftragIdFmt, qYear.GetQueryResultInt(1));
+      { if (DB1.SQLSelect(MAuftragFields, MAuftragTableName, String.Format(StatusFmt, SysUtils.HKString("5")), "", ref qAuftrag))
+        { while (retVal && qAuftrag.Read())
+          { strVal = String.Format(AuftragIdFmt, qAuftrag.GetQueryResultInt(1));
             if (DB1.SQLSelect("DATEDIFF(dd,MAX(Created),GETDATE())", EDataTableName, strVal, "", ref qDyn))
             { if (qDyn.Read() && qDyn.GetQueryResultInt(1) > 28)
-              { DeleteBlobFiles(qYear.GetQueryResultInt(1));
+              { DeleteBlobFiles(qAuftrag.GetQueryResultInt(1));
                 if ((retVal = DB1.SQLDelete(EDataTableName, strVal)))
                   retVal = DB1.SQLDelete(MDataTableName, strVal);
                 if (retVal)
@@ -630,7 +630,7 @@ namespace ZENMEZO.Mobile
               DB1.ShowSQLErrorMsg();
           }
         }
-        SQLUtilsCE.DisposeReader(qYear);
+        SQLUtilsCE.DisposeReader(qAuftrag);
       }
       if (retVal && DeviceTyp == MAppConst.DeviceTyp.PocketPC)
         DB1.CompactSQLCEDatabase(DB1.Password);
