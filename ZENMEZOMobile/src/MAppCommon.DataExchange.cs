@@ -243,12 +243,9 @@ namespace ZENMEZO.Mobile
           FieldIdOffset = 99;
       }
       else
-      { if ((Feldid >= 2600 && Feldid <= 2999) || (Feldid >= 6100 && Feldid <= 6899) ||
+      { useOffset = (Feldid >= 2600 && Feldid <= 2999) || (Feldid >= 6100 && Feldid <= 6899) ||
             (Feldid >= 7100 && Feldid <= 7999) || (Feldid >= 8200 && Feldid <= 8899) ||
-            (Feldid >= 10000 && Feldid <= 10999))
-          useOffset = true;
-        else
-          useOffset = false;
+            (Feldid >= 10000 && Feldid <= 10999);
 
         if (useOffset && FieldIdOffset > 0)
           Feldid = SysUtils.StrToIntDef(SysUtils.IntToStr(Feldid) + SysUtils.IntToStr(FieldIdOffset), Feldid);
@@ -268,7 +265,7 @@ namespace ZENMEZO.Mobile
           { condstr = String.Format(MDataFmt, Auftrag, Feldid);
             if (Feldid > 49 && Feldid < 80)
               ValDefined = s != "null";
-            else if (qResult)
+            else
             { if (DB1.SQLSelectCount(MDataTableName, condstr) == 0)
               { if (s == "null")
                   ValDefined = false;
@@ -290,7 +287,7 @@ namespace ZENMEZO.Mobile
               }
             }
           }
-          else if (Feldid < (-7))
+          else if (Feldid < -7)
             qResult = DB1.SQLUpdate(MDeviceTableName, String.Format(SysDataFmt1, s), String.Format(SysDataFmt2, -Feldid));
         }
       }
