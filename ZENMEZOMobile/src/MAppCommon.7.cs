@@ -2068,8 +2068,7 @@ namespace ZENMEZO.Mobile
 				try
 				{
 					System.IO.File.Copy( this.DB1.DataSource, this.SDCardPath + DefaultDBName, true );
-					string f = SysUtils.IntToStr(new Random().Next(0,100))+'_';
-					System.IO.File.Copy( this.DB1.DataSource, this.SDCardPath + f + DefaultDBName, true );
+					System.IO.File.Copy( this.DB1.DataSource, this.SDCardPath + SysUtils.IntToStr(new Random().Next(0,100))+'_' + DefaultDBName, true );
 					Success = true;
 				}
 				catch

@@ -536,7 +536,7 @@ namespace ZENMEZO.Mobile
       s = s.Replace("#", ",");
       s = s.Replace(" ", "%20");
       gurl = gurl + SysUtils.IntToStr(LizenzId) + "," + SysUtils.IntToStr(Monteur) + "," + s + "," +
-             SysUtils.FloatToStr2((double)MainForm.GPSResult.Speed * 0.51444);
+             SysUtils.FloatToStr2(MainForm.GPSResult.Speed * 0.51444);
       hc.SetUserAgent("_WebTransfer");
       hc.SetTimeout(8000);
       if (HTTPProxy != "")
@@ -555,8 +555,7 @@ namespace ZENMEZO.Mobile
         DB1.DisConnect();
       if (SDCardPath != "")
       { try
-        { string fName;
-          System.IO.File.Delete(SDCardPath + DefaultDBName);
+        { System.IO.File.Delete(SDCardPath + DefaultDBName);
           using (System.IO.FileStream fs1 = new System.IO.FileStream(SDCardPath + DefaultDBName, System.IO.FileMode.CreateNew))
           using (System.IO.BinaryWriter bw = new System.IO.BinaryWriter(fs1))
           using (System.IO.FileStream fs2 = new System.IO.FileStream(DB1.DataSource, System.IO.FileMode.Open, System.IO.FileAccess.Read))
@@ -565,8 +564,7 @@ namespace ZENMEZO.Mobile
           { for (int i = (int)fs2.Length; i > 0; i -= 32768)
               bw.Write(br.ReadBytes(32768));
           }
-          fName = SysUtils.IntToStr(new Random().Next(0, 100)) + '_';
-          System.IO.File.Copy(SDCardPath + DefaultDBName, SDCardPath + fName + DefaultDBName, true);
+          System.IO.File.Copy(SDCardPath + DefaultDBName, SDCardPath + SysUtils.IntToStr(new Random().Next(0, 100)) + '_' + DefaultDBName, true);
           result = true;
         }
         catch
