@@ -2214,7 +2214,7 @@ namespace ZENMEZO.Mobile
 			}
 			else
 			{
-				this.DataExchangeHTTP((byte)1,true,(byte)2);
+				this.DataExchangeHTTP(1,true,2);
 			}
 			this.MAppExit();
 			

@@ -82,7 +82,7 @@ namespace ZENMEZO.Mobile
             else
             {
                 // MobilDaten Senden
-                DataExchangeHTTP((byte)1, (byte)0, (byte)2);
+                DataExchangeHTTP(1, 0, 2);
             }
             MAppExit();            
         }
@@ -442,7 +442,7 @@ namespace ZENMEZO.Mobile
             // The five values must match the column order of EDataFields and DB3InsertFmt. Created
             // and Creator come from the database clock and the current Monteur.
             return DB1.SQLInsert(EDataTableName, EDataFields,
-                string.Format(DB3InsertFmt, new object[5] { AuftragId, FeldId, FeldValue.SQLHKString(), DB1.SQLNow, Monteur }));
+                string.Format(DB3InsertFmt, AuftragId, FeldId, FeldValue.SQLHKString(), DB1.SQLNow, Monteur));
         }
 
         /// <summary>
@@ -743,7 +743,7 @@ namespace ZENMEZO.Mobile
 
         public bool ImportData()
         {
-            return ImportData((byte)0);
+            return ImportData(0);
         }
 
         public bool ImportData(byte SilentMode)
@@ -816,7 +816,7 @@ namespace ZENMEZO.Mobile
                         DataValue = DataId.IntToStr() + "," + DataValue;
                         if (DB1.SQLSelectCount(MDeviceTableName, string.Format(SysDataFmt2, DataId)) == 0)
                             { Result = DB1.SQLInsert(MDeviceTableName, SysDataFields, DataValue); }
-                        else if (new ArrayList(new int[14] {5, 6, 13, 15,  21, 22, 26, 27, 28, 29, 30, 31, 32, 33}).Contains(DataId))
+                        else if (new ArrayList(new int[] {5, 6, 13, 15,  21, 22, 26, 27, 28, 29, 30, 31, 32, 33}).Contains(DataId))
                             { Result = UpdateDeviceData(DataId, DS.GetDSResultString(i, 2), false); }
                         if (DataId == 5)
                         {
