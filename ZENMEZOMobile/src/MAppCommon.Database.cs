@@ -480,8 +480,7 @@ namespace ZENMEZO.Mobile
                 {
                     Id = DB3DataReader.GetQueryResultString(1);
                     SValue = DB3DataReader.GetQueryResultString(2);
-                    int Io = Id.StrToIntDef(0);
-                    switch (Io)
+                    switch (Id.StrToIntDef(0))
                     {
                         case 1:
                             Device = SValue.StrToIntDef(0);
@@ -753,13 +752,11 @@ namespace ZENMEZO.Mobile
 
             try
             {
-                bool DoTheTrick = true;
-
                 int DSCount = ImportXMLData(MDeviceTableName, DS);
                 // The import only goes ahead if the file has rows. After that, the last row with
                 // Id 5, or the last row whose parsing throws, decides whether it goes ahead. Id 5
                 // lets it through only when that timestamp is newer than LastTransfer.
-                DoTheTrick = DSCount > 0;
+                bool DoTheTrick = DSCount > 0;
                 
                 for (int i = 1; i <= DSCount; i++)
                 {
