@@ -756,7 +756,7 @@ namespace ZENMEZO.Mobile
                 // The import only goes ahead if the file has rows. After that, the last row with
                 // Id 5, or the last row whose parsing throws, decides whether it goes ahead. Id 5
                 // lets it through only when that timestamp is newer than LastTransfer.
-                bool DoTheTrick = DSCount > 0;
+                bool ImportAll = DSCount > 0;
                 
                 for (int i = 1; i <= DSCount; i++)
                 {
@@ -775,7 +775,7 @@ namespace ZENMEZO.Mobile
                                 break;
                             case 5:
                                 DateTime CloudDate = DS.GetDSResultString(i, 2).StrToDateTime();
-                                DoTheTrick = LastTransfer < CloudDate;
+                                ImportAll = LastTransfer < CloudDate;
                                 break;
                         }
                     }
@@ -783,10 +783,10 @@ namespace ZENMEZO.Mobile
                     {
                         // A row that cannot be parsed forces the import to go ahead, whatever an
                         // earlier Id 5 row decided.
-                        DoTheTrick = true;
+                        ImportAll = true;
                     }
                 }
-                if (DoTheTrick)
+                if (ImportAll)
                 {
                     for (int i = 1; i <= DSCount; i++)
                     {
