@@ -82,7 +82,7 @@ namespace ZENMEZO.Mobile
             else
             {
                 // MobilDaten Senden
-                DataExchangeHTTP((byte)1, (byte)0, (byte)2);
+                DataExchangeHTTP(1, 0, 2);
             }
             MAppExit();            
         }
@@ -442,7 +442,7 @@ namespace ZENMEZO.Mobile
             // The five values must match the column order of EDataFields and DB3InsertFmt. Created
             // and Creator come from the database clock and the current Monteur.
             return DB1.SQLInsert(EDataTableName, EDataFields,
-                string.Format(DB3InsertFmt, new object[5] { AuftragId, FeldId, FeldValue.SQLHKString(), DB1.SQLNow, Monteur }));
+                string.Format(DB3InsertFmt, AuftragId, FeldId, FeldValue.SQLHKString(), DB1.SQLNow, Monteur));
         }
 
         /// <summary>
@@ -480,8 +480,7 @@ namespace ZENMEZO.Mobile
                 {
                     Id = DB3DataReader.GetQueryResultString(1);
                     SValue = DB3DataReader.GetQueryResultString(2);
-                    int Io = Id.StrToIntDef(0);
-                    switch (Io)
+                    switch (Id.StrToIntDef(0))
                     {
                         case 1:
                             Device = SValue.StrToIntDef(0);
@@ -743,7 +742,7 @@ namespace ZENMEZO.Mobile
 
         public bool ImportData()
         {
-            return ImportData((byte)0);
+            return ImportData(0);
         }
 
         public bool ImportData(byte SilentMode)
@@ -753,13 +752,11 @@ namespace ZENMEZO.Mobile
 
             try
             {
-                bool DoTheTrick = true;
-
                 int DSCount = ImportXMLData(MDeviceTableName, DS);
                 // The import only goes ahead if the file has rows. After that, the last row with
                 // Id 5, or the last row whose parsing throws, decides whether it goes ahead. Id 5
                 // lets it through only when that timestamp is newer than LastTransfer.
-                DoTheTrick = DSCount > 0;
+                bool ImportAll = DSCount > 0;
                 
                 for (int i = 1; i <= DSCount; i++)
                 {
@@ -778,7 +775,7 @@ namespace ZENMEZO.Mobile
                                 break;
                             case 5:
                                 DateTime CloudDate = DS.GetDSResultString(i, 2).StrToDateTime();
-                                DoTheTrick = LastTransfer < CloudDate;
+                                ImportAll = LastTransfer < CloudDate;
                                 break;
                         }
                     }
@@ -786,10 +783,10 @@ namespace ZENMEZO.Mobile
                     {
                         // A row that cannot be parsed forces the import to go ahead, whatever an
                         // earlier Id 5 row decided.
-                        DoTheTrick = true;
+                        ImportAll = true;
                     }
                 }
-                if (DoTheTrick)
+                if (ImportAll)
                 {
                     for (int i = 1; i <= DSCount; i++)
                     {
@@ -816,7 +813,7 @@ namespace ZENMEZO.Mobile
                         DataValue = DataId.IntToStr() + "," + DataValue;
                         if (DB1.SQLSelectCount(MDeviceTableName, string.Format(SysDataFmt2, DataId)) == 0)
                             { Result = DB1.SQLInsert(MDeviceTableName, SysDataFields, DataValue); }
-                        else if (new ArrayList(new int[14] {5, 6, 13, 15,  21, 22, 26, 27, 28, 29, 30, 31, 32, 33}).Contains(DataId))
+                        else if (new ArrayList(new int[] {5, 6, 13, 15,  21, 22, 26, 27, 28, 29, 30, 31, 32, 33}).Contains(DataId))
                             { Result = UpdateDeviceData(DataId, DS.GetDSResultString(i, 2), false); }
                         if (DataId == 5)
                         {
