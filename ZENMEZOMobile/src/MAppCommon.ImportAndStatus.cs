@@ -17,57 +17,57 @@ namespace ZENMEZO.Mobile
 		{
 			bool Result = true;
 			int recs;
-			int chkMode = 0;
-			int chkMode2 = 0;
-			int chkMValue = -1;
+			int FieldCount = 0;
+			int FilterMode = 0;
+			int LastAppId = -1;
 			int p, n;
 			int AStatus;
-			string chkStr, tStr, tDate, tIdentity, tWhere;
+			string FieldData, tStr, tDate, tIdentity, tWhere;
 			string tFields = string.Empty;
 
 			if (TableName == MAppTableName)
 			{
-				chkMode2 = 3;				// Step-bezogenes Löschen
+				FilterMode = 3;				// Step-bezogenes Löschen
 				tFields = MAppFields;
-				chkMode = 20;
+				FieldCount = 20;
 			}
 			else if (TableName == MaterialTableName)
 			{
 				tFields = MatFields;
-				chkMode = 8;
+				FieldCount = 8;
 			}
 			else if (TableName == MonteurTableName)
 			{
 				tFields = MonteurFields;
-				chkMode = 2;
+				FieldCount = 2;
 			}
 			else if (TableName == ProjectLVTableName)
 			{
 				tFields = ProjectLVFields;
-				chkMode = 8;
+				FieldCount = 8;
 			}
 			else if (TableName == MValueTableName)
 			{
 				tFields = MValueFields;
-				chkMode = 5;
+				FieldCount = 5;
 			}
 			else if (TableName == MDataTableName)
 			{
-				chkMode2 = 1;				// FeldId-bezogenes Löschen
+				FilterMode = 1;				// FeldId-bezogenes Löschen
 				tFields = MDataFields;
-				chkMode = 4;
+				FieldCount = 4;
 			}
 			else if (TableName == MAuftragTableName)
 			{
-				chkMode2 = 2;				// AuftragId-bezogenes Löschen
+				FilterMode = 2;				// AuftragId-bezogenes Löschen
 				tFields = MAuftragFields;
-				chkMode = 12;
+				FieldCount = 12;
 			}
 			else if (TableName == MBlobTableName)
 			{
-				chkMode2 = 4;				// besondere Importstruktur
+				FilterMode = 4;				// besondere Importstruktur
 				tFields = "Id,AuftragId,FeldId,FeldValue,Created,Creator,Status";
-				chkMode = 7;
+				FieldCount = 7;
 			}
 			try
 			{
@@ -76,7 +76,7 @@ namespace ZENMEZO.Mobile
 				recs = ImportXMLData(TableName, DS);
 				if (recs > 0)
 				{
-					if (chkMode2 == 0)			// Löschen der Tabelle, falls Importdaten vorhanden sind
+					if (FilterMode == 0)			// Löschen der Tabelle, falls Importdaten vorhanden sind
 						Result = DB1.SQLDelete(TableName, "");			// Result = false -> Error-Msg
 
 					if (SilentMode < 2)
@@ -95,7 +95,7 @@ namespace ZENMEZO.Mobile
 						else
 							Application.DoEvents();
 
-						switch (chkMode2)
+						switch (FilterMode)
 						{
 							case 1:		// AuftragsId- und FeldId-bezogene Löschung
 								n = DB1.SQLSelectCount(TableName, string.Format(MDataFmt, 
@@ -107,10 +107,10 @@ namespace ZENMEZO.Mobile
 								break;
 							case 3: 	// Step-bezogene Löschung
 								n = 0;
-								if (chkMValue < SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -2))
+								if (LastAppId < SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -2))
 								{
-									chkMValue = SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -1);
-									Result = DB1.SQLDelete(TableName, string.Format(MAppFilterFmt2, chkMValue));
+									LastAppId = SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 2), -1);
+									Result = DB1.SQLDelete(TableName, string.Format(MAppFilterFmt2, LastAppId));
 									if (!Result)
 										break;
 								}
@@ -147,9 +147,9 @@ namespace ZENMEZO.Mobile
 								n = 0;
 								break;
 						}
-						if ((chkMode2 > 0) && (n > 0))
+						if ((FilterMode > 0) && (n > 0))
 						{
-							switch (chkMode2)
+							switch (FilterMode)
 							{
 								case 1:	// AuftragsId- und FeldId-bezogene Aktualisierung
 									Result = DB1.SQLUpdate(TableName,
@@ -195,61 +195,61 @@ namespace ZENMEZO.Mobile
 						}
 						else
 						{
-							chkStr = string.Empty;
+							FieldData = string.Empty;
 							n = 1;
-							while (n <= chkMode)
+							while (n <= FieldCount)
 							{
-								if ((chkMode2 == 2) && (SQLUtilsCE.GetDSResultString(DS, p, 5) == "8"))
+								if ((FilterMode == 2) && (SQLUtilsCE.GetDSResultString(DS, p, 5) == "8"))
 									InsertExportData(SysUtils.StrToIntDef(SQLUtilsCE.GetDSResultString(DS, p, 1), 0), 5, ""); // Löschung melden
 
-								if ((chkMode2 == 2) && (SQLUtilsCE.GetDSResultString(DS, p, 5) != "2"))
+								if ((FilterMode == 2) && (SQLUtilsCE.GetDSResultString(DS, p, 5) != "2"))
 									break;
 
 								if (n > 1)
-									chkStr += ",";
+									FieldData += ",";
 								if (TableName == MAppTableName)
 									if (new ArrayList(new int[] { 4, 7, 8, 16, 17, 18, 19}).Contains(n))
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == MaterialTableName)
 									if (new ArrayList(new int[] { 3, 4, 5, 6, 7, 8 }).Contains(n))
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == MonteurTableName)
 									if (n == 2) 
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == ProjectLVTableName)
 									if (new ArrayList(new int[] { 3, 4, 5, 6, 8 }).Contains(n))
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else if (n == 7)
-										chkStr += SysUtils.StringReplace(SQLUtilsCE.GetDSResultString(DS, p, n), ",", ".");
+										FieldData += SysUtils.StringReplace(SQLUtilsCE.GetDSResultString(DS, p, n), ",", ".");
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == MValueTableName)
 									if ((n == 3) || (n == 4))
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == MDataTableName)
 									if ((n == 3) || (n == 4))
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 								if (TableName == MAuftragTableName)
 									if ((n == 1) || (n == 2) || (n == 3))
-										chkStr += SQLUtilsCE.GetDSResultString(DS, p, n);
+										FieldData += SQLUtilsCE.GetDSResultString(DS, p, n);
 									else if (n == 6)
-										chkStr += SQLUtilsCE.SQLHKDate(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKDate(SQLUtilsCE.GetDSResultString(DS, p, n));
 									else
-										chkStr += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
+										FieldData += SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, n));
 								n++;
 							}
-							if (Result && tFields != "" && chkStr != "")
-								Result = DB1.SQLInsert(TableName, tFields, chkStr);
+							if (Result && tFields != "" && FieldData != "")
+								Result = DB1.SQLInsert(TableName, tFields, FieldData);
 						};
 					};
 				};
