@@ -22,7 +22,7 @@ namespace ZENMEZO.Mobile
 			int LastAppId = -1;
 			int p, n;
 			int AStatus;
-			string FieldData, tStr, tDate, tIdentity, tWhere;
+			string FieldData, tStr, tDate, tIdentity;
 			string tFields = string.Empty;
 
 			if (TableName == MAppTableName)
@@ -158,7 +158,6 @@ namespace ZENMEZO.Mobile
 										+ " and Status IS NULL");
 									break;
 								case 2:	// AuftragsId-bezogene Aktualisierung
-									tWhere = string.Empty;
 									tStr = SQLUtilsCE.GetDSResultString(DS, p, 5);
 									AStatus = SysUtils.StrToIntDef(tStr, 3);
 									tDate = SQLUtilsCE.SQLHKDate(SQLUtilsCE.GetDSResultString(DS, p, 6));
@@ -182,14 +181,14 @@ namespace ZENMEZO.Mobile
 										SQLUtilsCE.GetDSResultString(DS, p, 2), SQLUtilsCE.GetDSResultString(DS, p, 3),
 										SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 4)), tStr, tDate,
 										SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 7))),
-										string.Format(AuftragIdFmt + tWhere, SQLUtilsCE.GetDSResultString(DS, p, 1)));
+										string.Format(AuftragIdFmt, SQLUtilsCE.GetDSResultString(DS, p, 1)));
 									if (!Result)
 										break;
 									Result = DB1.SQLUpdate(TableName, string.Format(MAuftragUpdateFmt2,
 										SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 8)), SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 9)),
 										SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 10)), SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 11)),
 										SQLUtilsCE.SQLHKString(SQLUtilsCE.GetDSResultString(DS, p, 12))),
-										string.Format(AuftragIdFmt + tWhere, SQLUtilsCE.GetDSResultString(DS, p, 1)));
+										string.Format(AuftragIdFmt, SQLUtilsCE.GetDSResultString(DS, p, 1)));
 									break;
 							}
 						}
@@ -398,10 +397,9 @@ namespace ZENMEZO.Mobile
 
 		protected string ReplaceParams(string ParamText, string Param, string ReplaceText)
 		{
-			string tStr = string.Format("%{0}%", Param);
 			try
 			{
-				return ParamText.Replace(tStr, ReplaceText);
+				return ParamText.Replace(string.Format("%{0}%", Param), ReplaceText);
 			}
 			catch
 			{
