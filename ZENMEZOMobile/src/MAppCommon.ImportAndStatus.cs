@@ -127,7 +127,7 @@ namespace ZENMEZO.Mobile
 									if (!DB1.SQLInsert(EDataTableName, "AuftragId,FeldId,FeldValue,Created,Creator,FeldBlob,Id",
 										string.Format(DB3InsertFmt, SQLUtilsCE.GetDSResultString(DS, p, 2), SQLUtilsCE.GetDSResultString(DS, p, 3),
 										SysUtils.HKString(SQLUtilsCE.GetDSResultString(DS, p, 4)), SQLUtilsCE.SQLHKDate(SQLUtilsCE.GetDSResultString(DS, p, 5)),
-										SQLUtilsCE.GetDSResultString(DS, p, 6)) + "," + SysUtils.HKString("1") + "," + SQLUtilsCE.GetDSResultString(DS, p, 1)))
+										SQLUtilsCE.GetDSResultString(DS, p, 6)) + "," + SysUtils.HKString(Status1) + "," + SQLUtilsCE.GetDSResultString(DS, p, 1)))
 										DB1.ShowSQLErrorMsg();
 									if (!DB1.ExecSQLStatement(string.Format(tIdentity, EDataTableName, "off")))
 										DB1.ShowSQLErrorMsg();
@@ -140,8 +140,8 @@ namespace ZENMEZO.Mobile
 										DB1.ShowSQLErrorMsg();
 								}
 								n = 1;
-								DB1.SQLUpdate(EDataTableName, string.Format("FeldBlob={0}", SysUtils.HKString("0")), tStr + string.Format(" and 1={0}", SQLUtilsCE.GetDSResultString(DS, p, 7)));
-								DB1.SQLUpdate(EDataTableName, string.Format("FeldBlob={0}", SysUtils.HKString("3")), tStr + string.Format(" and 2={0}", SQLUtilsCE.GetDSResultString(DS, p, 7)));
+								DB1.SQLUpdate(EDataTableName, string.Format("FeldBlob={0}", SysUtils.HKString(Status0)), tStr + string.Format(" and 1={0}", SQLUtilsCE.GetDSResultString(DS, p, 7)));
+								DB1.SQLUpdate(EDataTableName, string.Format("FeldBlob={0}", SysUtils.HKString(Status3)), tStr + string.Format(" and 2={0}", SQLUtilsCE.GetDSResultString(DS, p, 7)));
 								break;
 							default:
 								n = 0;
