@@ -4449,8 +4449,8 @@ namespace ZENMEZO.Mobile
 			SqlCeDataReader R = null;
 			int CntExports;
 			int AddExports;
-			int GetAId = 0;
-			int GetNextAId = 0;
+			int GetAId;
+			int GetNextAId;
 			
 			CntExports = this.DB1.SQLSelectCount( EDataTableName, EDataSQLWhere2 );
 			// Feststellen, wie viele Exportdaten maximal in MaxEDataFileSize Platz finden

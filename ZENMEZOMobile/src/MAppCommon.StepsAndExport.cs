@@ -562,12 +562,12 @@ namespace ZENMEZO.Mobile
         // liefert die Id, bis zu der die Exportdaten reduziert werden können
         private int GetMaxMDataId(ref Boolean CanReduce, int EDataFileSize, String EDataSQLWhere2)
         {
-            int result = 2;
+            int result;
             int TWert3;
             SqlCeDataReader AReader = null;
             int AuftragCount;
-            int TWert3Limit = 0;
-            int CRow = 0;
+            int TWert3Limit;
+            int CRow;
             AuftragCount = DB1.SQLSelectCount(EDataTableName, EDataSQLWhere2);
             // Row budget that should fit under MaxEDataFileSize, scaled from the current row count
             // and file size. For example, 1000 rows in 4000000 bytes with a limit of 1000000 give
