@@ -334,8 +334,8 @@ namespace ZENMEZO.Mobile
         public void CreateAuftrag(int FromAuftrag)
         {
             #region Variablendefinitionen
-            int TmpInt = 0;
-            int TmpInt5 = 0;
+            int NewAuftragId = 0;
+            int Attempt = 0;
             int Year;
             String NewAuftragBez;
             String NewTermin;
@@ -353,21 +353,21 @@ namespace ZENMEZO.Mobile
             // The base is -100 * (1000*Year + DayOfYear), so each day owns the block of 100
             // negative numbers just below it. For example, a base of -712300 yields candidates
             // -712301 to -712400.
-            int Twostr = offset * (year_mul * Year + DateTime.Now.DayOfYear);
+            int DayBase = offset * (year_mul * Year + DateTime.Now.DayOfYear);
 
             Random rnd = new Random();
             // Up to 200 random draws from the 100 slots. Draws may repeat, so the pool can be
             // reported exhausted while a slot is still free.
-            for (TmpInt5 = 1; TmpInt5 <= 200; TmpInt5++)   // mögliche 100 Aufträge/Monteur/Tag, statt nur 10
+            for (Attempt = 1; Attempt <= 200; Attempt++)   // mögliche 100 Aufträge/Monteur/Tag, statt nur 10
             {
                  // 9.9.05: wenn wir zufällige Auftragsnr-Vergabe einsetzen können wir auch unterschiedliche Datenbänke gleichzeitig synchroniseren
-                 TmpInt = Twostr - 1 - rnd.Next(0, 100);  // bei 100 Möglichkeiten der Terminal-internen Daten wegen Bit-Nutzung für Monteurs-Nr
-                 if (DB1.SQLSelectCount(MAuftragTableName, String.Format(AuftragIdFmt, TmpInt)) == 0) break;  // sofort abbrechen wenn die Auftragsnummer noch nicht vergeben ist
-                 // Reset so that TmpInt == 0 after the loop means no free number was found. 0
+                 NewAuftragId = DayBase - 1 - rnd.Next(0, 100);  // bei 100 Möglichkeiten der Terminal-internen Daten wegen Bit-Nutzung für Monteurs-Nr
+                 if (DB1.SQLSelectCount(MAuftragTableName, String.Format(AuftragIdFmt, NewAuftragId)) == 0) break;  // sofort abbrechen wenn die Auftragsnummer noch nicht vergeben ist
+                 // Reset so that NewAuftragId == 0 after the loop means no free number was found. 0
                  // itself can never be drawn, because every candidate is negative.
-                 TmpInt = 0;
+                 NewAuftragId = 0;
             }
-            if (TmpInt == 0) 
+            if (NewAuftragId == 0) 
             { MessageDlg.ShowErrorMsg("Der Pool der vergebbaren Auftragsnummern ist erschöpft (pro Tag 100)!"); return; }
             #endregion
 
@@ -400,33 +400,33 @@ namespace ZENMEZO.Mobile
             #region neuen Hauptdatensatz anlegen
             // The value list must match MAuftragFields in count and order; the trailing nulls fill
             // the remaining columns.
-            if (!DB1.SQLInsert(MAuftragTableName, MAuftragFields, TmpInt + "," + NewProject + "," + NewMobilApp + "," + NewAuftragBez
+            if (!DB1.SQLInsert(MAuftragTableName, MAuftragFields, NewAuftragId + "," + NewProject + "," + NewMobilApp + "," + NewAuftragBez
                 + "," + NewStatus + "," + SQLUtilsCE.SQLHKDate(NewTermin) + ",null,null,null,null,null,null"))
                 DB1.ShowSQLErrorMsg();
 
 
             // Each insert reports its own error, and the method continues with the next one.
-            if (!DB1.SQLInsert(MDataTableName, MDataFields2, TmpInt + "," + 1 + "," + NewStatus))
+            if (!DB1.SQLInsert(MDataTableName, MDataFields2, NewAuftragId + "," + 1 + "," + NewStatus))
                 DB1.ShowSQLErrorMsg();
-            if (!DB1.SQLInsert(MDataTableName, MDataFields2, TmpInt + "," + 2 + "," + NewAuftragBez))
+            if (!DB1.SQLInsert(MDataTableName, MDataFields2, NewAuftragId + "," + 2 + "," + NewAuftragBez))
                 DB1.ShowSQLErrorMsg();
 
-            if (!InsertExportData(TmpInt, 1, "3"))
+            if (!InsertExportData(NewAuftragId, 1, "3"))
                 DB1.ShowSQLErrorMsg();
-            if (!DB1.SQLInsert(EDataTableName, EDataFields, String.Format(DB3InsertFmt, TmpInt, 7, NewAuftragBez, DB1.SQLNow, Monteur)))
+            if (!DB1.SQLInsert(EDataTableName, EDataFields, String.Format(DB3InsertFmt, NewAuftragId, 7, NewAuftragBez, DB1.SQLNow, Monteur)))
                 DB1.ShowSQLErrorMsg();
-            if (!InsertExportData(TmpInt, 6, NewTermin))
+            if (!InsertExportData(NewAuftragId, 6, NewTermin))
                 DB1.ShowSQLErrorMsg();
-            if (!InsertExportData(TmpInt, 10, NewProject))
+            if (!InsertExportData(NewAuftragId, 10, NewProject))
                 DB1.ShowSQLErrorMsg();
-            if (!InsertExportData(TmpInt, 11, NewMobilApp))
+            if (!InsertExportData(NewAuftragId, 11, NewMobilApp))
                 DB1.ShowSQLErrorMsg();
             #endregion
 
             #region Angaben aus der Kopievorlage mitsetzen- ohne Lese- und Statusinformationen
             if (FromAuftrag != 0)
             {
-                if (!InsertExportData(TmpInt, 15, SysUtils.IntToStr(FromAuftrag)))
+                if (!InsertExportData(NewAuftragId, 15, SysUtils.IntToStr(FromAuftrag)))
                     DB1.ShowSQLErrorMsg();
                 // Copies only fields above 15 whose Status is null. Column 2 is the field id and
                 // column 3 the value, in MDataFields2 order.
@@ -434,7 +434,7 @@ namespace ZENMEZO.Mobile
                 {
                     while (AReader.Read())
                     {
-                        if (!DB1.SQLInsert(MDataTableName, MDataFields2, TmpInt + "," + SQLUtilsCE.GetQueryResultString(AReader, 2) + ","
+                        if (!DB1.SQLInsert(MDataTableName, MDataFields2, NewAuftragId + "," + SQLUtilsCE.GetQueryResultString(AReader, 2) + ","
                             + SQLUtilsCE.SQLHKString(SQLUtilsCE.GetQueryResultString(AReader, 3))))
                             DB1.ShowSQLErrorMsg();
                     }
@@ -487,7 +487,7 @@ namespace ZENMEZO.Mobile
 
         protected string GetAuftragSelectSQLCmd(TreeView ATreeView, TreeNode ATreeNode, bool AfterSelection)
         {
-            string arg = "Status<" + SysUtils.HKString("5");
+            string filter = "Status<" + SysUtils.HKString("5");
             string order = "AuftragBez,AuftragId,(CASE WHEN DATEDIFF(hh,Termin,GETDATE())>2 THEN 255 ELSE 32768 END)";
             string group = string.Empty;
             // The selected columns start as the ordering columns; grouping below replaces both.
@@ -511,7 +511,7 @@ namespace ZENMEZO.Mobile
                             case 2: RNode = ATreeNode.Parent.Parent;break;
                             default: RNode = ATreeNode; break;
                         }
-                        arg += " and " + "Data" + (i + 1) + "=" + SysUtils.HKString(RNode.Tag.ToString().Replace("'", "''"));
+                        filter += " and " + "Data" + (i + 1) + "=" + SysUtils.HKString(RNode.Tag.ToString().Replace("'", "''"));
                     }
                 }
             }
@@ -521,7 +521,7 @@ namespace ZENMEZO.Mobile
                     for (int p = 16; p < 19; p++)
                         if (MVarParams[p] != null)
                         {
-                            arg += " and " + "Data" + (p - 15) + "=" + SysUtils.HKString(MVarParams[p].Replace("'", "''"));
+                            filter += " and " + "Data" + (p - 15) + "=" + SysUtils.HKString(MVarParams[p].Replace("'", "''"));
                             // TLevel starts at -1 here, so it ends as the number of parameters
                             // found minus one, as if a node of that depth were selected.
                             TLevel++;    // wichtig, damin in die richtige AND-Ebene einsetzen kann
@@ -544,7 +544,7 @@ namespace ZENMEZO.Mobile
                     group = "GROUP BY " + group;
                 }
             }
-            return String.Format("SELECT {0} FROM {1} WHERE {2} {3} ORDER BY {4}", fields, MAuftragTableName, arg, group, order);
+            return String.Format("SELECT {0} FROM {1} WHERE {2} {3} ORDER BY {4}", fields, MAuftragTableName, filter, group, order);
         }
 
         #endregion
@@ -552,10 +552,10 @@ namespace ZENMEZO.Mobile
         // Hilfsfunktion für CreateXMLExport()-Methoden
         private int GetEDataFileSize(String FName)
         {
-            FileInfo DRet = new FileInfo(FName);
+            FileInfo EDataFile = new FileInfo(FName);
             // Length is read inside the try, so a missing file and a size above int.MaxValue both
             // give 0.
-            try { return Convert.ToInt32(DRet.Length); } catch { return 0; }
+            try { return Convert.ToInt32(EDataFile.Length); } catch { return 0; }
         }
 
 
@@ -563,42 +563,42 @@ namespace ZENMEZO.Mobile
         private int GetMaxMDataId(ref Boolean CanReduce, int EDataFileSize, String EDataSQLWhere2)
         {
             int result;
-            int TWert3;
+            int LastAuftragId;
             SqlCeDataReader AReader = null;
+            int RowCount;
+            int RowLimit;
             int AuftragCount;
-            int TWert3Limit;
-            int CRow;
-            AuftragCount = DB1.SQLSelectCount(EDataTableName, EDataSQLWhere2);
+            RowCount = DB1.SQLSelectCount(EDataTableName, EDataSQLWhere2);
             // Row budget that should fit under MaxEDataFileSize, scaled from the current row count
             // and file size. For example, 1000 rows in 4000000 bytes with a limit of 1000000 give
             // 250 rows.
-            TWert3Limit = ((AuftragCount * MaxEDataFileSize) / EDataFileSize); // enthält jetzt nicht mehr als MaxEDataFileSize
-            CRow = 0;   // „Zähler“ für Anzahl der Aufträge, die reduziert werden müssen
-            TWert3 = 0;
+            RowLimit = ((RowCount * MaxEDataFileSize) / EDataFileSize); // enthält jetzt nicht mehr als MaxEDataFileSize
+            AuftragCount = 0;   // „Zähler“ für Anzahl der Aufträge, die reduziert werden müssen
+            LastAuftragId = 0;
             result = 2;
             if (DB1.SQLSelect(IdFieldName + "," + "AuftragId", EDataTableName, EDataSQLWhere2, IdFieldName, ref AReader))
             {
                 // Reads rows in Id order until the budget is spent. It always reads until at least
                 // two order changes have been seen, even past the budget.
-                while (AReader.Read() && (TWert3Limit > 0 || CRow < 2))
+                while (AReader.Read() && (RowLimit > 0 || AuftragCount < 2))
                 {
                     // Each change of AuftragId (column 2) counts one order and remembers the Id
                     // (column 1) of that order's first row. An AuftragId of 0 never counts,
-                    // because TWert3 starts at 0.
-                    if (TWert3 != SQLUtilsCE.GetQueryResultInt(AReader, 2))
+                    // because LastAuftragId starts at 0.
+                    if (LastAuftragId != SQLUtilsCE.GetQueryResultInt(AReader, 2))
                     {
-                        CRow++;
-                        TWert3 = SQLUtilsCE.GetQueryResultInt(AReader, 2);
+                        AuftragCount++;
+                        LastAuftragId = SQLUtilsCE.GetQueryResultInt(AReader, 2);
                         result = SQLUtilsCE.GetQueryResultInt(AReader, 1);
                     }
-                    TWert3Limit--;
+                    RowLimit--;
                 }
             }
 
             SQLUtilsCE.DisposeReader(AReader);
             // False only when the two-order minimum pushed reading past the budget. With no rows
             // read, the result stays 2.
-            CanReduce = (TWert3Limit >= 0);
+            CanReduce = (RowLimit >= 0);
             return result;
         }
         #endregion
