@@ -160,7 +160,7 @@ namespace ZENMEZO.Mobile
                                             (tControl as DateTimePicker).Value = SysUtils.StrToDateTime(CValue0);
                                         break;
                                 }
-                            }   // if rControl is Control
+                            }   // if CTag[0] is Control
 
                             else if (CTag[0] is TouchListItem && control / 100 != 3)    // nicht-Command Controls steuern
                                 switch (control / 100)
