@@ -26,7 +26,7 @@ namespace ZENMEZO.Mobile
             bool DoExec = false;										// für Ausführung Ergebnis zurückgegeben
             bool NoExec = false;										// für Ausführung, Ergebnis nicht zurückgegeben
             bool MultiField;                                            // N Spalten zurückbringen
-            string SQL1;                                              	// für abgetrennte Datenmenge
+            string DBName;                                              	// für abgetrennte Datenmenge
             //--------------------------------------------------------------------------
             AppTableValue = ReplaceDefaultParams(Str);              // Standrad params aus den Histroy
             try
@@ -42,11 +42,11 @@ namespace ZENMEZO.Mobile
                     //--------------------------------------------------------------------------
                     if (IsSpecialString(ref AppTableValue, "ESQL")) 				// SQL-Anweisung, aber mit SQL-CE 
                     {                                                               // aus Datenordner
-                        SQL1 = AppTableValue.Substring(0, AppTableValue.IndexOf(":"));  // Dateiname der Ordner-Datenbank
-                        DB2.DataSource = DBDataPath + SQL1 + ".sdf";                    // Datenordner-Datenbank 
+                        DBName = AppTableValue.Substring(0, AppTableValue.IndexOf(":"));  // Dateiname der Ordner-Datenbank
+                        DB2.DataSource = DBDataPath + DBName + ".sdf";                    // Datenordner-Datenbank 
 
                         if (DB2.Connect())
-                            if (IsSpecialString(ref AppTableValue, SQL1))           // SQL-Anweisung, nur mit SQL-CE 
+                            if (IsSpecialString(ref AppTableValue, DBName))           // SQL-Anweisung, nur mit SQL-CE 
                             {
                                 DB2.SQLExecStatement = AppTableValue;           // SQL-Anweisung
                                 DoExec = DB2.ExecSQLServer(ref Q);
@@ -265,11 +265,11 @@ namespace ZENMEZO.Mobile
             , bool Expand)
         {
             SqlCeDataReader Q = null;
-            TreeNode TreeNode1;
-            int Level1 = GetTreeNodeLevel(ATreeNode);
+            TreeNode NewNode;
+            int NodeLevel = GetTreeNodeLevel(ATreeNode);
             //----------------------------------------------
             ATreeView.BeginUpdate();
-            if (Level1 < 3)
+            if (NodeLevel < 3)
             {
                 if ((ATreeNode == null) || (ATreeNode.Nodes.Count == 0))
                 {
@@ -284,14 +284,14 @@ namespace ZENMEZO.Mobile
                             {
                                 ATreeView.Nodes.Add(string.Format("{0} ({1})"
                                     , SqlStr, SQLUtilsCE.GetQueryResultString(Q, 2)));    // Anzahlangabe
-                                TreeNode1 = ATreeView.Nodes[ATreeView.Nodes.Count - 1];
+                                NewNode = ATreeView.Nodes[ATreeView.Nodes.Count - 1];
                             }
                             else
                             {                                                       // Level 1-4
                                 string SqlStr2 = SqlStr;
-                                if (Level1 == 1)                                // erste Subdivision 
+                                if (NodeLevel == 1)                                // erste Subdivision 
                                     SqlStr2 = GetHNrStr(SqlStr);
-                                if (Level1 < 2)                                     // nach 2.Subdivision
+                                if (NodeLevel < 2)                                     // nach 2.Subdivision
                                     ATreeNode.Nodes.Add(String.Format("{0} ({1})"
                                     , SqlStr2, SQLUtilsCE.GetQueryResultString(Q, 2)));    // Anzahlangabe
                                 else
@@ -299,21 +299,21 @@ namespace ZENMEZO.Mobile
                                     ATreeNode.Nodes.Add(SqlStr);
                                     SqlStr = SQLUtilsCE.GetQueryResultString(Q, 2);
                                 }
-                                TreeNode1 = ATreeNode.Nodes[ATreeNode.Nodes.Count - 1];
+                                NewNode = ATreeNode.Nodes[ATreeNode.Nodes.Count - 1];
                             }
 
-                            TreeNode1.Tag = SqlStr;
-                            if (Level1 < 2)                                         // nach 2.Subdivision
+                            NewNode.Tag = SqlStr;
+                            if (NodeLevel < 2)                                         // nach 2.Subdivision
                             {
-                                if (this.MVarParams[17 + Level1] == SqlStr)
+                                if (this.MVarParams[17 + NodeLevel] == SqlStr)
                                 {
-                                    ATreeView.SelectedNode = TreeNode1;
-                                    CreateAuftragTree(ATreeView, TreeNode1, true);
+                                    ATreeView.SelectedNode = NewNode;
+                                    CreateAuftragTree(ATreeView, NewNode, true);
                                 }
                                 else if (this.MVarParams[16] == null
                                     && ATreeNode == null
                                     && ATreeView.Nodes.Count == 1)
-                                    CreateAuftragTree(ATreeView, TreeNode1, false);
+                                    CreateAuftragTree(ATreeView, NewNode, false);
 
 
                             }
@@ -336,21 +336,21 @@ namespace ZENMEZO.Mobile
         public string GetFieldValue()                                           // Wert aus dem Datenpuffer holen,
         {                                                                       // wenn vorhanden
             string RetString = "";
-            int IntVal, IntVal1;
+            int FeldId, FeldIdWithOffset;
             SqlCeDataReader Q = null;
 
             try
             {
-                IntVal = SQLUtilsCE.GetQueryResultInt(QAppForm, 15);            // Feldid
-                if (IntVal > 0)
+                FeldId = SQLUtilsCE.GetQueryResultInt(QAppForm, 15);            // Feldid
+                if (FeldId > 0)
                 {
                     if (FieldIdOffset > 0)                                      // Offset vorhanden 
-                        IntVal1 = SysUtils.StrToIntDef(SysUtils.IntToStr(IntVal) + SysUtils.IntToStr(FieldIdOffset), IntVal);
+                        FeldIdWithOffset = SysUtils.StrToIntDef(SysUtils.IntToStr(FeldId) + SysUtils.IntToStr(FieldIdOffset), FeldId);
                     else
-                        IntVal1 = IntVal;
+                        FeldIdWithOffset = FeldId;
 
                     if (DB1.SQLSelect(MAppCommon.FeldValueFieldName, MAppCommon.MDataTableName,
-                          String.Format("(AuftragId={0}) and (FeldId={1} or FeldId={2})", Auftrag, IntVal, IntVal1),
+                          String.Format("(AuftragId={0}) and (FeldId={1} or FeldId={2})", Auftrag, FeldId, FeldIdWithOffset),
                           "FeldId", ref Q))
                     {
                         if (Q.Read())
@@ -363,10 +363,10 @@ namespace ZENMEZO.Mobile
 
                     SQLUtilsCE.DisposeReader(Q);
                 }
-                else if (IntVal < -7)
+                else if (FeldId < -7)
                 {
                     if (DB1.SQLSelect(MAppCommon.SysDataFields, MAppCommon.MDeviceTableName,
-                        String.Format(MAppCommon.SysDataFmt2, -IntVal), "", ref Q))
+                        String.Format(MAppCommon.SysDataFmt2, -FeldId), "", ref Q))
                     {
                         if (Q.Read())
                             RetString = SQLUtilsCE.GetQueryResultString(Q, 2);
@@ -392,7 +392,7 @@ namespace ZENMEZO.Mobile
             string Str0 = string.Empty;
             string MaskStr = string.Empty;							 // Mask Check exception message 
             string ExMsg;											 // Mask Check exception message 
-            int nValue, nRet, nEnd, IntValue;
+            int nValue, SelIndex, RuleStep, CTyp;
             Control TextControl = null;
             TouchListItem TLItem = null;
 
@@ -406,13 +406,13 @@ namespace ZENMEZO.Mobile
             {
                 ValueList.Clear();									// am Anfang löschen
                 CValue0 = string.Empty;								//
-                IntValue = SQLUtilsCE.GetQueryResultInt(QAppForm, 5);				// IntValue holen von Feldid
+                CTyp = SQLUtilsCE.GetQueryResultInt(QAppForm, 5);				// CTyp holen von Feldid
 
-                if (IntValue > 0)
+                if (CTyp > 0)
                 {
-                    if ((IntValue / 100) == 14)     // Touchlistbox-Control und Control in der Touchlistbox
+                    if ((CTyp / 100) == 14)     // Touchlistbox-Control und Control in der Touchlistbox
                     {
-                        IntValue = SQLUtilsCE.GetQueryResultInt(QAppForm, 20);          // Control Id holen
+                        CTyp = SQLUtilsCE.GetQueryResultInt(QAppForm, 20);          // Control Id holen
 
                         TextControl = CurrentForm.GetControl(SQLUtilsCE.GetQueryResultInt(QAppForm, 6));
                         if (TextControl is TouchListDefaultBox)                       // TouchListBox
@@ -423,7 +423,7 @@ namespace ZENMEZO.Mobile
 
                                 if ((TLItem.Tag is ArrayList) &&
                                     (TLItem.Tag as ArrayList).Count > 1 &&
-                                    (TLItem.Tag as ArrayList)[1].ToString() == SysUtils.IntToStr(IntValue))
+                                    (TLItem.Tag as ArrayList)[1].ToString() == SysUtils.IntToStr(CTyp))
                                     break;
                                 TLItem = null;
                             }
@@ -436,14 +436,14 @@ namespace ZENMEZO.Mobile
                     }
                     //------------------------------------
                     else
-                        TextControl = CurrentForm.GetControl(IntValue);
+                        TextControl = CurrentForm.GetControl(CTyp);
 
                     MaskStr = SQLUtilsCE.GetQueryResultString(QAppForm, 18);
                     ExMsg = SQLUtilsCE.GetQueryResultString(QAppForm, 19);
                     if (ExMsg.Trim() == "")
                         ExMsg = "Die Eingabe ist nicht gültig!";
 
-                    nValue = IntValue / 100;
+                    nValue = CTyp / 100;
                     Valid = false;
                     switch (nValue)  // 0,2,7,13
                     {
@@ -463,7 +463,7 @@ namespace ZENMEZO.Mobile
                             {
                                 if (TextControl != null)
                                 {
-                                    if (IntValue > 650)
+                                    if (CTyp > 650)
                                         Valid = (TextControl as TouchListDefaultBox).SelectedIndex2 >= 0;
                                     else
                                         Valid = (TextControl as ListView).SelectedIndices.Count > 0;
@@ -489,14 +489,14 @@ namespace ZENMEZO.Mobile
                     }
                     //  Unterschrift
 
-                    if (IntValue == 1099 && TextControl != null)
+                    if (CTyp == 1099 && TextControl != null)
                     {
                         Valid = (TextControl as MAppSignumBox).SignumOk;
                     }
 
                     //-------------------------
                     if (BtnTyp > 0)
-                        Valid = BtnTyp == IntValue;
+                        Valid = BtnTyp == CTyp;
                     //--------------------------
                     if (nValue == 20)        // globale Int-Variable holen
                     {
@@ -512,13 +512,13 @@ namespace ZENMEZO.Mobile
                             if (CValue0 == "")
                                 CValue0 = Str0;
                         }
-                        this.MVarParams[IntValue % 100] = CValue0;       // 20.+ 0..9
+                        this.MVarParams[CTyp % 100] = CValue0;       // 20.+ 0..9
                     }
                     //-------------------------
                     if (Valid)
                     {
-                        nRet = -1;
-                        nValue = IntValue / 100;
+                        SelIndex = -1;
+                        nValue = CTyp / 100;
                         if (TextControl != null && (nValue == 2 || nValue == 7 || nValue == 13))
                         {                                   // Text, DateTimePicker, NumericPicker
                             if (TextControl is TouchTextBox)
@@ -530,19 +530,19 @@ namespace ZENMEZO.Mobile
                         else if (TextControl != null && nValue == 5)        // Combobox
                         {
                             CValue0 = TextControl.Text;
-                            nRet = (TextControl as ComboBox).SelectedIndex;
+                            SelIndex = (TextControl as ComboBox).SelectedIndex;
                         }
                         else if (TextControl != null && nValue == 6)   // Listview
                         {
-                            if (IntValue > 650)
+                            if (CTyp > 650)
                             {
-                                nRet = (TextControl as TouchListDefaultBox).SelectedIndex2;
+                                SelIndex = (TextControl as TouchListDefaultBox).SelectedIndex2;
                                 CValue0 = (TextControl as TouchListDefaultBox).GetSelectedText();
                             }
                             else
                             {
-                                nRet = (TextControl as ListView).SelectedIndices[0];
-                                CValue0 = (TextControl as ListView).Items[nRet].Text;
+                                SelIndex = (TextControl as ListView).SelectedIndices[0];
+                                CValue0 = (TextControl as ListView).Items[SelIndex].Text;
                             }
                         }
                         else if (nValue == 8)   // Radiobutton
@@ -576,7 +576,7 @@ namespace ZENMEZO.Mobile
                         else
                             CValue0 = "";
                         //---------------------
-                        if (IntValue >= 801 && IntValue <= 999)         // Datenbankfeld ausbuchung direct
+                        if (CTyp >= 801 && CTyp <= 999)         // Datenbankfeld ausbuchung direct
                         {
                             ControlValue = CValue0;
                         }
@@ -589,11 +589,11 @@ namespace ZENMEZO.Mobile
                                 Str0 = CValue0;
 
                             Str0 = ReplaceParams(Str0, "V0", QuoteForTemplate(Str0, CValue0));
-                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(nRet));
+                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(SelIndex));
 
                             ControlValue = GetAppTableValue(Str0, ValueList);         // XML-Wert aus Anwendung
-                            if (nRet > -1 && ValueList.Count > nRet)
-                                ControlValue = ValueList[nRet].ToString();
+                            if (SelIndex > -1 && ValueList.Count > SelIndex)
+                                ControlValue = ValueList[SelIndex].ToString();
                         }
                         //-------------------------
                         if (MaskStr != "")
@@ -673,17 +673,17 @@ namespace ZENMEZO.Mobile
                         {
                             Str0 = SQLUtilsCE.GetQueryResultString(QAppForm, 4);		// ControlRule hat immer einen Wert
 
-                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(nRet));// Regel mit dem Wert verrechnen
+                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(SelIndex));// Regel mit dem Wert verrechnen
                             Str0 = ReplaceParams(Str0, "CValue", QuoteForTemplate(Str0, ControlValue));
-                            nEnd = SysUtils.StrToIntDef(GetAppTableValue(Str0, null), -1);
+                            RuleStep = SysUtils.StrToIntDef(GetAppTableValue(Str0, null), -1);
                             // Ergebnis der Verrechnung ist Schritt-Nr. für nächsten Schritt
                             // in StepResults untergebracht
-                            if (nEnd >= 0)
-                                NextStep = nEnd;
+                            if (RuleStep >= 0)
+                                NextStep = RuleStep;
 
                             Str0 = SQLUtilsCE.GetQueryResultString(QAppForm, 16);		// ControlResult hat immer einen Wert
 
-                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(nRet));// Verrechnung mit dem Wert
+                            Str0 = ReplaceParams(Str0, "CIndex", SysUtils.IntToStr(SelIndex));// Verrechnung mit dem Wert
                             Str0 = ReplaceParams(Str0, "CValue", QuoteForTemplate(Str0, ControlValue));
                             Str0 = GetAppTableValue(Str0, null).Trim();
                             if (Str0 != "")
