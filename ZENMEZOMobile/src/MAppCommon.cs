@@ -503,14 +503,14 @@ namespace ZENMEZO.Mobile
 		
 		private void SelectFoto()
 		{
-			string FeldList = "'0','1'";
-			string o = ">";
-			string odesc = String.Empty;
-			string NSFmt = "FeldValue={0},FeldBlob={1}";
-			string NSWhere = "(Id{0}{1}) and {2}";
-			string NSreader = "TOP (1) Id,AuftragId,FeldId,FeldValue,FeldBlob," + SQLUtilsCE.SQLDateTimeSelectString("Created") + ",Created";
-			string NSKat = String.Empty;
-			int Valid = 0;
+			string BlobValues = "'0','1'";
+			string CompOp = ">";
+			string SortOrder = String.Empty;
+			string UpdateFmt = "FeldValue={0},FeldBlob={1}";
+			string WhereFmt = "(Id{0}{1}) and {2}";
+			string SelectFields = "TOP (1) Id,AuftragId,FeldId,FeldValue,FeldBlob," + SQLUtilsCE.SQLDateTimeSelectString("Created") + ",Created";
+			string s = String.Empty;
+			int FileMatch = 0;
 			SqlCeDataReader FotoRS = null;
 			FileInfo fi = null;
 			
@@ -521,80 +521,80 @@ namespace ZENMEZO.Mobile
 					break;
     				
 				case 310: // OK (mit Skalierung wenn MaxWidth>0)
-				  	NSKat = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\MSMFotos\\";
-					Directory.CreateDirectory(NSKat); // Wenn Verzeichnis noch nicht existiert - anlegen
+				  	s = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\MSMFotos\\";
+					Directory.CreateDirectory(s); // Wenn Verzeichnis noch nicht existiert - anlegen
 					fi = new FileInfo(MainForm.FotoResult.FotoFile);
 					MainForm.FotoResult.DateStr = SysUtils.DateTimeToStr(fi.LastWriteTime);
-					NSKat += fi.Name;
+					s += fi.Name;
 					// The row is updated only when the converted photo was written; otherwise the
 					// error is shown and the view stays on this photo.
 					bool FotoSaved = false;
 					try
 					{
-						fi.CopyTo(NSKat, true);
+						fi.CopyTo(s, true);
 						FotoConverter fc;
-						fc = new FotoConverter(NSKat);
+						fc = new FotoConverter(s);
 						fc.MaxSize = FotoResolution;
 						fc.FotoStampModus = FotoStampModus;
 						fc.FotoDateTime = MainForm.FotoResult.DateStr;
 						fc.FotoTyp = MainForm.FotoResult.FeldId;
 						fc.Convert();
-						MainForm.FotoResult.FotoFile = NSKat.Replace(fi.Extension,"_C" + fi.Extension);
+						MainForm.FotoResult.FotoFile = s.Replace(fi.Extension,"_C" + fi.Extension);
 						fc.Save(MainForm.FotoResult.FotoFile);
 						FotoSaved = true;
 					}
 					catch
 					{
 						MessageDlg.ShowErrorMsg("Beim Speichern des Fotos ist ein Fehler aufgetreten!");
-						o = "=";
+						CompOp = "=";
 					}
 					if (FotoSaved && !DB1.SQLUpdate(MAppCommon.EDataTableName, 
-					   String.Format(NSFmt, SQLUtilsCE.SQLHKString(MainForm.FotoResult.FotoFile),SysUtils.HKString("0")), 
+					   String.Format(UpdateFmt, SQLUtilsCE.SQLHKString(MainForm.FotoResult.FotoFile),SysUtils.HKString("0")), 
 						String.Format(SysDataFmt2, MainForm.FotoResult.CExportId)))
 								DB1.ShowSQLErrorMsg();
-					// Must be cleared because NSKat is appended to the select's WHERE clause
-					// below; o stays ">", so after saving, the view moves on to the next photo
+					// Must be cleared because s is appended to the select's WHERE clause
+					// below; CompOp stays ">", so after saving, the view moves on to the next photo
 					// row.
-					NSKat = String.Empty;
+					s = String.Empty;
 					break;
 				case 313: // <<
-					o = "<";
-					odesc = " DESC";
+					CompOp = "<";
+					SortOrder = " DESC";
 					break;
 				case 314: case 315: // =
-					o = "=";
+					CompOp = "=";
 					if (CurrentForm.CTypClicked == 315)
 					{
 						if (MessageBox.Show("Wollen Sie die Foto-Zuordnung löschen und danach ein anderes Foto zuordnen?", "Foto-Zuordnung löschen?", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
 						{
 							fi = new FileInfo(MainForm.FotoResult.FotoFile);
-							NSKat = fi.Name;
-							NSKat = NSKat.Replace(fi.Extension,"");
-							NSKat = NSKat.Replace(FotoPraefix,"");
+							s = fi.Name;
+							s = s.Replace(fi.Extension,"");
+							s = s.Replace(FotoPraefix,"");
 							// Trailing characters are dropped until the rest parses to a number
 							// above 0. With prefix "P", "P0000042_C.jpg" leaves "0000042" after 3
 							// steps. If nothing parses, an empty string is stored.
-							while (NSKat.Length > 0)
+							while (s.Length > 0)
 							{
-								if (SysUtils.StrToIntDef(NSKat, 0) > 0) break;
-								NSKat = NSKat.Substring(0, NSKat.Length - 1); 
+								if (SysUtils.StrToIntDef(s, 0) > 0) break;
+								s = s.Substring(0, s.Length - 1); 
 							}
 							if (!DB1.SQLUpdate(MAppCommon.EDataTableName, 
-								String.Format(NSFmt, SQLUtilsCE.SQLHKString(NSKat), "null"), 
+								String.Format(UpdateFmt, SQLUtilsCE.SQLHKString(s), "null"), 
 								String.Format(SysDataFmt2, MainForm.FotoResult.CExportId)))
 								DB1.ShowSQLErrorMsg();
 						}
-						NSKat = String.Empty;
+						s = String.Empty;
 					}
 					break;
 				case 316: // OHNE
-					o = ">";
-					NSKat = " and (FeldBlob IS NULL)";
+					CompOp = ">";
+					s = " and (FeldBlob IS NULL)";
 					break;
 				case 312: // >>
 					break;
 				default: 
-					o = ">=";
+					CompOp = ">=";
 					break;
 			}
 			
@@ -605,12 +605,12 @@ namespace ZENMEZO.Mobile
 			MainForm.FotoResult.FotoFile = String.Empty;
 			(CurrentForm.GetControl(105) as Label).Text = "";
 			// Comparison operator and sort order pick the neighbouring row: ">" ascending gives
-			// the next, "<" DESC the previous, "=" the current. NSKat is appended to the WHERE
+			// the next, "<" DESC the previous, "=" the current. The text in s is appended to the WHERE
 			// clause, so every case except 316 must leave it empty.
-			MainForm.FotoResult.Valid = DB1.SQLSelect(NSreader, MAppCommon.EDataTableName, 
-			  String.Format(NSWhere, o, MainForm.FotoResult.CExportId, 
-				String.Format(EDataBlobFmt, FeldList)) + NSKat, 
-				MAppCommon.IdFieldName + odesc, ref FotoRS);
+			MainForm.FotoResult.Valid = DB1.SQLSelect(SelectFields, MAppCommon.EDataTableName, 
+			  String.Format(WhereFmt, CompOp, MainForm.FotoResult.CExportId, 
+				String.Format(EDataBlobFmt, BlobValues)) + s, 
+				MAppCommon.IdFieldName + SortOrder, ref FotoRS);
 			if (MainForm.FotoResult.Valid)
 			{
 				MainForm.FotoResult.Valid = FotoRS.Read();
@@ -623,11 +623,11 @@ namespace ZENMEZO.Mobile
 					MainForm.FotoResult.FotoFile = SQLUtilsCE.GetQueryResultString(FotoRS, 4);
 					MainForm.FotoResult.Status = SQLUtilsCE.GetQueryResultString(FotoRS, 5);
 					MainForm.FotoResult.DateStr = SQLUtilsCE.GetQueryResultString(FotoRS, 6);
-					// Valid: 2 means the stored file exists, 1 means a file was matched by time, 0
+					// FileMatch: 2 means the stored file exists, 1 means a file was matched by time, 0
 					// means none was found.
 					if (File.Exists(MainForm.FotoResult.FotoFile))
-						Valid = 2;
-					if (Valid == 0) // Vorgabe Dateiname wird nicht gefunden -> ähnliche in FotoPath suchen
+						FileMatch = 2;
+					if (FileMatch == 0) // Vorgabe Dateiname wird nicht gefunden -> ähnliche in FotoPath suchen
 					{
 						DateTime CreatedDate = SQLUtilsCE.GetQueryResultDateTime(FotoRS, 7);
 						DateTime dt2 = DateTime.Now.AddDays(-7);
@@ -647,7 +647,7 @@ namespace ZENMEZO.Mobile
 									if (dt2.AddSeconds(60) >= CreatedDate) 
 									{
 										MainForm.FotoResult.FotoFile = ss; //potentielles Foto gefunden
-										Valid = 1;
+										FileMatch = 1;
 									}
 								}
 							}
@@ -656,7 +656,7 @@ namespace ZENMEZO.Mobile
 						catch 
 						{}
 					}
-					if (Valid == 0)
+					if (FileMatch == 0)
 					{
 						try
 						{
@@ -678,36 +678,36 @@ namespace ZENMEZO.Mobile
 					{
 						// Column 4 is AuftragBez; it is cut to 57 characters plus "...", 60 in
 						// total.
-						NSKat = SQLUtilsCE.GetQueryResultString(FotoRS, 4);
-						if (NSKat.Length > 60)
-							NSKat = NSKat.Substring(0, 57) + "...";
-						(CurrentForm.GetControl(103) as Label).Text = NSKat;
+						s = SQLUtilsCE.GetQueryResultString(FotoRS, 4);
+						if (s.Length > 60)
+							s = s.Substring(0, 57) + "...";
+						(CurrentForm.GetControl(103) as Label).Text = s;
 					}
 					if (DB1.SQLSelect(MAppCommon.MValueFields, MAppCommon.MValueTableName, 
 						String.Format("Class=1006 AND MValue={0}", SysUtils.HKString(SysUtils.IntToStr(MainForm.FotoResult.FeldId))), 
 						String.Empty, ref FotoRS) && FotoRS.Read())
 					{
-						NSKat = SQLUtilsCE.GetQueryResultString(FotoRS, 4);
-						((Label) CurrentForm.GetControl(101)).Text = String.Format("Foto ({0}) vom {1}", NSKat, MainForm.FotoResult.DateStr);	
+						s = SQLUtilsCE.GetQueryResultString(FotoRS, 4);
+						((Label) CurrentForm.GetControl(101)).Text = String.Format("Foto ({0}) vom {1}", s, MainForm.FotoResult.DateStr);	
 					}
-					// "TOP (1) Id" is the first 10 characters of NSreader, enough to find the next
+					// "TOP (1) Id" is the first 10 characters of SelectFields, enough to find the next
 					// and previous Ids that drive the << and >> buttons.
-					NSKat = NSreader.Substring(0, 10);
-					if (DB1.SQLSelect(NSKat, MAppCommon.EDataTableName, 
-					    String.Format(NSWhere, ">", MainForm.FotoResult.CExportId, String.Format(EDataBlobFmt, 
-						                                                          		FeldList)), 
+					s = SelectFields.Substring(0, 10);
+					if (DB1.SQLSelect(s, MAppCommon.EDataTableName, 
+					    String.Format(WhereFmt, ">", MainForm.FotoResult.CExportId, String.Format(EDataBlobFmt, 
+						                                                          		BlobValues)), 
 						MAppCommon.IdFieldName, ref FotoRS) && FotoRS.Read())
 						MainForm.FotoResult.NExportId = SQLUtilsCE.GetQueryResultInt(FotoRS, 1);
-					if (DB1.SQLSelect(NSKat, MAppCommon.EDataTableName, 
-					    String.Format(NSWhere, "<", MainForm.FotoResult.CExportId, String.Format(EDataBlobFmt, 
-						                                                          		FeldList)), 
+					if (DB1.SQLSelect(s, MAppCommon.EDataTableName, 
+					    String.Format(WhereFmt, "<", MainForm.FotoResult.CExportId, String.Format(EDataBlobFmt, 
+						                                                          		BlobValues)), 
 						"Id DESC", ref FotoRS) && FotoRS.Read())
 						MainForm.FotoResult.PExportId = SQLUtilsCE.GetQueryResultInt(FotoRS, 1);
-					if (Valid == 0)
-						NSKat = "nicht gefunden"; 
+					if (FileMatch == 0)
+						s = "nicht gefunden"; 
 					else
-						NSKat = "";
-					(CurrentForm.GetControl(104) as Label).Text = String.Format("Foto-Datei {0} {1}", MainForm.FotoResult.FotoFile, NSKat);
+						s = "";
+					(CurrentForm.GetControl(104) as Label).Text = String.Format("Foto-Datei {0} {1}", MainForm.FotoResult.FotoFile, s);
 				}
 				else
 				{
@@ -747,10 +747,10 @@ namespace ZENMEZO.Mobile
 						if (MainForm.FotoResult.Status == "")
 						{
 							fi = new FileInfo(MainForm.FotoResult.FotoFile);
-							NSKat = SysUtils.DateTimeToStr(fi.LastWriteTime);
+							s = SysUtils.DateTimeToStr(fi.LastWriteTime);
 							// A photo written more than 10 minutes apart from the recorded date is
 							// flagged red.
-							if (Math.Abs(SysUtils.StrToDateTime(NSKat).Subtract(SysUtils.StrToDateTime(MainForm.FotoResult.DateStr)).TotalMinutes) > 10)
+							if (Math.Abs(SysUtils.StrToDateTime(s).Subtract(SysUtils.StrToDateTime(MainForm.FotoResult.DateStr)).TotalMinutes) > 10)
 							{
 								(CurrentForm.GetControl(105) as Label).ForeColor = Color.Red;
 							}
@@ -758,7 +758,7 @@ namespace ZENMEZO.Mobile
 							{
 								(CurrentForm.GetControl(105) as Label).ForeColor = Color.Green;
 							}
-							(CurrentForm.GetControl(105) as Label).Text = NSKat;
+							(CurrentForm.GetControl(105) as Label).Text = s;
 						}
 					}
 					catch 
@@ -769,9 +769,9 @@ namespace ZENMEZO.Mobile
 				
 				(CurrentForm.GetControl(312) as MAppButton).Visible = (MainForm.FotoResult.NExportId > 0);
 				(CurrentForm.GetControl(313) as MAppButton).Visible = (MainForm.FotoResult.PExportId > 0);
-				(CurrentForm.GetControl(310) as MAppButton).Visible = MainForm.FotoResult.Valid && File.Exists(MainForm.FotoResult.FotoFile) && (Valid != 2);
+				(CurrentForm.GetControl(310) as MAppButton).Visible = MainForm.FotoResult.Valid && File.Exists(MainForm.FotoResult.FotoFile) && (FileMatch != 2);
 				(CurrentForm.GetControl(314) as MAppButton).Visible = MainForm.FotoResult.Valid && ((!File.Exists(MainForm.FotoResult.FotoFile)) || MainForm.FotoResult.Status == "");
-				(CurrentForm.GetControl(315) as MAppButton).Visible = (MainForm.FotoResult.Valid && File.Exists(MainForm.FotoResult.FotoFile) && (Valid == 2) && (MainForm.FotoResult.Status == Status0));
+				(CurrentForm.GetControl(315) as MAppButton).Visible = (MainForm.FotoResult.Valid && File.Exists(MainForm.FotoResult.FotoFile) && (FileMatch == 2) && (MainForm.FotoResult.Status == Status0));
 			    (CurrentForm.GetControl(316) as MAppButton).Visible = (CurrentForm.GetControl(315) as MAppButton).Visible;
 				SQLUtilsCE.DisposeReader(FotoRS);
 			}
