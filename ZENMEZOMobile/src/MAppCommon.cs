@@ -280,7 +280,7 @@ namespace ZENMEZO.Mobile
 		protected void MAppInit()
 		{
 			bool isOK = false;
-			bool aim = false;
+			bool success = false;
 			
 			ATimer = new Timer();
 			ATimer.Enabled = false;
@@ -296,31 +296,31 @@ namespace ZENMEZO.Mobile
 			DB1.Password = "<DB_PASSWORD>";
 			DB2.Password = "<DB_PASSWORD>";
 			// A missing database file is created; an existing one is only connected to.
-			aim = File.Exists(DB1.DataSource);
+			success = File.Exists(DB1.DataSource);
 			MVarParams[15] = "***"; //##VMPW
 			// 1440 minutes places the first timed transfer one day after start.
 			NextTransfer = System.DateTime.Now.AddMinutes(NextTransferPeriod);
 			
 			// MAppInit starten
-			if (aim)
-				aim = DB1.Connect();
+			if (success)
+				success = DB1.Connect();
 			else
-				aim = CreateSQLDB();
+				success = CreateSQLDB();
 			// Each step runs only if all earlier ones succeeded, so order matters: system data is
 			// read before import, status processing and form setup.
-			if (aim)
-				aim = ReadSysData();
-			if (aim)
-				aim = ImportData();
-			if (aim)
-				aim = ExecAuftragStatus();
-			if (aim)
+			if (success)
+				success = ReadSysData();
+			if (success)
+				success = ImportData();
+			if (success)
+				success = ExecAuftragStatus();
+			if (success)
 				MainForm.InitDeviceFunktions();
-			if (aim)
-				aim = SetForm();
+			if (success)
+				success = SetForm();
 			
 			// MAppInit überprüfen
-			if (!aim)
+			if (!success)
 			{
 				// A failed connection is reported as the database being held by another program.
 				if (DB1.Connected)
