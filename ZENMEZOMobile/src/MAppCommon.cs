@@ -405,7 +405,7 @@ namespace ZENMEZO.Mobile
 					
 				case 5000: //Anzeige GPS (TaskProcedure)
 					ATimer.Enabled = false;
-					if (CurrentStep == 35 | CurrentStep == 36)
+					if (CurrentStep == 35 || CurrentStep == 36)
 					{
 						MainForm.GPSResult.Enabled = true;
 						MainForm.GetGPSData();
