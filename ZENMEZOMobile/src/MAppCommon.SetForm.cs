@@ -270,7 +270,7 @@ namespace ZENMEZO.Mobile
 						{
 							// Dots become commas before conversion. Any text that does not convert
 							// is stored as quantity "1".
-							s = ((TouchTextBox)(CurrentForm.GetControl(251) as TouchTextBoxDefault)).TextBox.Text.Replace(".", ",");
+							s = (CurrentForm.GetControl(251) as TouchTextBoxDefault).TextBox.Text.Replace(".", ",");
 							s = ZENMEZO.Common.SysUtils.FloatToStr2(Convert.ToDouble(s));
 						} 
 						catch {s = "1";}
