@@ -42,17 +42,17 @@ namespace ZENMEZO.Mobile
 			TouchListDefaultBox List = null;
 			SqlCeDataReader Rec = null;
 			System.Windows.Forms.ListView LvRef = null;
-			string CurrentPath;
+			string TimeStamp;
 
 			// Device offset added to the app number in the layout lookup: 1 for WinMobile, 2 for
 			// WinCE, 3 for Win32, 0 otherwise.
-			int WK = DeviceTyp == MAppConst.DeviceTyp.WinMobile ? 1 : DeviceTyp == MAppConst.DeviceTyp.WinCE ? 2 : DeviceTyp == MAppConst.DeviceTyp.Win32 ? 3 : 0;
+			int DeviceOffset = DeviceTyp == MAppConst.DeviceTyp.WinMobile ? 1 : DeviceTyp == MAppConst.DeviceTyp.WinCE ? 2 : DeviceTyp == MAppConst.DeviceTyp.Win32 ? 3 : 0;
 			Control kBarcode;
 			int CurrentTabIndex;
 			TreeView Auftraege;
 			TreeNode Node;
 			int NodeLevel;
-			int AppForm = 0;
+			int AppFormRows = 0;
 			bool Validated = true;
 
 			try
@@ -276,7 +276,7 @@ namespace ZENMEZO.Mobile
 						catch {s = "1";}
 
 						// One timestamp is shared by all positions saved in this pass.
-						CurrentPath = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
+						TimeStamp = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
 						for (i=0;i<List.Items.Count;i++)
 						{
 							if (List.Items[i] is TouchListDefaultCheckItem && (List.Items[i] as TouchListDefaultCheckItem).Checked)
@@ -288,7 +288,7 @@ namespace ZENMEZO.Mobile
 								// row. New rows get 33000000 plus the count of existing rows at or
 								// above that id. For example, two existing rows give 33000002.
 								k = DB1.SQLSelectCount(MDataTableName, string.Format("(AuftragId={0}) and FeldId>="+ZENMEZO.Common.SysUtils.IntToStr(33000000), Auftrag));
-								if (!DB1.SQLInsert(MDataTableName, MDataFields, string.Format(DB1InsertFmt, Auftrag, 33000000+k, SQLUtilsCE.SQLHKString(string.Format("{0} ({1} ME, {2})", (List.Items[i] as TouchListDefaultCheckItem).Text, s, CurrentPath)), ZENMEZO.Common.SysUtils.HKString("1")))){DB1.ShowSQLErrorMsg();}
+								if (!DB1.SQLInsert(MDataTableName, MDataFields, string.Format(DB1InsertFmt, Auftrag, 33000000+k, SQLUtilsCE.SQLHKString(string.Format("{0} ({1} ME, {2})", (List.Items[i] as TouchListDefaultCheckItem).Text, s, TimeStamp)), ZENMEZO.Common.SysUtils.HKString("1")))){DB1.ShowSQLErrorMsg();}
 							}
 						}
 
@@ -310,15 +310,15 @@ namespace ZENMEZO.Mobile
 						{
 							if (StepResults.Count > 0)
 							{
-								CurrentPath = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
+								TimeStamp = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
 								if (!InsertExportData(Auftrag, 9, StepResults[0].ToString())){DB1.ShowSQLErrorMsg();}
 								s = CurrentForm.GetControl(201).Text.Replace(".", ",");
 								try {s = ZENMEZO.Common.SysUtils.FloatToStr2(Convert.ToDouble(s));} 
 								catch {s = "1";}
 								if (!InsertExportData(Auftrag, 8, s)){DB1.ShowSQLErrorMsg();}
 								i = DB1.SQLSelectCount(MDataTableName, string.Format("(AuftragId={0}) and FeldId>="+ZENMEZO.Common.SysUtils.IntToStr(33000000), Auftrag));
-								if (CurrentStep == 59) {s = string.Format("{0} ({1} ME, {2})", LvRef.Items[LvRef.SelectedIndices[0]].Text, s, CurrentPath);}
-								else {s = string.Format("{0} ({1} ME, {2})", (List.Items[List.SelectedIndex] as TouchListMultilineItem).Text, s, CurrentPath);}
+								if (CurrentStep == 59) {s = string.Format("{0} ({1} ME, {2})", LvRef.Items[LvRef.SelectedIndices[0]].Text, s, TimeStamp);}
+								else {s = string.Format("{0} ({1} ME, {2})", (List.Items[List.SelectedIndex] as TouchListMultilineItem).Text, s, TimeStamp);}
 								StepResults.Clear();StepResults.Add(string.Format("Abrechnung: {0}", s));
 								if (!DB1.SQLInsert(MDataTableName, MDataFields, string.Format(DB1InsertFmt, Auftrag, 33000000+i, SQLUtilsCE.SQLHKString(s), ZENMEZO.Common.SysUtils.HKString("1")))) {DB1.ShowSQLErrorMsg();}
 							}
@@ -377,7 +377,7 @@ namespace ZENMEZO.Mobile
 						CurrentStep = BackTo + 5;
 						for (i=0;i<StepResults.Count;i++)
 						{
-							CurrentPath = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
+							TimeStamp = ZENMEZO.Common.SysUtils.DateTimeToStr(DateTime.Now);
 							if (!InsertExportData(Auftrag, 9, StepResults[i].ToString())){DB1.ShowSQLErrorMsg();}
 							// StepResults entry i pairs with quantity control 201+i and text
 							// control 601+i.
@@ -386,7 +386,7 @@ namespace ZENMEZO.Mobile
 							catch {s = "1";}
 							if (!InsertExportData(Auftrag, 8, s)){DB1.ShowSQLErrorMsg();}
 							j = DB1.SQLSelectCount(MDataTableName, string.Format("(AuftragId={0}) and FeldId>="+ZENMEZO.Common.SysUtils.IntToStr(33000000), Auftrag));
-							s = string.Format("{0} ({1} ME, {2})", CurrentForm.GetControl(601+i).Text, s, CurrentPath);
+							s = string.Format("{0} ({1} ME, {2})", CurrentForm.GetControl(601+i).Text, s, TimeStamp);
 							if (!DB1.SQLInsert(MDataTableName, MDataFields, string.Format(DB1InsertFmt, Auftrag, 33000000+j, SQLUtilsCE.SQLHKString(s), ZENMEZO.Common.SysUtils.HKString("1")))) {DB1.ShowSQLErrorMsg();}
 						}
 						s = ZENMEZO.Common.SysUtils.IntToStr(StepResults.Count);
@@ -650,22 +650,22 @@ namespace ZENMEZO.Mobile
 				// device offset, then the app rounded down to hundreds, then to thousands, then
 				// the device offset alone, and finally step 99 when even that has no rows. For
 				// example, CurrentApp 1234 on WinCE tries 1236, 1202, 1002 and 2.
-				QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp+WK, CurrentStep);
-				AppForm = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
-				if (AppForm < 1 && CurrentApp > 100)
+				QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp+DeviceOffset, CurrentStep);
+				AppFormRows = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
+				if (AppFormRows < 1 && CurrentApp > 100)
 				{
-					QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp/100*100+WK, CurrentStep);
-					AppForm = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
-					if (AppForm < 1 && CurrentApp > 1000)
+					QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp/100*100+DeviceOffset, CurrentStep);
+					AppFormRows = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
+					if (AppFormRows < 1 && CurrentApp > 1000)
 					{
-						QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp/1000*1000+WK, CurrentStep);
-						AppForm = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
+						QAppFormWhere = string.Format(MAppFilterFmt, CurrentApp/1000*1000+DeviceOffset, CurrentStep);
+						AppFormRows = DB1.SQLSelectCount(MAppTableName, QAppFormWhere);
 					}
 				}
-				if (AppForm == 0)
+				if (AppFormRows == 0)
 				{
-					QAppFormWhere = string.Format(MAppFilterFmt, WK, CurrentStep);
-					if (DB1.SQLSelectCount(MAppTableName, QAppFormWhere) < 1) {QAppFormWhere = string.Format(MAppFilterFmt, WK, 99);}
+					QAppFormWhere = string.Format(MAppFilterFmt, DeviceOffset, CurrentStep);
+					if (DB1.SQLSelectCount(MAppTableName, QAppFormWhere) < 1) {QAppFormWhere = string.Format(MAppFilterFmt, DeviceOffset, 99);}
 				}
 				Result = DB1.SQLSelect(MAppFields, MAppTableName, QAppFormWhere, AppOrder, ref QAppForm);
 				if (!NoRefresh)
