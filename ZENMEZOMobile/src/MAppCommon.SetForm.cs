@@ -324,7 +324,7 @@ namespace ZENMEZO.Mobile
 							}
 							// Checkbox 901 diverts to step 26 only when the flow came from step
 							// 20.
-							if ((CurrentForm.GetControl(901) as CheckBox).Checked & BackTo == 20) {CurrentStep = 26;}
+							if ((CurrentForm.GetControl(901) as CheckBox).Checked && BackTo == 20) {CurrentStep = 26;}
 							else {CurrentStep = BackTo;}
 						}
 					}
